@@ -1,0 +1,110 @@
+using System.Windows;
+using System.Windows.Controls;
+using System.Collections.Generic;
+using RalteLio.Persistence;
+using RalteLio.Protocols;
+using RalteLio.Transfers;
+using RalteLio.Core;
+
+namespace RalteLio.Desktop;
+
+public partial class MainWindow
+{
+    private async Task RestoreSitesPasswordsAndRulesAsync(IReadOnlyList<SiteProfile> sites)
+    {
+        if (sites.Count == 0) return;
+        var siteIds = sites.Select(site => site.Id).ToHashSet();
+        var migratedPasswords = new Dictionary<EndpointKey, string>();
+        foreach (var site in sites)
+        {
+            var password = await PreserveQueueCredentialsAsync(site);
+            if (password is not null) migratedPasswords[EndpointIdentity(site)] = password;
+        }
+        var sanitized = _settings with
+        {
+            Sites = _settings.Sites.Where(site => !siteIds.Contains(site.Id)).ToArray(),
+            StarredSiteIds = _settings.StarredSiteIds.Where(id => !siteIds.Contains(id)).ToArray(),
+            LastSiteId = _settings.LastSiteId is { } last && siteIds.Contains(last) ? null : _settings.LastSiteId
+        };
+        await SaveSettingsAsync(sanitized);
+        foreach (var (endpoint, password) in migratedPasswords) _passwords[endpoint] = password;
+        foreach (var site in sites)
+        {
+            try { await _vault.DeleteAsync(site.Id); } catch (Exception ex) when (ex is IOException or UnauthorizedAccessException) { Log("站点已删除，旧凭据清理未完成。"); }
+        }
+        foreach (var endpoint in _passwords.Keys.Where(endpoint => !_settings.Sites.Any(site => EndpointIdentity(site) == endpoint)).ToArray()) _passwords.Remove(endpoint);
+        RefreshSites(_settings.LastSiteId);
+        RefreshRules();
+    }
+
+    private async Task QueuePreviewAsync(bool startImmediately)
+    {
+        if (_preview?.CanQueue != true || _preview.Items.Count == 0 || _previewSite is null || _previewPolicy is null) return;
+        var batches = _preview.Items
+            .GroupBy(item => item.LocalRoot, StringComparer.OrdinalIgnoreCase)
+            .Select(group => BuildQueueBatch(group.Key, group.ToArray()))
+            .ToArray();
+        await RunOperationAsync("保存传输队列", token => SaveQueueBatchesAsync(batches, token));
+        if (!startImmediately || _closing) return;
+        foreach (var batch in batches)
+        {
+            if (!_journal.Document.Batches.Any(existing => existing.Id == batch.Id)) break;
+            await RunQueueAsync(null, batch.Id, null, null);
+            var stored = _journal.Document.Batches.SingleOrDefault(existing => existing.Id == batch.Id);
+            if (_closing || stored is not null && stored.Entries.Any(entry => entry.Status is not (QueueStatus.Completed or QueueStatus.Skipped))) break;
+        }
+    }
+
+    private async Task RevealLocalPathAsync(string path, CancellationToken token)
+    {
+        var target = Path.TrimEndingDirectorySeparator(path);
+        bool IsOnPath(LocalTreeNode node)
+        {
+            var directory = Path.TrimEndingDirectorySeparator(node.DirectoryPath);
+            if (string.Equals(directory, target, StringComparison.OrdinalIgnoreCase)) return true;
+            var prefix = directory.EndsWith(Path.DirectorySeparatorChar) || directory.EndsWith(Path.AltDirectorySeparatorChar) ? directory : directory + Path.DirectorySeparatorChar;
+            return target.StartsWith(prefix, StringComparison.OrdinalIgnoreCase);
+        }
+
+        _syncingTree = true;
+        try
+        {
+            var node = LocalDirectoryTree.Items.OfType<LocalTreeNode>()
+                .Where(IsOnPath)
+                .OrderByDescending(root => root.DirectoryPath.Length)
+                .FirstOrDefault();
+            if (node is null)
+            {
+                node = NewLocalNode(path, path);
+                LocalDirectoryTree.Items.Add(node);
+            }
+            while (!string.Equals(Path.TrimEndingDirectorySeparator(node.DirectoryPath), target, StringComparison.OrdinalIgnoreCase))
+            {
+                await LoadTreeChildrenAsync(node, token);
+                var next = node.Items.OfType<LocalTreeNode>().FirstOrDefault(child => IsOnPath(child));
+                if (next is null)
+                {
+                    node.ChildrenLoaded = false;
+                    await LoadTreeChildrenAsync(node, token);
+                    next = node.Items.OfType<LocalTreeNode>().FirstOrDefault(child => IsOnPath(child));
+                }
+                if (next is null)
+                {
+                    LocalDirectoryTree.ToolTip = "当前路径含链接或树中不可访问的目录。";
+                    return;
+                }
+                node.IsExpanded = true;
+                node = next;
+            }
+            node.IsSelected = true;
+            node.BringIntoView();
+            if (node.IsExpanded)
+            {
+                node.ChildrenLoaded = false;
+                await LoadTreeChildrenAsync(node, token);
+            }
+            LocalDirectoryTree.ToolTip = node.DirectoryPath;
+        }
+        finally { _syncingTree = false; }
+    }
+}

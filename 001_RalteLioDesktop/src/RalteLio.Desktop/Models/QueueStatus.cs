@@ -1,0 +1,3 @@
+namespace RalteLio.Desktop;
+
+public enum QueueStatus { Pending, Running, Completed, Skipped, Canceled, Failed, NeedsAttention, ResumePending }

@@ -1,0 +1,11 @@
+namespace RalteLio.Desktop;
+
+public enum RuleScope
+{
+    GlobalUpload,
+    GlobalDownload,
+    SiteUpload,
+    SiteDownload,
+    BatchUpload,
+    BatchDownload
+}

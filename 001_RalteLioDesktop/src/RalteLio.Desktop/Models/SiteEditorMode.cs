@@ -1,0 +1,3 @@
+namespace RalteLio.Desktop;
+
+internal enum SiteEditorMode { QuickConnect, SiteManager }

@@ -1,0 +1,3 @@
+namespace RalteLio.Desktop;
+
+public enum TransferList { Queue, Completed, Failed }
