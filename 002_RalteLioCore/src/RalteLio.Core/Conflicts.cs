@@ -19,9 +19,17 @@ public sealed record EntryMetadata(
     EntryKind Kind, long? Size = null, DateTimeOffset? ModifiedAt = null,
     TimeSpan? TimePrecision = null, bool TimestampReliable = true, ContentFingerprint? Hash = null);
 
-public sealed record TargetObservation(TargetPresence Presence, EntryMetadata? Metadata = null);
+public sealed record TargetObservation(TargetPresence Presence, EntryMetadata? Metadata = null)
+{
+    /// <summary>A target not observed yet, as for a download selection that still needs planning.</summary>
+    public static TargetObservation Unknown { get; } = new(TargetPresence.Unknown);
+}
 
-public sealed record ConflictDecision(ConflictAction Action, string Reason, string Basis, bool ContentVerified = false);
+public sealed record ConflictDecision(ConflictAction Action, string Reason, string Basis, bool ContentVerified = false)
+{
+    /// <summary>The decision of a selection whose target is observed and decided only when it is planned.</summary>
+    public static ConflictDecision PlanningRequired() => new(ConflictAction.Ask, "target-unknown", "The target is observed and decided when the selection is planned.");
+}
 
 /// <summary>Pure same-name decision; every absent, stale, or unsupported fact becomes explicit.</summary>
 public static class ConflictResolver
@@ -30,7 +38,7 @@ public static class ConflictResolver
     {
         if (!Enum.IsDefined(source.Kind)) return Ask("invalid-source", "Source type is unknown.");
         if (target.Presence == TargetPresence.Missing) return new ConflictDecision(ConflictAction.Transfer, "target-missing", "Target does not exist.");
-        if (target.Presence != TargetPresence.Exists || target.Metadata is null) return Ask("target-unknown", "Target existence or metadata lookup was incomplete.");
+        if (target.Presence != TargetPresence.Present || target.Metadata is null) return Ask("target-unknown", "Target existence or metadata lookup was incomplete.");
         var targetData = target.Metadata;
         if (!Enum.IsDefined(targetData.Kind) || source.Kind != targetData.Kind) return Ask("type-conflict", "Source and target types differ or are unknown.");
         if (source.Kind == EntryKind.Directory) return new ConflictDecision(ConflictAction.MergeDirectory, "directory-merge", "Merge traversal without deleting the target directory.");

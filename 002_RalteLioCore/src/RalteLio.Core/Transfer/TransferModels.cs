@@ -67,7 +67,21 @@ public sealed class TransferPolicySnapshot
     }
 }
 
-public sealed record UploadSource(string RootPath, string TargetPrefix = "", IReadOnlyList<string>? SelectedRelativePaths = null);
+public static class TransferPolicySnapshotExtensions
+{
+    /// <summary>True when the policy decides every same-kind file conflict without asking (ConflictResolver never returns Ask for it).</summary>
+    public static bool IsSafeNonInteractive(this TransferPolicySnapshot policy) => policy.Conflict switch
+    {
+        ConflictPolicy.Ask => false,
+        ConflictPolicy.Overwrite or ConflictPolicy.Skip => true,
+        _ => policy.UnknownFileAction != UnknownFileAction.Ask
+    };
+}
+
+public sealed record UploadSource(string RootPath, string TargetPrefix = "", IReadOnlyList<string>? SelectedRelativePaths = null)
+{
+    public string DisplayName => Path.GetFileName(Path.TrimEndingDirectorySeparator(RootPath)) is { Length: > 0 } name ? name : RootPath;
+}
 
 public sealed record UploadPlanEntry(string LocalPath, string RelativePath, string TargetRelativePath,
     EntryMetadata Metadata);

@@ -1,3 +1,3 @@
 using System.Security.Cryptography;
 namespace RalteLio.Core;
-public enum TargetPresence { Missing, Exists, Unknown }
+public enum TargetPresence { Missing, Present, Unknown }
