@@ -27,7 +27,7 @@ public partial class MainWindow : Window
             {
                 RalteLio.Core.ConflictAction.Skip => "按规则跳过",
                 RalteLio.Core.ConflictAction.Ask => "执行前询问",
-                RalteLio.Core.ConflictAction.Merge => "合并目录",
+                RalteLio.Core.ConflictAction.MergeDirectory => "合并目录",
                 _ => item.Target.Presence == RalteLio.Core.TargetPresence.Present ? "覆盖" : "新建"
             }, item.RelativePath, FormatSize(item.Source.Size),
                DecisionLabel(item.Decision.Reason) +

@@ -147,7 +147,7 @@ public partial class MainWindow : Window
                 }
 
                 timer.Stop();
-                Enumerable.Single(Enumerable.OfType<ComboBox>(MainWindow.rj(rulesDialog)), (ComboBox box) => box.Name == "ConflictPolicy").SelectedValue = direction == TransferDirection.Download ? ConflictPolicy.OverwriteIfDifferent : ConflictPolicy.OverwriteAlways;
+                Enumerable.Single(Enumerable.OfType<ComboBox>(MainWindow.rj(rulesDialog)), (ComboBox box) => box.Name == "ConflictPolicy").SelectedValue = direction == TransferDirection.Download ? ConflictPolicy.SizeDiffersOrNewer : ConflictPolicy.Overwrite;
                 Enumerable.Single(Enumerable.OfType<TextBox>(MainWindow.rj(rulesDialog)), (TextBox box) => box.Name == "ExclusionDirectoryName").Text = "cache";
                 Enumerable.Single(Enumerable.OfType<CheckBox>(MainWindow.rj(rulesDialog)), (CheckBox box) => box.Name == "InheritRules").IsChecked = inherit;
                 rulesDialog.UpdateLayout();

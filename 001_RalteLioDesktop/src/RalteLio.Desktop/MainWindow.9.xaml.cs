@@ -74,7 +74,7 @@ public partial class MainWindow
                     await upload.ConnectAsync();
                     await upload.CreateDirectoryAsync(remote);
                     await upload.UploadAsync(replace, remote + "/" + name, TransferWriteMode.Restart);
-                    var policy = TransferPolicySnapshot.Create(TransferDirection.Upload, new() { Conflict = ConflictPolicy.Replace }, null, null);
+                    var policy = TransferPolicySnapshot.Create(TransferDirection.Upload, new() { Conflict = ConflictPolicy.Overwrite }, null, null);
                     var plan = new UploadPlanner(null).Build([new(source, "", null)], policy, true);
                     var preview = await new TransferPlanner().PreviewUploadAsync(upload, plan, remote);
                     var item = preview.Items.Single();

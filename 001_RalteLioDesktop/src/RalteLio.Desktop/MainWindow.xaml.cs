@@ -248,9 +248,9 @@ public partial class MainWindow
                     normalized.Replace('/', Path.DirectorySeparatorChar))),
                 endpoint.RemoteDirectory.TrimEnd('/') + "/" + normalized,
                 observation is { Kind: RemoteEntryKind.File }
-                    ? new EntryMetadata(EntryKind.File, observation.Size) with { LastWriteTimeComparable = true }
-                    : new EntryMetadata(EntryKind.Directory) with { LastWriteTimeComparable = true },
-                TargetObservation.Missing,
+                    ? new EntryMetadata(EntryKind.File, observation.Size) with { TimestampReliable = true }
+                    : new EntryMetadata(EntryKind.Directory) with { TimestampReliable = true },
+                TargetObservation.Unknown,
                 ConflictDecision.PlanningRequired()) { NeedsPlanning = true };
         item.Ascii = observation is { Kind: RemoteEntryKind.File } && endpoint.Protocol != RemoteProtocol.Sftp &&
             AsciiTransfer.IsText(endpoint.FileMode, normalized);

@@ -10,13 +10,13 @@ public static class PolicyNames
 {
     public static string Label(ConflictPolicy policy) => policy switch
     {
-        ConflictPolicy.Prompt => "每次询问",
-        ConflictPolicy.OverwriteAll => "覆盖",
+        ConflictPolicy.Ask => "每次询问",
+        ConflictPolicy.Overwrite => "覆盖",
         ConflictPolicy.Skip => "跳过同名文件",
-        ConflictPolicy.IfSourceNewer => "仅源文件较新时覆盖",
-        ConflictPolicy.IfDifferentOrSourceNewer => "大小不同或源文件较新时覆盖",
+        ConflictPolicy.OnlyNewer => "仅源文件较新时覆盖",
+        ConflictPolicy.SizeDiffersOrNewer => "大小不同或源文件较新时覆盖",
         ConflictPolicy.SkipSameSizeAndTime => "大小和时间相同时跳过",
-        ConflictPolicy.SkipSameSizeAndHash => "内容哈希相同时跳过",
+        ConflictPolicy.SkipSameHash => "内容哈希相同时跳过",
         _ => policy.ToString()
     };
 
@@ -158,7 +158,7 @@ public sealed class ConflictDialog : Window
         var all = new CheckBox { Content = "应用到本批次剩余的同名询问项", Margin = new Thickness(0, 16, 0, 12) };
         panel.Children.Add(all);
         var buttons = new StackPanel { Orientation = System.Windows.Controls.Orientation.Horizontal };
-        foreach (var (label, action) in new[] { ("覆盖", ConflictAction.Overwrite), ("跳过", ConflictAction.Skip) })
+        foreach (var (label, action) in new[] { ("覆盖", ConflictAction.Transfer), ("跳过", ConflictAction.Skip) })
         {
             var button = new Button { Content = label };
             button.Click += (_, _) => { Action = action; ApplyToBatch = all.IsChecked == true; DialogResult = true; };

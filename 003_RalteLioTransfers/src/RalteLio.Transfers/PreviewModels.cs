@@ -17,7 +17,7 @@ public sealed record TransferNotice(
     bool ContentsNotScanned = false);
 public sealed record TransferPreview(IReadOnlyList<TransferItem> Items, IReadOnlyList<TransferNotice> Notices) {
     public bool CanQueue => Notices.All(notice => !notice.IsError) && Items.All(item =>
-        item.Target.Presence != TargetPresence.Unreadable &&
-        (item.Target.Presence != TargetPresence.Directory || item.Target.Metadata?.Kind == item.Source.Kind));
+        item.Target.Presence != TargetPresence.Unknown &&
+        (item.Target.Presence != TargetPresence.Present || item.Target.Metadata?.Kind == item.Source.Kind));
 }
 public sealed record TransferCheckpoint(Guid ItemId, TransferPhase Phase, string? StagingPath, string? BackupPath, string Detail);

@@ -59,9 +59,9 @@ public partial class MainWindow : Window
         var partialEntry = entries.Single(entry => entry.Item.RelativePath == "partial.jpg");
         await File.WriteAllBytesAsync(partialEntry.Checkpoint.StagingPath!, contents["partial.jpg"][..1024]);
         var unselected = DownloadSelection(site, "unselected.txt", null) with { Status = QueueStatus.Canceled };
-        var stoppedBatch = new QueueBatch(Guid.NewGuid(), DateTimeOffset.UtcNow, site, policy.ToLayer(), [.. entries, unselected]);
+        var stoppedBatch = new QueueBatch(Guid.NewGuid(), DateTimeOffset.UtcNow, site, PolicyNames.ToLayer(policy), [.. entries, unselected]);
         var activeItem = DownloadSelection(site, "active.bin", null);
-        var activeBatch = new QueueBatch(Guid.NewGuid(), DateTimeOffset.UtcNow, site, policy.ToLayer(), [activeItem]);
+        var activeBatch = new QueueBatch(Guid.NewGuid(), DateTimeOffset.UtcNow, site, PolicyNames.ToLayer(policy), [activeItem]);
         await _journal.AddAsync(stoppedBatch); await _journal.AddAsync(activeBatch);
         BottomTabs.SelectedItem = QueueTab; RefreshQueue();
         _rateLimit = 64 * 1024;

@@ -10,9 +10,9 @@ public override TransferItem Read(ref Utf8JsonReader reader,Type typeToConvert,J
 using var document=JsonDocument.ParseValue(ref reader);var root=document.RootElement;
 QueueJson.Require(root,options,nameof(TransferItem.Id),nameof(TransferItem.Direction),nameof(TransferItem.RelativePath),nameof(TransferItem.LocalRoot),nameof(TransferItem.RemoteRoot),nameof(TransferItem.LocalPath),nameof(TransferItem.RemotePath),nameof(TransferItem.Source),nameof(TransferItem.Target),nameof(TransferItem.Decision));
 QueueJson.RequireMetadata(root.GetProperty(QueueJson.Name(options,nameof(TransferItem.Source))),options);
-var target=root.GetProperty(QueueJson.Name(options,nameof(TransferItem.Target)));QueueJson.Require(target,options,nameof(TransferEndpoint.Presence),nameof(TransferEndpoint.Metadata));
-var metadata=target.GetProperty(QueueJson.Name(options,nameof(TransferEndpoint.Metadata)));if(metadata.ValueKind!=JsonValueKind.Null)QueueJson.RequireMetadata(metadata,options);
-QueueJson.Require(root.GetProperty(QueueJson.Name(options,nameof(TransferItem.Decision))),options,nameof(SyncDecision.Action),nameof(SyncDecision.Reason),nameof(SyncDecision.Basis),nameof(SyncDecision.ContentVerified));
+var target=root.GetProperty(QueueJson.Name(options,nameof(TransferItem.Target)));QueueJson.Require(target,options,nameof(TargetObservation.Presence),nameof(TargetObservation.Metadata));
+var metadata=target.GetProperty(QueueJson.Name(options,nameof(TargetObservation.Metadata)));if(metadata.ValueKind!=JsonValueKind.Null)QueueJson.RequireMetadata(metadata,options);
+QueueJson.Require(root.GetProperty(QueueJson.Name(options,nameof(TransferItem.Decision))),options,nameof(ConflictDecision.Action),nameof(ConflictDecision.Reason),nameof(ConflictDecision.Basis),nameof(ConflictDecision.ContentVerified));
 return JsonSerializer.Deserialize<TransferItem>(root,options)!;}
 public override void Write(Utf8JsonWriter writer,TransferItem value,JsonSerializerOptions options)=>JsonSerializer.Serialize(writer,value,options);}
 public sealed class QueueCheckpointConverter:JsonConverter<TransferCheckpoint>{
@@ -28,4 +28,4 @@ public override void Write(Utf8JsonWriter writer,SiteProfile value,JsonSerialize
 internal static class QueueJson{
 public static string Name(JsonSerializerOptions options,string name)=>options.PropertyNamingPolicy?.ConvertName(name)??name;
 public static void Require(JsonElement element,JsonSerializerOptions options,params string[] properties){if(element.ValueKind!=JsonValueKind.Object||properties.Any(property=>!element.TryGetProperty(Name(options,property),out _)))throw new JsonException("A persisted queue object is missing safety-critical fields.");}
-public static void RequireMetadata(JsonElement metadata,JsonSerializerOptions options){Require(metadata,options,nameof(EntryMetadata.Kind),nameof(EntryMetadata.Size),nameof(EntryMetadata.ModifiedAt),nameof(EntryMetadata.TimePrecision),nameof(EntryMetadata.TimestampReliable),nameof(EntryMetadata.Hash));var hash=metadata.GetProperty(Name(options,nameof(EntryMetadata.Hash)));if(hash.ValueKind!=JsonValueKind.Null)Require(hash,options,nameof(FileHash.Algorithm),nameof(FileHash.Value),nameof(FileHash.Reliable));}}
+public static void RequireMetadata(JsonElement metadata,JsonSerializerOptions options){Require(metadata,options,nameof(EntryMetadata.Kind),nameof(EntryMetadata.Size),nameof(EntryMetadata.ModifiedAt),nameof(EntryMetadata.TimePrecision),nameof(EntryMetadata.TimestampReliable),nameof(EntryMetadata.Hash));var hash=metadata.GetProperty(Name(options,nameof(EntryMetadata.Hash)));if(hash.ValueKind!=JsonValueKind.Null)Require(hash,options,nameof(ContentFingerprint.Algorithm),nameof(ContentFingerprint.Value),nameof(ContentFingerprint.Reliable));}}
