@@ -19,7 +19,7 @@ public sealed class UpdateTests : IDisposable
         while (!File.Exists(Path.Combine(stub, "stubs/update-feed/serve.py")))
             stub = Path.GetDirectoryName(stub) ?? throw new FileNotFoundException("stubs/update-feed/serve.py");
         _feed = Process.Start(new ProcessStartInfo("python3") { ArgumentList = { Path.Combine(stub, "stubs/update-feed/serve.py"), _feedFolder }, RedirectStandardOutput = true })!;
-        Environment.SetEnvironmentVariable(SoftwareUpdate.FeedSetting, $"http://127.0.0.1:{int.Parse(_feed.StandardOutput.ReadLine()!)}/release.json");
+        Environment.SetEnvironmentVariable("RALTELIO_UPDATE_FEED", $"http://127.0.0.1:{int.Parse(_feed.StandardOutput.ReadLine()!)}/release.json");
     }
 
     private UpdateRelease Publish(string version, byte[] installer, byte[]? hashed = null)
@@ -77,7 +77,7 @@ public sealed class UpdateTests : IDisposable
     {
         if (!_feed.HasExited) { _feed.Kill(); _feed.WaitForExit(); }
         _feed.Dispose();
-        Environment.SetEnvironmentVariable(SoftwareUpdate.FeedSetting, null);
+        Environment.SetEnvironmentVariable("RALTELIO_UPDATE_FEED", null);
         Directory.Delete(_feedFolder, true);
         Directory.Delete(_downloads, true);
     }

@@ -13,7 +13,7 @@ public sealed record UpdateRelease(string Version, string Notes, Uri Installer, 
 /// </summary>
 public sealed class SoftwareUpdate : IDisposable
 {
-    public const string FeedSetting = "RALTELIO_UPDATE_FEED", DefaultFeed = "https://ftpapp.example/updates/release.json";
+    private const string FeedSetting = "RALTELIO_UPDATE_FEED", DefaultFeed = "https://ftpapp.example/updates/release.json";
     private static readonly JsonSerializerOptions Json = new(JsonSerializerDefaults.Web) { RespectNullableAnnotations = true, RespectRequiredConstructorParameters = true };
     private readonly Uri _feed = new(Environment.GetEnvironmentVariable(FeedSetting) is { Length: > 0 } feed ? feed : DefaultFeed);
     private readonly HttpClient _http = new() { Timeout = TimeSpan.FromSeconds(30) };
