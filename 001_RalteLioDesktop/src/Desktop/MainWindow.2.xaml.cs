@@ -268,20 +268,20 @@ public partial class MainWindow : Window
 
     static string PhaseLabel(TransferPhase phase) => phase switch
     {
-        TransferPhase.Prepare => "检查源与目标",
-        TransferPhase.StagingCopy => "传输临时文件",
-        TransferPhase.Verifying => "正在校验",
+        TransferPhase.Prepared => "检查源与目标",
+        TransferPhase.StageIntent => "传输临时文件",
+        TransferPhase.Staged => "正在校验",
         TransferPhase.Verified => "校验通过",
-        TransferPhase.BackupStarted => "准备备份原文件",
-        TransferPhase.BackupCreated => "原文件已备份",
-        TransferPhase.ReplaceStarted => "准备替换目标",
-        TransferPhase.ReplaceCompleted => "目标已替换",
-        TransferPhase.CleanupStarted => "清理临时记录",
+        TransferPhase.BackupIntent => "准备备份原文件",
+        TransferPhase.BackedUp => "原文件已备份",
+        TransferPhase.PublishIntent => "准备替换目标",
+        TransferPhase.Published => "目标已替换",
+        TransferPhase.CleanupIntent => "清理临时记录",
         TransferPhase.Completed => "完成",
-        TransferPhase.RestoreStarted => "恢复原文件",
-        TransferPhase.RestoreCompleted => "原文件已恢复",
+        TransferPhase.RollbackIntent => "恢复原文件",
+        TransferPhase.RolledBack => "原文件已恢复",
         TransferPhase.Canceled => "已停止",
-        TransferPhase.Interrupted => "传输中断，可选择校验并续传",
+        TransferPhase.ResumeEligible => "传输中断，可选择校验并续传",
         _ => "需核查"
     };
 

@@ -26,14 +26,14 @@ public partial class MainWindow
             UiLanguage.Language = "zh-CN"; UiLanguage.Apply(this);
             using (var control = BeginTransferControl())
             {
-                BeginFileProgress(item, TransferPhase.Planning);
+                BeginFileProgress(item, TransferPhase.Prepared);
                 var planningStarted = _progressStarted;
-                BeginFileProgress(item, TransferPhase.Connecting);
+                BeginFileProgress(item, TransferPhase.Prepared);
                 check(_progressStarted == planningStarted, "desktop-progress-elapsed-includes-planning");
                 await _remote.DownloadAsync(item.RemotePath, Path.Combine(testDirectory, "status-first.txt"), TransferWriteMode.CreateNew, CancellationToken.None);
                 var first = ObserveFileProgress(_transferControl.Progress);
                 check(first is { Position: > 0 } && first.Position == first.Length, "desktop-progress-observes-real-loopback-stream");
-                foreach (var phase in new[] { TransferPhase.Planning, TransferPhase.Transferring, TransferPhase.Verifying, TransferPhase.Finalizing, TransferPhase.Complete })
+                foreach (var phase in new[] { TransferPhase.Prepared, TransferPhase.StageIntent, TransferPhase.Staged, TransferPhase.CleanupIntent, TransferPhase.Completed })
                 {
                     _progressPhase = phase;
                     RenderTransferProgress(ObserveFileProgress(null), 0, TimeSpan.Zero, false);
@@ -46,7 +46,7 @@ public partial class MainWindow
                 check(TransferProgressLabel.Text.Contains("已等待 20 秒"), "desktop-progress-long-wait-remains-visible");
                 RenderTransferProgress(first, 0, TimeSpan.FromSeconds(20), true);
                 check(TransferProgressLabel.Text.Contains("暂停") && !TransferProgressLabel.Text.Contains("已等待"), "desktop-progress-paused-is-not-stalled");
-                BeginFileProgress(item with { Id = Guid.NewGuid(), RelativePath = "next-file.txt" }, TransferPhase.Connecting);
+                BeginFileProgress(item with { Id = Guid.NewGuid(), RelativePath = "next-file.txt" }, TransferPhase.Prepared);
                 RenderTransferProgress(ObserveFileProgress(_transferControl.Progress), 0, TimeSpan.Zero, false);
                 check(TransferProgressBar.Value == 0 && !TransferStatsLabel.Text.Contains("100%"), "desktop-progress-next-file-does-not-inherit-last-stream");
                 await _remote.DownloadAsync(item.RemotePath, Path.Combine(testDirectory, "status-second.txt"), TransferWriteMode.CreateNew, CancellationToken.None);
@@ -66,7 +66,7 @@ public partial class MainWindow
                 UiLanguage.Language = "zh-CN";
                 RenderTransferProgress(direction with { Length = null }, 512, TimeSpan.Zero, false);
                 check(!TransferProgressBar.IsIndeterminate && TransferProgressBar.Visibility == Visibility.Hidden && !TransferStatsLabel.Text.Contains("50%"), "desktop-progress-unknown-length-hides-bar-without-animation");
-                BeginFileProgress(item with { Id = Guid.NewGuid(), RelativePath = "deep/path/small.txt", Source = new EntryMetadata(EntryKind.File, 42, null, null, true, null) }, TransferPhase.Planning);
+                BeginFileProgress(item with { Id = Guid.NewGuid(), RelativePath = "deep/path/small.txt", Source = new EntryMetadata(EntryKind.File, 42, null, null, true, null) }, TransferPhase.Prepared);
                 RenderTransferProgress(null, 0, TimeSpan.Zero, false);
                 check(!TransferProgressBar.IsIndeterminate && TransferProgressBar.Visibility == Visibility.Visible && TransferProgressBar.Value == 0 && TransferStatsLabel.Text.Contains("0 B / 42 B"), "desktop-progress-known-size-starts-at-real-zero");
                 check(TransferProgressLabel.Text.StartsWith("small.txt") && ((string?)TransferProgressLabel.ToolTip)!.StartsWith("deep/path/"), "desktop-progress-short-name-full-path-tooltip");

@@ -114,7 +114,7 @@ public partial class MainWindow
         {
             while (!runner.IsCompleted &&
                 (_progressItemId != entries[1].Item.Id ||
-                    _progressPhase != TransferPhase.Transferring ||
+                    _progressPhase != TransferPhase.StageIntent ||
                     ObserveFileProgress(_transferControl?.Progress)?.Position is not > 0 ||
                     stopwatch.Elapsed.TotalSeconds < 3))
             {

@@ -16,7 +16,6 @@ using RalteLio.Core;
 using RalteLio.Persistence;
 using RalteLio.Protocols;
 using RalteLio.Transfers;
-using RalteLio.Transfers.Providers;
 
 namespace RalteLio.Desktop;
 

@@ -80,13 +80,13 @@ public partial class MainWindow
                     var item = preview.Items.Single();
                     var batch = new QueueBatch(Guid.NewGuid(), DateTimeOffset.UtcNow, profile, PolicyNames.ToLayer(policy), [new(item, QueueStatus.Pending, null, null, null, 0)]);
                     await _journal.AddAsync(batch);
-                    await new TransferExecutor().ExecuteAsync(upload, item, policy, null, checkpoint => { if (checkpoint.Phase == TransferPhase.Committed) throw new TransferCheckpointException(checkpoint); return Task.CompletedTask; });
+                    await new TransferExecutor().ExecuteAsync(upload, item, policy, null, checkpoint => { if (checkpoint.Phase == TransferPhase.PublishIntent) throw new TransferCheckpointException(checkpoint); return Task.CompletedTask; });
                     throw new IOException("Expected checkpoint exit.");
                 }
             }
             var batch1 = _journal.Document.Batches.Single();
             var saved = batch1.Entries.Single();
-            Check(saved.Status == QueueStatus.NeedsAttention && saved.Checkpoint?.Phase == TransferPhase.Committed, "startup-converts-interrupted-running");
+            Check(saved.Status == QueueStatus.NeedsAttention && saved.Checkpoint?.Phase == TransferPhase.PublishIntent, "startup-converts-interrupted-running");
             var secret = await _vault.GetAsync(batch1.Endpoint.Id);
             await ConnectProfileAsync(batch1.Endpoint, secret!, CancellationToken.None);
             Check(await _remote.StatAsync(saved.Item.RemotePath) is null, "final-missing-before-recovery");
@@ -98,10 +98,10 @@ public partial class MainWindow
             Check(recoveryMenu.IsEnabled, "restart-recovery-menu-enabled");
             await RestartQueueRecoveryAsync(false);
             Check(await _remote.StatAsync(saved.Item.RemotePath) is null &&
-                _journal.Document.Batches.Single().Entries.Single().Checkpoint!.Phase == TransferPhase.Committed, "cancel-confirmation-no-mutation");
+                _journal.Document.Batches.Single().Entries.Single().Checkpoint!.Phase == TransferPhase.PublishIntent, "cancel-confirmation-no-mutation");
             await RestartQueueRecoveryAsync(true);
             var restarted = _journal.Document.Batches.Single().Entries.Single();
-            Check(restarted.Checkpoint!.Phase == TransferPhase.ConfirmRestoreBackup && restarted.Status == QueueStatus.NeedsAttention, "confirmed-recovery-journal-persisted");
+            Check(restarted.Checkpoint!.Phase == TransferPhase.RollbackIntent && restarted.Status == QueueStatus.NeedsAttention, "confirmed-recovery-journal-persisted");
             Check(RemoteFiles.Items.Cast<FileRow>().Any(row => row.Name == Path.GetFileName(saved.Item.RemotePath)), "restored-directory-refreshed");
             var localRecovered = Path.Combine(directory, "readback.txt");
             await _remote.DownloadAsync(saved.Item.RemotePath, localRecovered, TransferWriteMode.Restart);

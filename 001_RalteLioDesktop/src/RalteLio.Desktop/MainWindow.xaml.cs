@@ -196,7 +196,7 @@ public partial class MainWindow
         IRemoteFileSystem session, HashSet<Guid> selected, CancellationToken token)
     {
         StatusLabel.Text = UiLanguage.Text("正在下载") + " · " + queued.Item.RelativePath;
-        BeginFileProgress(queued.Item, TransferPhase.Preparing);
+        BeginFileProgress(queued.Item, TransferPhase.Prepared);
         try
         {
             var preview = await Task.Run(() => new TransferPlanner().PreviewDownloadAsync(session,

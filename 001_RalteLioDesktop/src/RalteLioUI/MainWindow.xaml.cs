@@ -213,7 +213,7 @@ public partial class MainWindow
 	}
 
 	private static string TaskProgressLabel(TransferDirection? direction, TransferPhase? phase) =>
-		UiLanguage.Text(phase == TransferPhase.Complete ? "完成" : direction == TransferDirection.Upload ? "正在上传"
+		UiLanguage.Text(phase == TransferPhase.Completed ? "完成" : direction == TransferDirection.Upload ? "正在上传"
 			: direction == TransferDirection.Download ? "正在下载" : "正在传输");
 
 	private void BeginFileProgress(TransferItem item, TransferPhase? phase)
@@ -236,7 +236,7 @@ public partial class MainWindow
 
 	private TransferProgress? ObserveFileProgress(TransferProgress? progress)
 	{
-		if (_progressPhase == TransferPhase.Transfer && progress is not null && !ReferenceEquals(progress, _progressBaseline))
+		if (_progressPhase == TransferPhase.StageIntent && progress is not null && !ReferenceEquals(progress, _progressBaseline))
 			_visibleProgress = progress;
 		return _visibleProgress;
 	}
@@ -262,7 +262,7 @@ public partial class MainWindow
 			var size = total is { } bytes ? ProgressSize(bytes) : UiLanguage.Text("未知");
 			var percentage = total is not null ? $"{percent:F0}%" : "—";
 			TransferStatsLabel.Text = $"{ProgressSize(position)} / {size} · {ProgressSize((long)speed)}/s · {percentage} · {localized}";
-			if (!completed && progress is not null && _progressPhase == TransferPhase.Transfer && speed > 0 && total is { } left && left > position)
+			if (!completed && progress is not null && _progressPhase == TransferPhase.StageIntent && speed > 0 && total is { } left && left > position)
 				TransferStatsLabel.Text += " · " + UiLanguage.Text("剩余") + " " +
 					TimeSpan.FromSeconds(Math.Min(TimeSpan.FromDays(99).TotalSeconds, (left - position) / speed)).ToString(@"hh\:mm\:ss");
 		}

@@ -28,7 +28,7 @@ public sealed class QueueProgressTracker
         if(_itemId==id){_resuming|=resumed;return;}
         _itemId=id;_resuming=resumed;_itemStarted=_activeTime;_dataStarted=_dataEnded=null;
     }
-    public void ObservePhase(TransferPhase phase){if(phase==TransferPhase.Transferring)_dataStarted??=_activeTime;if(phase==TransferPhase.Committing)_dataEnded=_activeTime;}
+    public void ObservePhase(TransferPhase phase){if(phase==TransferPhase.StageIntent)_dataStarted??=_activeTime;if(phase==TransferPhase.PublishIntent)_dataEnded=_activeTime;}
     public void FinishItem(TransferItem item,QueueStatus status,bool resumed)
     {
         if(_itemId!=item.Id||status!=QueueStatus.Completed||item.Source.Kind!=EntryKind.File||item.Ascii||resumed||item.Source.Size is not long size)return;

@@ -189,7 +189,7 @@ public partial class MainWindow
                 resumeItemId == queued.Item.Id || queued.Status is QueueStatus.ResumePending);
             Log($"{(queued.Item.Direction == TransferDirection.Upload ? UiLanguage.Text("上传") : UiLanguage.Text("下载"))} · {queued.Item.RelativePath} · {TransferDetailLabel(result)}");
             RefreshQueue();
-            if (result.Outcome is TransferOutcome.Failed or TransferOutcome.Interrupted or TransferOutcome.Canceled)
+            if (result.Outcome is TransferOutcome.Failed or TransferOutcome.NeedsAttention or TransferOutcome.Canceled)
             { Log("队列已停止，请查看任务详情；未执行的任务保持等待。"); return; }
         }
         Log("本轮队列执行结束。");

@@ -105,7 +105,7 @@ public partial class MainWindow : Window
         {
             Checkpoint = checkpoint,
             Status = QueueStatus.NeedsAttention,
-            Detail = UiLanguage.Text(checkpoint.Phase == TransferPhase.Restored ? "原文件已恢复，临时文件保留" : "正在恢复原文件")
+            Detail = UiLanguage.Text(checkpoint.Phase == TransferPhase.RolledBack ? "原文件已恢复，临时文件保留" : "正在恢复原文件")
         });
         RefreshQueue();
     }
