@@ -20,7 +20,7 @@ public partial class MainWindow : Window
                 Header = UiLanguage.Text("优先传输"),
                 Tag = "prioritize",
                 IsEnabled = CanPrioritizeQueue && _journal.Document.Batches.SelectMany(batch => batch.Entries).Any(entry =>
-                    priorityIds.Contains(entry.Item.Id) && (entry.Status == QueueStatus.Paused || QueueJournal.IsWaiting(entry)))
+                    priorityIds.Contains(entry.Item.Id) && (entry.Status == QueueStatus.NeedsAttention || QueueJournal.IsWaiting(entry)))
             };
             priority.Click += async (_, _) => await PrioritizeQueueAsync(priorityIds);
             QueueRows.ContextMenu.Items.Add(priority);
@@ -60,7 +60,7 @@ public partial class MainWindow : Window
             : [];
         var restore = new MenuItem { Header = UiLanguage.Text("恢复原文件…") };
         restore.IsEnabled = _operation is null && !_closing && selectedEntries.Length == 1 &&
-            selectedEntries[0].Entry.Status is QueueStatus.Canceled or QueueStatus.Failed or QueueStatus.Paused && BackupRecovery.CanInspect(selectedEntries[0].Entry.Item, selectedEntries[0].Entry.Checkpoint);
+            selectedEntries[0].Entry.Status is QueueStatus.Canceled or QueueStatus.Failed or QueueStatus.NeedsAttention && BackupRecovery.CanInspect(selectedEntries[0].Entry.Item, selectedEntries[0].Entry.Checkpoint);
         restore.Click += async (_, _) =>
         {
             _operation = new CancellationTokenSource();
@@ -70,7 +70,7 @@ public partial class MainWindow : Window
         };
         if (_transferList != TransferList.Completed) QueueRows.ContextMenu.Items.Add(restore);
         QueueRows.ContextMenu.Items.Add(remove);
-        var allIds = ScopedQueueBatches().SelectMany(batch => batch.Entries).Where(entry => entry.Status is QueueStatus.Completed or QueueStatus.Failed or QueueStatus.Canceled or QueueStatus.Duplicate)
+        var allIds = ScopedQueueBatches().SelectMany(batch => batch.Entries).Where(entry => entry.Status is QueueStatus.Completed or QueueStatus.Failed or QueueStatus.Canceled or QueueStatus.Skipped)
             .Select(entry => entry.Item.Id).ToHashSet();
         var removeAll = new MenuItem { Header = UiLanguage.Text("全部删除"), Tag = "clear-all", Icon = ActionIcon("delete"), IsEnabled = !_closing && _operation is null && allIds.Count > 0 };
         removeAll.Click += async (_, _) => { await _journal.RemoveAsync(allIds); RefreshQueue(); };
@@ -129,7 +129,7 @@ public partial class MainWindow : Window
             .Select(batch => (Endpoint: batch.Endpoint, Entries: batch.Entries.Where(entry => _queueExecutionSelection.Contains(entry.Item.Id)).ToArray()))
             .ToArray();
         var endpoints = batches
-            .Where(batch => batch.Entries.Any(entry => entry.Status is not (QueueStatus.Completed or QueueStatus.Duplicate)))
+            .Where(batch => batch.Entries.Any(entry => entry.Status is not (QueueStatus.Completed or QueueStatus.Skipped)))
             .Select(batch => EndpointIdentity(batch.Endpoint))
             .Distinct()
             .Count();
@@ -182,7 +182,7 @@ public partial class MainWindow : Window
     private async Task ClearScopedCompletedAsync()
     {
         var ids = ScopedQueueBatches().SelectMany(batch => batch.Entries)
-            .Where(entry => entry.Status is QueueStatus.Completed or QueueStatus.Duplicate)
+            .Where(entry => entry.Status is QueueStatus.Completed or QueueStatus.Skipped)
             .Select(entry => entry.Item.Id)
             .ToHashSet();
         await _journal.RemoveAsync(ids);

@@ -92,8 +92,8 @@ public partial class MainWindow : Window
         foreach(var child in LogicalTreeHelper.GetChildren(parent).OfType<DependencyObject>())
         foreach(var nested in EnumerateLogicalTree(child))yield return nested;
     }
-    private static int CountStatus(QueueStatus status, IEnumerable<QueueStatus> statuses)=>statuses.Count(value=>value==status||status==QueueStatus.Queued&&value==QueueStatus.ResumePending);
-    private static int CountEntries(QueueStatus status, IEnumerable<QueueEntry> entries)=>entries.Count(entry=>entry.Status==status||status==QueueStatus.Queued&&entry.Status==QueueStatus.ResumePending);
+    private static int CountStatus(QueueStatus status, IEnumerable<QueueStatus> statuses)=>statuses.Count(value=>value==status||status==QueueStatus.Pending&&value==QueueStatus.ResumePending);
+    private static int CountEntries(QueueStatus status, IEnumerable<QueueEntry> entries)=>entries.Count(entry=>entry.Status==status||status==QueueStatus.Pending&&entry.Status==QueueStatus.ResumePending);
     private QueueEntry LookupQueueEntry(Guid id)=>_journal.Document.Batches.SelectMany(batch=>batch.Entries).Single(entry=>entry.Item.Id==id);
     private HashSet<Guid> ListedQueueIds()=>QueueRows.Items.Cast<QueueRow>().Select(row=>row.ItemId).ToHashSet();
     private void ShowTabAndLayout(TabItem tab){BottomTabs.SelectedItem=tab;RefreshQueue();UpdateLayout();}

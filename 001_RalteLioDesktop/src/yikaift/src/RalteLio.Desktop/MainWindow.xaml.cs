@@ -27,7 +27,7 @@ public partial class MainWindow : Window
         var canceled = DownloadSelection(local, "leave-stopped.txt") with { Status = QueueStatus.Canceled };
         var skipped = DownloadSelection(local, "excluded.txt") with { Status = QueueStatus.Skipped, Detail = "按规则跳过" };
         var invalid = DownloadSelection(local, "needs-recovery.txt").Item with { NeedsPlanning = false, Source = new EntryMetadata(EntryKind.File, 42, null), Target = new TargetObservation(TargetPresence.Present, null) };
-        var unsafeEntry = new QueueEntry(invalid, QueueStatus.CheckRequired, null, new TransferCheckpoint(invalid.Id, TransferPhase.NeedsAttention, Path.Combine(downloadDirectory, "retained-stage"), Path.Combine(downloadDirectory, "retained-backup"), "Synthetic recovery record"), "需核查目标与备份");
+        var unsafeEntry = new QueueEntry(invalid, QueueStatus.NeedsAttention, null, new TransferCheckpoint(invalid.Id, TransferPhase.NeedsAttention, Path.Combine(downloadDirectory, "retained-stage"), Path.Combine(downloadDirectory, "retained-backup"), "Synthetic recovery record"), "需核查目标与备份");
         var batch = new QueueBatch(Guid.NewGuid(), DateTimeOffset.UtcNow, local, PolicyNames.ToLayer(TransferPolicySnapshot.Create(TransferDirection.Download, new() { Conflict = ConflictPolicy.Overwrite })), [retry, pending, canceled, skipped, unsafeEntry]);
         await _journal.AddAsync(batch);
         try
