@@ -66,12 +66,7 @@ public partial class MainWindow : System.Windows.Window
             if(site is null||site.Protocol==RemoteProtocol.Sftp){RefreshFileModeMenu();return;}
             var mode=Enum.Parse<FileTransferMode>((string)((WpfMenuItem)sender).Tag);
             if(site.FileMode==mode){RefreshFileModeMenu();return;}
-            await RunOperationAsync("保存传输模式",async token=>
-            {
-                var sites=_settings.Sites.Select(s=>s.Id==site.Id?s with{FileMode=mode}:s).ToArray();
-                await SaveSettingsAsync(_settings with{Sites=sites});
-                if(_activeSite is not null&&EndpointIdentity(_activeSite)==EndpointIdentity(site)){_activeSite=_activeSite with{FileMode=mode};_remote?.SetFileTransferMode(mode);}
-            });
+            await RunOperationAsync("保存传输模式",_=>SaveSiteFileModeAsync(site,mode));
             RefreshFileModeMenu();
         }
         async void ManageSitesClick(object sender,RoutedEventArgs e)
@@ -161,7 +156,7 @@ public partial class MainWindow : System.Windows.Window
         }
         bool HasSessionOrQueuedEndpoint(EndpointKey key)
         {
-            return _activeSite is not null&&EndpointIdentity(_activeSite)==key||_journal.Document.Batches.Any(batch=>EndpointIdentity(batch.Endpoint)==key&&batch.Entries.Any(entry=>entry.Status is not (QueueStatus.Completed or QueueStatus.Cancelled)));
+            return _activeSite is not null&&EndpointIdentity(_activeSite)==key||_journal.Document.Batches.Any(batch=>EndpointIdentity(batch.Endpoint)==key&&batch.Entries.Any(entry=>entry.Status is not (QueueStatus.Completed or QueueStatus.Canceled)));
         }
         async Task<string?> PreserveQueueCredentialsAsync(SiteProfile site)
         {

@@ -533,7 +533,7 @@ internal sealed class SiteEditor
     {
         if (_password.Password.Length > 0) return true;
         bool keepSaved = _loadedHasPassword && SaveSiteChecked && _loadedProfile != null && int.TryParse(_port.Text, out var port) &&
-            SiteIdentity.Key(_loadedProfile) == SiteIdentity.Key(_loadedProfile.Value with
+            SiteIdentity.Key(_loadedProfile) == SiteIdentity.Key(_loadedProfile with
             {
                 Protocol = (RemoteProtocol)_protocol.SelectedIndex,
                 Host = _host.Text.Trim(),
@@ -570,6 +570,48 @@ internal sealed class SiteEditor
         if (_mode != SiteEditorMode.SiteManager) return;
         UpdateRuleLabel(_uploadRuleStatus, _uploadRestore, _draftUpload);
         UpdateRuleLabel(_downloadRuleStatus, _downloadRestore, _draftDownload);
+    }
+
+    public void Load(SiteProfile? profile, string? password, string currentLocalPath, SiteEditorRules rules, bool keepTab = false)
+    {
+        _loading = true;
+        try
+        {
+            _rulesContext = rules;
+            _loadedProfile = profile;
+            _loadedHasPassword = !string.IsNullOrEmpty(password);
+            _credentialHost = null;
+            HidePassword();
+            foreach (var field in _fieldErrors.Keys) ClearFieldError(field);
+            _passwordError.Visibility = Visibility.Collapsed;
+            _addressHint.Visibility = Visibility.Collapsed;
+            _import.Clear();
+            _name.Text = profile?.Name ?? "";
+            _host.Text = profile?.Host ?? "";
+            _user.Text = profile?.UserName ?? "";
+            _portEdited = false;
+            _protocol.SelectedIndex = (int)(profile?.Protocol ?? RemoteProtocol.Ftp);
+            UpdateProtocol();
+            var defaultPort = _port.Text;
+            _port.Text = profile is { Port: > 0 } ? profile.Port.ToString() : defaultPort;
+            _portEdited = _port.Text != defaultPort;
+            _pin.Text = (profile?.Protocol == RemoteProtocol.Sftp ? profile.ExpectedSshHostKeySha256 : profile?.ExpectedTlsCertificateSha256) ?? "";
+            _fileMode.SelectedIndex = (int)(profile?.FileMode ?? FileTransferMode.Binary);
+            _ftpMode.SelectedIndex = (int)(profile?.FtpMode ?? FtpConnectionMode.Passive);
+            _local.Text = string.IsNullOrEmpty(profile?.LocalDirectory) ? currentLocalPath : profile.LocalDirectory;
+            _remote.Text = profile?.RemoteDirectory ?? "";
+            _password.Password = password ?? "";
+            PasswordModified = false;
+            _credentialHost = profile?.Host;
+            _draftUpload = profile?.UploadRules;
+            _draftDownload = profile?.DownloadRules;
+            if (_mode == SiteEditorMode.QuickConnect) _save.IsChecked = profile is not null;
+            _remember.IsChecked = _loadedHasPassword;
+            _importExpander.IsExpanded = profile is null;
+            if (!keepTab) _tabs.SelectedIndex = 0;
+            UpdateRulesStatus();
+        }
+        finally { _loading = false; _baseline = CurrentValues(); _dirty = false; }
     }
 
     public void ForceSaveSite()

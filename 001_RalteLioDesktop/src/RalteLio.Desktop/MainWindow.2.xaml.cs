@@ -147,6 +147,18 @@ public partial class MainWindow : Window
         Log(UiLanguage.Text(remove ? "已取消收藏" : "已收藏当前目录"));
     }
 
+    private async Task ManageFavoritesAsync(bool local)
+    {
+        if (!local && _activeSite is null) return;
+        var endpoint = local ? (EndpointKey?)null : EndpointIdentity(_activeSite);
+        var dialog = new FavoritesDialog(_bookmarks.Items.Where(item => item.Endpoint == endpoint)) { Owner = this };
+        if (dialog.ShowDialog() != true) return;
+        var updated = _bookmarks with { Items = [.. _bookmarks.Items.Where(item => item.Endpoint != endpoint), .. dialog.Items] };
+        await _store.SaveAsync("bookmarks", updated);
+        _bookmarks = updated;
+        Log(UiLanguage.Text("收藏已更新"));
+    }
+
     private void RemoteFavoritesClick(object sender, RoutedEventArgs e)
     {
         ShowFavorites((Button)sender, local: false);

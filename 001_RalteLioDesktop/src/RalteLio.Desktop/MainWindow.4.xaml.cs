@@ -263,16 +263,7 @@ public partial class MainWindow
         if (SiteSelector.SelectedItem is not SiteProfile site) return;
         await RunOperationAsync("删除站点配置", async _ =>
         {
-            var sites = _settings.Sites.Where(item => item.Id != site.Id).ToImmutableList();
-            var recent = _settings.RecentSiteIds.Where(item => item != site.Id).ToImmutableList();
-            var settings = _settings with { Sites = sites, RecentSiteIds = recent };
-            var file = $"site-{site.Id:N}";
-            var secret = $"site-password-{site.Id:N}";
-            await _store.DeleteAsync(file);
-            await _store.DeleteAsync(secret);
-            await SaveSettingsAsync(settings);
-            RefreshSites(sites.FirstOrDefault()?.Id);
-            _passwords.Remove(SiteIdentity.Key(site));
+            await DeleteSiteAsync(site);
             Log("站点配置和已保存的密码已删除。");
         });
     }
@@ -311,21 +302,37 @@ public partial class MainWindow
         if (dialog.ShowDialog() != true) return;
         await RunOperationAsync("保存传输规则", async _ =>
         {
-            await _store.SaveAsync("rules-sites", dialog.SiteRules);
-            await SaveSettingsAsync(_settings with
+            switch (dialog.Scope)
             {
-                Sites = dialog.Sites.ToImmutableList(),
-                GlobalUploadRules = dialog.Snapshot(RuleScope.GlobalUpload).Rules,
-                GlobalDownloadRules = dialog.Snapshot(RuleScope.GlobalDownload).Rules,
-                BatchUploadRules = dialog.Snapshot(RuleScope.BatchUpload).Rules,
-                BatchDownloadRules = dialog.Snapshot(RuleScope.BatchDownload).Rules
-            });
-            _batchUpload = dialog.Snapshot(RuleScope.BatchUpload);
-            _batchDownload = dialog.Snapshot(RuleScope.BatchDownload);
-            _activeSite = _settings.Sites.FirstOrDefault(site => site.Id == _activeSite?.Id);
+                case RuleScope.GlobalUpload:
+                    await SaveSettingsAsync(_settings with { GlobalUploadRules = dialog.Layer });
+                    break;
+                case RuleScope.GlobalDownload:
+                    await SaveSettingsAsync(_settings with { GlobalDownloadRules = dialog.Layer });
+                    break;
+                case RuleScope.SiteUpload:
+                case RuleScope.SiteDownload:
+                    var upload = dialog.Scope == RuleScope.SiteUpload;
+                    await SaveSettingsAsync(_settings with
+                    {
+                        Sites = _settings.Sites.Select(site => site.Id != _activeSite!.Id ? site
+                            : upload ? site with { UploadRules = dialog.Layer } : site with { DownloadRules = dialog.Layer }).ToArray()
+                    });
+                    _activeSite = upload ? _activeSite! with { UploadRules = dialog.Layer } : _activeSite! with { DownloadRules = dialog.Layer };
+                    RefreshSites(_activeSite.Id);
+                    break;
+                case RuleScope.BatchUpload:
+                    _batchUpload = dialog.Layer;
+                    break;
+                case RuleScope.BatchDownload:
+                    _batchDownload = dialog.Layer;
+                    break;
+            }
             RefreshRules();
             ClearPreview();
-            Log("传输规则已保存；批次规则只作用于下一次预览。");
+            Log(dialog.Scope is RuleScope.BatchUpload or RuleScope.BatchDownload
+                ? "临时规则将在下次入队后清除；已入队任务使用原规则。"
+                : "规则已保存，重启后仍有效；已入队任务使用原规则。");
         });
     }
     void ClearPreview()

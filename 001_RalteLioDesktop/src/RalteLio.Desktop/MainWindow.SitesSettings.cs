@@ -1,3 +1,6 @@
+using System.IO;
+using System.Security.Cryptography;
+using System.Text.Json;
 using System.Windows;
 using System.Windows.Controls;
 using System.Collections.Generic;
@@ -10,7 +13,7 @@ namespace RalteLio.Desktop;
 
 public partial class MainWindow
 {
-    private async Task RestoreSitesPasswordsAndRulesAsync(IReadOnlyList<SiteProfile> sites)
+    internal async Task DeleteSitesAsync(IReadOnlyList<SiteProfile> sites)
     {
         if (sites.Count == 0) return;
         var siteIds = sites.Select(site => site.Id).ToHashSet();
@@ -35,6 +38,45 @@ public partial class MainWindow
         foreach (var endpoint in _passwords.Keys.Where(endpoint => !_settings.Sites.Any(site => EndpointIdentity(site) == endpoint)).ToArray()) _passwords.Remove(endpoint);
         RefreshSites(_settings.LastSiteId);
         RefreshRules();
+    }
+
+    /// <summary>Saves a site from the connection dialog or the site manager. A changed endpoint gets a new Id (the old
+    /// entry and its password go); "remember password" writes or clears the vault. On a failed write the old
+    /// settings and secret are restored and null is returned. The live connection keeps its own profile.</summary>
+    internal async Task<SiteProfile?> TrySaveSiteAsync(SiteProfile? previous, SiteProfile edited, bool rememberPassword, string password)
+    {
+        var profile = SiteIdentity.PrepareForSave(previous, edited);
+        var replaced = previous is not null && _settings.Sites.Any(site => site.Id == previous.Id) ? previous.Id : profile.Id;
+        var secretBefore = await SavedPasswordAsync(profile);
+        if (replaced != profile.Id) await PreserveQueueCredentialsAsync(previous!);
+        try
+        {
+            if (rememberPassword && password.Length > 0) await _vault.SetAsync(profile.Id, password);
+            else if (!rememberPassword) await _vault.DeleteAsync(profile.Id);
+            await SaveSettingsAsync(_settings with
+            {
+                Sites = _settings.Sites.Any(site => site.Id == replaced)
+                    ? _settings.Sites.Select(site => site.Id == replaced ? profile : site).ToArray()
+                    : [.. _settings.Sites, profile],
+                StarredSiteIds = _settings.StarredSiteIds.Select(id => id == replaced ? profile.Id : id).ToArray(),
+                LastSiteId = _settings.LastSiteId == replaced ? profile.Id : _settings.LastSiteId
+            });
+        }
+        catch (Exception ex) when (ex is IOException or UnauthorizedAccessException or JsonException or CryptographicException)
+        {
+            Log("站点保存失败（" + ex.GetType().Name + "），已恢复原设置和密码。");
+            if (secretBefore is null) await _vault.DeleteAsync(profile.Id);
+            else await _vault.SetAsync(profile.Id, secretBefore);
+            return null;
+        }
+        if (replaced != profile.Id)
+        {
+            try { await _vault.DeleteAsync(replaced); } catch (Exception ex) when (ex is IOException or UnauthorizedAccessException) { Log("站点已保存，旧凭据清理未完成。"); }
+        }
+        var kept = password.Length > 0 ? password : rememberPassword ? secretBefore : null;
+        if (kept is not null) CachePassword(profile, kept);
+        RefreshSites(profile.Id);
+        return profile;
     }
 
     private async Task QueuePreviewAsync(bool startImmediately)
