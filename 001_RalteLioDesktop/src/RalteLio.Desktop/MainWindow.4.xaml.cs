@@ -1,4 +1,5 @@
 using System.Collections.Immutable;
+using System.Diagnostics;
 using System.IO;
 using System.Net.Http;
 using System.Text.Json;
@@ -136,6 +137,20 @@ public partial class MainWindow
             await LoadLocalAsync(originalLocal, CancellationToken.None);
             if (_remote is not null) await LoadRemoteAsync(originalRemote, CancellationToken.None);
             SetBusy(false);
+        }
+
+        async Task InvokeMenuAsync(MenuItem command)
+        {
+            int batchCount = _journal.Document.Batches.Count;
+            command.RaiseEvent(new RoutedEventArgs(MenuItem.ClickEvent));
+            using CancellationTokenSource timeout = new CancellationTokenSource(TimeSpan.FromSeconds(25.0));
+            while (_operation != null || _journal.Document.Batches.Count == batchCount)
+            {
+                await Task.Delay(25, timeout.Token);
+                await Dispatcher.InvokeAsync(() => { }, DispatcherPriority.ApplicationIdle);
+            }
+
+            check(_journal.Document.Batches.Last().Entries.All(entry => entry.Status == QueueStatus.Completed), "desktop-menu-transfer-completed-" + command.Name);
         }
     }
     static EndpointKey EndpointIdentity(SiteProfile site) => SiteIdentity.Key(site);
@@ -371,18 +386,43 @@ public partial class MainWindow
         await RunOperationAsync(direction == TransferDirection.Upload ? "比较上传目标" : "比较下载目标",
             async token =>
         {
-            var service = new DirectoryMirrorService();
-            var sources = direction == TransferDirection.Upload
-                ? externalSources?.ToImmutableList() ??
-                  (await service.DiscoverUploadSourcesAsync(endpoint.LocalDirectory, names, token)).ToImmutableList()
-                : null;
-            var preview = direction == TransferDirection.Upload
-                ? await service.PreviewUploadAsync(endpoint, sources!.ToArray(), remote, policy, token)
-                : await service.PreviewDownloadAsync(endpoint, names, remote, policy, token);
+            // Scanning may visit thousands of files. Progress is reported
+            // at most every 200 ms, so the GUI does not update per file.
+            var scanClock = Stopwatch.StartNew();
+            var scanProgress = new Progress<(int Count, string Path)>(value =>
+            {
+                if (!token.IsCancellationRequested && _operation is not null)
+                    StatusLabel.Text = $"{UiLanguage.Text("正在扫描下载文件")} · {value.Count} · {value.Path}";
+            });
+            var preview = await Task.Run(async () =>
+            {
+                var planner = new TransferPlanner();
+                if (direction == TransferDirection.Download)
+                {
+                    return await planner.PreviewDownloadAsync(
+                        remote!, endpoint.RemoteDirectory, endpoint.LocalDirectory,
+                        names, policy, token, _settings.VerifyContent,
+                        (count, path) =>
+                        {
+                            if (count != 0 && scanClock.ElapsedMilliseconds < 200) return;
+                            scanClock.Restart();
+                            ((IProgress<(int Count, string Path)>)scanProgress).Report((count, path));
+                        });
+                }
+                var plan = new UploadPlanner().Build(externalSources ?? new[]
+                {
+                    new UploadSource(endpoint.LocalDirectory, "", names),
+                }, policy, true, token);
+                return await planner.PreviewUploadAsync(remote!, plan, endpoint.RemoteDirectory, token);
+            }, token);
             token.ThrowIfCancellationRequested();
             SetPreview(preview, endpoint, policy, showPreview);
-            if (showPreview && preview.Rows.Any(row => row.Skipped || row.Action == MirrorAction.Conflict))
-                BottomTabs.SelectedIndex = 0;
         });
+    }
+
+    void SetPreview(TransferPreview preview, SiteProfile endpoint, TransferPolicySnapshot policy, bool showPreview)
+    {
+        _preview = preview; _previewSite = endpoint; _previewPolicy = policy;
+        if (showPreview || !preview.CanQueue) ShowPreview();
     }
 }
