@@ -103,13 +103,12 @@ public partial class MainWindow : Window
     }
 
     /// <summary>切换到指定目录；远程会话已更换时忽略旧菜单项。</summary>
-    private RoutedEventHandler PathNavigationHandler(bool local, IRemoteFileSystem? session, string path)
-        => async (_, _) =>
+    private async Task OpenPathAsync(string path, IRemoteFileSystem? session, bool local)
         {
             if (!local && !ReferenceEquals(session, _remote)) return;
             await RunOperationAsync("切换目录",
                 token => local ? LoadLocalAsync(path, token) : LoadRemoteAsync(path, token));
-        };
+        }
 
     private async Task SaveDialogSettingsAsync(ComboBox language, CheckBox preview, CheckBox verify, CancellationToken token)
     {

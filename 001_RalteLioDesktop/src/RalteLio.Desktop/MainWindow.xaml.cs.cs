@@ -8,6 +8,7 @@ using System.Text.RegularExpressions;
 using System.Windows;
 using System.Windows.Controls;
 using System.Windows.Shapes;
+using Path = System.IO.Path;
 using RalteLio.Core;
 using RalteLio.Persistence;
 using RalteLio.Protocols;

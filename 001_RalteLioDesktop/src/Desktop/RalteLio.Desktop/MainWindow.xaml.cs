@@ -10,6 +10,7 @@ using System.Windows.Controls;
 using System.Windows.Threading;
 using RalteLio.Core;
 using RalteLio.Persistence;
+using RalteLio.Protocols;
 using RalteLio.Transfers;
 
 namespace RalteLio.Desktop;
@@ -67,7 +68,7 @@ public partial class MainWindow : Window
             var before = control.Progress.BytesProcessed;
             UiLanguage.Language = "zh-CN";
             UiLanguage.Apply(this);
-            await OpenAndCancelSiteManagerAsync(SiteManagerMenu, site => SameSiteKey(site, endpoint), "site-transfer-manager-menu-path");
+            await OpenAndCancelSiteManagerAsync(ManageSitesMenu, site => SameSiteKey(site, endpoint), "site-transfer-manager-menu-path");
             foreach (var tab in new[] { "en-US", "ja-JP" })
             {
                 UiLanguage.Language = tab;
