@@ -92,7 +92,7 @@ public partial class MainWindow
 		foreach (var (label, path) in paths.ToArray())
 		{
 			var item = new MenuItem { Header = label, ToolTip = path, IsEnabled = local || session is not null };
-			item.Click += local ? (_, _) => LocalPath.Value = path
+			item.Click += local ? async (_, _) => await OpenPathAsync(path, null, true)
 				: async (_, _) => { if (ReferenceEquals(session, _remote)) await NavigateRemoteAsync(path); };
 			menu.Items.Add(item);
 		}
@@ -143,15 +143,13 @@ public partial class MainWindow
 		var verify = new CheckBox { Content = "严格校验文件内容（较慢）", IsChecked = _settings.VerifyContent, Margin = new Thickness(0, 10, 0, 0) };
 		panel.Children.Add(verify);
 		DialogUi.Hint(panel, "语言保存后立即生效；传输规则在“规则”中设置。操作日志暂保留中文。");
-		DialogUi.Buttons(panel, dialog, "取消修改").Click += (_, _) => dialog.DialogResult = false;
+		DialogUi.Buttons(panel, dialog, "取消修改").Click += (_, _) => dialog.DialogResult = true;
 		if (dialog.ShowDialog() != true) return;
 		await RunOperationAsync("保存参数", async token =>
 		{
 			var selectedLanguage = language.SelectedIndex switch { 1 => "en-US", 2 => "ja-JP", _ => "zh-CN" };
-			bool previewFirst = preview.IsChecked == true, verifyContent = verify.IsChecked == true;
 			var changed = selectedLanguage != _settings.Language;
-			_settings = await _settings.WithUiAsync(selectedLanguage, previewFirst, verifyContent, token);
-			ApplyLanguageAsync(_settings.Language);
+			await SaveDialogSettingsAsync(language, preview, verify, token);
 			if (changed) Log("语言设置已保存并立即生效");
 		});
 	}
