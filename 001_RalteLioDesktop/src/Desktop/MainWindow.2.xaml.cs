@@ -53,7 +53,7 @@ public partial class MainWindow : Window
         {
             var enqueued = await RunOperationAsync(UiLanguage.Text("加入队列"), async token =>
             {
-                var batch = await _journal.EnqueueAsync(_previewSite, _previewPolicy, _preview, CachedSecretAsync, token);
+                var batch = await _journal.EnqueueAsync(_previewSite, _previewPolicy, _preview, ReusablePasswordAsync, token);
                 return batch is not null;
             });
             if (!enqueued) return;
@@ -95,10 +95,33 @@ public partial class MainWindow : Window
             var diagnosticSpeed = IsDiagnosticSpeedModeEnabled();
             async Task runAsync()
             {
-                var result = await _journal.RunAsync(endpoint => PasswordForAsync(endpoint, token), Progress, token,
-                    runSelection.resumeItemId, runSelection.onlyBatchId, runSelection.retryItemId,
-                    runSelection.onlyItemIds, !diagnosticSpeed, !diagnosticSpeed);
-                summary = QueueRunSummary(result.Statuses, result.Elapsed);
+                _queueExecutionSelection = [];
+                _queueRunPasswords = [];
+                UpdateConnectionCommands();
+                try
+                {
+                    using var transferControl = BeginTransferControl();
+                    BottomTabs.SelectedIndex = 1;
+                    var result = await _journal.RunAsync(endpoint => QueuePasswordForAsync(endpoint, token), Progress, token,
+                        runSelection.resumeItemId, runSelection.onlyBatchId, runSelection.retryItemId,
+                        runSelection.onlyItemIds, !diagnosticSpeed, !diagnosticSpeed);
+                    summary = QueueRunSummary(result.Statuses, result.Elapsed);
+                    var statuses = result.Statuses;
+                    if (statuses.Count > 0)
+                        AddLogEntry(summary, statuses.Any(status => status is QueueStatus.Failed or QueueStatus.NeedsAttention)
+                            ? "错误" : statuses.Any(status => status is not (QueueStatus.Completed or QueueStatus.Skipped))
+                                ? "提示" : "成功");
+                    Log("本轮队列执行结束。");
+                    await LoadLocalAsync(_localPath, token);
+                    if (_remote is not null) await LoadRemoteAsync(_remotePath, token);
+                }
+                finally
+                {
+                    await _queuePriorityWrite;
+                    _queueExecutionSelection = null;
+                    _queueRunPasswords = null;
+                    RefreshQueue();
+                }
             }
             if (diagnosticSpeed) { await runAsync(); return; }
             await using var sleepLease = _sleepInhibitor.Acquire(this, UiLanguage.Text("传输队列正在执行"));

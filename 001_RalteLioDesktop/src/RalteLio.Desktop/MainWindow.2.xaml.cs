@@ -276,36 +276,23 @@ public partial class MainWindow : Window
         var active = _operation is null && !_closing && (local || _remote is not null);
         var one = selected.Length == 1 && selected[0].IsDirectory;
         // 本地上传和远端下载都已收进资源表右键菜单；右键仍先选中命中行，再提供本行操作。
-        Action<string, string, bool, Func<Task>> action = (title, icon, enabled, command) =>
-        {
-            var item = new MenuItem { Header = UiLanguage.Text(title), Icon = ActionIcon(icon), IsEnabled = enabled };
-            item.Click += async (_, _) => await command();
-            menu.Items.Add(item);
-        };
+        Action<string, string, bool, Func<Task>> action = (title, icon, enabled, command) => AddFileMenuItem(menu, local, title, icon, enabled, command);
         action(local ? "上传" : "下载", "transfer", active && _remote is not null && selected.Length != 0,
-            async () => await (local ? UploadSelectionAsync(selected) : DownloadSelectionAsync(selected)));
-        action("打开文件夹", "open", active && one, async () => await OpenFocusedFolderAsync(grid));
+            () => TransferContextAsync(local, selected));
+        action("打开文件夹", "open", active && one, () => OpenPathAsync(selected[0].FullPath, _remote, local));
         var canRename = active && selected.Length == 1
             && selected[0].Kind is "文件" or "文件夹";
-        action("重命名", "rename", canRename, async () => await RenameFocusedAsync(grid));
-        action("新建文件夹", "mkdir", active, async () => await MakeDirectoryAsync(local));
+        action("重命名", "rename", canRename, () => EditFileNameAsync(local, selected[0]));
+        action("新建文件夹", "mkdir", active, () => EditFileNameAsync(local, null));
         menu.Items.Add(new Separator());
-        action("复制完整路径", "copy", selected.Length != 0, () =>
-        {
-            CopyText(string.Join(Environment.NewLine, selected.Select(row => row.FullPath))); return Task.CompletedTask;
-        });
-        if (local) action("在资源管理器中定位", "explore", active && selected.Length == 1, () =>
-        {
-            try { Process.Start(new ProcessStartInfo("explorer.exe", $"/select,\"{selected[0].FullPath}\"") { UseShellExecute = true }); }
-            catch (Exception ex) when (ex is System.ComponentModel.Win32Exception or InvalidOperationException) { Log($"无法打开资源管理器：{ex.Message}"); }
-            return Task.CompletedTask;
-        });
+        action("复制完整路径", "copy", selected.Length != 0, () => CopySelectedPathsAsync(selected));
+        if (local) action("在资源管理器中定位", "explore", active && selected.Length == 1, () => RevealInExplorerAsync(selected));
         menu.Items.Add(new Separator());
-        action("全选", "select-all", active && grid.Items.Count > 0, () => { grid.SelectAll(); return Task.CompletedTask; });
+        action("全选", "select-all", active && grid.Items.Count > 0, () => SelectAllFilesAsync(grid));
         action("删除", "delete", active && selected.Length != 0
-            && selected.All(row => row.Kind is "文件" or "文件夹"), async () => await DeleteFocusedAsync(grid));
-        action("刷新", "refresh", active, async () => await (local ? RefreshLocalTreeAsync(true, _remotePath) : RefreshRemoteTreeAsync()));
-        action("返回上级目录", "parent", active, async () => await (local ? LocalUpClick(this, new RoutedEventArgs()) : RemoteUpClick(this, new RoutedEventArgs())));
+            && selected.All(row => row.Kind is "文件" or "文件夹"), () => DeleteSelectedFilesAsync(local, selected));
+        action("刷新", "refresh", active, () => RefreshFilesAsync(local));
+        action("返回上级目录", "parent", active, () => OpenParentFolderAsync(local));
     }
 
     private static string FileIconName(string name, bool directory)

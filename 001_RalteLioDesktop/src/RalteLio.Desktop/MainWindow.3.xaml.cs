@@ -22,15 +22,23 @@ public partial class MainWindow : Window
                 IsEnabled = CanPrioritizeQueue && _journal.Document.Batches.SelectMany(batch => batch.Entries).Any(entry =>
                     priorityIds.Contains(entry.Item.Id) && (entry.Status == QueueStatus.NeedsAttention || QueueJournal.IsWaiting(entry)))
             };
-            priority.Click += async (_, _) => await PrioritizeQueueAsync(priorityIds);
+            priority.Click += (_, _) => OnQueuePriorityClick(priority, priorityIds);
             QueueRows.ContextMenu.Items.Add(priority);
         }
         var start = new MenuItem { Header = UiLanguage.Text("开始传输"), IsEnabled = !_closing && _operation is null && HasWaitingInQueueScope() };
-        start.Click += async (_, _) => await ProcessNextBatchAsync();
+        start.Click += (_, _) => OnQueueStartClick(start);
         if (_transferList == TransferList.Queue) QueueRows.ContextMenu.Items.Add(start);
         var pause = new MenuItem { Header = UiLanguage.Text(_transferControl?.IsPaused == true ? "继续当前传输" : "暂停传输"), IsEnabled = !_closing && _transferControl is not null };
         pause.Click += PauseQueueClick;
         if (_transferList == TransferList.Queue) QueueRows.ContextMenu.Items.Add(pause);
+        var rate = new MenuItem { Header = UiLanguage.Text("传输限速") };
+        foreach (var limit in new[] { 0L, 128L * 1024, 512L * 1024, 2L * 1024 * 1024, 8L * 1024 * 1024 })
+        {
+            var choice = new MenuItem { Header = limit == 0 ? UiLanguage.Text("不限速") : ProgressSize(limit) + "/s", IsCheckable = true, IsChecked = _rateLimit == limit };
+            choice.Click += (_, _) => RateLimitClick(limit);
+            rate.Items.Add(choice);
+        }
+        if (_transferList == TransferList.Queue) QueueRows.ContextMenu.Items.Add(rate);
         var selected = _journal.Document.Batches.SelectMany(batch => batch.Entries).Where(entry => priorityIds.Contains(entry.Item.Id)).ToArray();
         if (selected.Length > 0)
         {
@@ -40,7 +48,7 @@ public partial class MainWindow : Window
                 Tag = selected.All(entry => entry.Checkpoint is null) ? "retry" : "resume",
                 IsEnabled = CanPrioritizeQueue
             };
-            resume.Click += async (_, _) => await PrioritizeQueueAsync(priorityIds);
+            resume.Click += async (_, _) => { _queueMenuAction = ContinueQueueAsync(priorityIds); await _queueMenuAction; };
             QueueRows.ContextMenu.Items.Add(resume);
         }
         if (QueueRows.ContextMenu.Items.Count > 0) QueueRows.ContextMenu.Items.Add(new Separator());
@@ -53,7 +61,7 @@ public partial class MainWindow : Window
             Icon = ActionIcon("delete"),
             IsEnabled = !_closing && _operation is null && ids.Count > 0
         };
-        remove.Click += async (_, _) => { await _journal.RemoveAsync(ids); RefreshQueue(); };
+        remove.Click += (_, _) => OnQueueClearClick(ids, ids);
         var selectedEntries = ids.Count == 1
             ? _journal.Document.Batches.SelectMany(batch => batch.Entries.Select(candidate => (Batch: batch, Entry: candidate)))
                 .Where(pair => pair.Entry.Item.Id == ids.Single()).ToArray()
@@ -70,10 +78,10 @@ public partial class MainWindow : Window
         };
         if (_transferList != TransferList.Completed) QueueRows.ContextMenu.Items.Add(restore);
         QueueRows.ContextMenu.Items.Add(remove);
-        var allIds = ScopedQueueBatches().SelectMany(batch => batch.Entries).Where(entry => entry.Status is QueueStatus.Completed or QueueStatus.Failed or QueueStatus.Canceled or QueueStatus.Skipped)
+        var allIds = ScopedQueueBatches().SelectMany(batch => batch.Entries).Where(entry => QueueJournal.ListFor(entry.Status) == _transferList && entry.Status != QueueStatus.Running)
             .Select(entry => entry.Item.Id).ToHashSet();
         var removeAll = new MenuItem { Header = UiLanguage.Text("全部删除"), Tag = "clear-all", Icon = ActionIcon("delete"), IsEnabled = !_closing && _operation is null && allIds.Count > 0 };
-        removeAll.Click += async (_, _) => { await _journal.RemoveAsync(allIds); RefreshQueue(); };
+        removeAll.Click += (_, _) => OnQueueClearClick(allIds, allIds);
         QueueRows.ContextMenu.Items.Add(removeAll);
         var selectAll = new MenuItem { Header = UiLanguage.Text("全选"), Tag = "select-all", InputGestureText = "Ctrl+A", Icon = ActionIcon("select-all"), IsEnabled = QueueRows.Items.Count > 0 };
         selectAll.Click += (_, _) => QueueRows.SelectAll();

@@ -79,24 +79,6 @@ public partial class MainWindow
         return profile;
     }
 
-    private async Task QueuePreviewAsync(bool startImmediately)
-    {
-        if (_preview?.CanQueue != true || _preview.Items.Count == 0 || _previewSite is null || _previewPolicy is null) return;
-        var batches = _preview.Items
-            .GroupBy(item => item.LocalRoot, StringComparer.OrdinalIgnoreCase)
-            .Select(group => BuildQueueBatch(group.Key, group.ToArray()))
-            .ToArray();
-        await RunOperationAsync("保存传输队列", token => SaveQueueBatchesAsync(batches, token));
-        if (!startImmediately || _closing) return;
-        foreach (var batch in batches)
-        {
-            if (!_journal.Document.Batches.Any(existing => existing.Id == batch.Id)) break;
-            await RunQueueAsync(null, batch.Id, null, null);
-            var stored = _journal.Document.Batches.SingleOrDefault(existing => existing.Id == batch.Id);
-            if (_closing || stored is not null && stored.Entries.Any(entry => entry.Status is not (QueueStatus.Completed or QueueStatus.Skipped))) break;
-        }
-    }
-
     private async Task RevealLocalPathAsync(string path, CancellationToken token)
     {
         var target = Path.TrimEndingDirectorySeparator(path);

@@ -163,6 +163,7 @@ public partial class MainWindow
         var session = _remote;
         string root = _remotePath;
         string[] paths = selected.Select(row => row.FullPath).Distinct(StringComparer.Ordinal).ToArray();
+        if (new RemoteDeleteDialog(_activeSite?.Host ?? "", paths) { Owner = this, Icon = Icon }.ShowDialog() != true) return;
         await RunOperationAsync("删除远端文件", async token =>
         {
             await Dispatcher.InvokeAsync(() => LocalSummary.Text = UiLanguage.Text("正在删除远端项目…"));
@@ -183,7 +184,7 @@ public partial class MainWindow
     {
         if (_operation is not null || _remote is null || _activeSite is null || names.Length == 0 ||
             _closing) return;
-        var endpoint = _activeSite with { LocalDirectory = localDirectory ?? _localPath, RemoteDirectory = _remotePath };
+        var endpoint = _activeSite with { LocalDirectory = localDirectory ?? _localPath, RemoteDirectory = _remotePath, DownloadRules = PolicyNames.ToLayer(Policy(TransferDirection.Download)) };
         QueueBatch? batch = null;
         await RunOperationAsync("保存传输队列",
             async token => batch = await _journal.SaveAsync(endpoint, names.Select(name => DownloadSelection(
@@ -192,70 +193,8 @@ public partial class MainWindow
         if (batch is not null && !_closing && startImmediately) await RunQueueAsync(null, batch.Id);
     }
 
-    private async Task ResolveDownloadAsync(QueueBatch batch, QueueEntry queued,
-        IRemoteFileSystem session, HashSet<Guid> selected, CancellationToken token)
-    {
-        StatusLabel.Text = UiLanguage.Text("正在下载") + " · " + queued.Item.RelativePath;
-        BeginFileProgress(queued.Item, TransferPhase.Prepared);
-        try
-        {
-            var preview = await Task.Run(() => new TransferPlanner().PreviewDownloadAsync(session,
-                batch.Endpoint.RemoteDirectory, batch.Endpoint.LocalDirectory, [queued.Item.RelativePath],
-                TransferPolicySnapshot.Create(TransferDirection.Download, null, null, batch.Policy), token, _settings.VerifyContent), token);
-            token.ThrowIfCancellationRequested();
-            if (!preview.CanQueue)
-                throw new IOException("Selection could not be resolved safely.");
-            if (preview.Items.Count == 0)
-            {
-                await _journal.UpdateAsync(batch.Id, queued.Item.Id,
-                    entry => entry with { Status = QueueStatus.Skipped, Detail = UiLanguage.Text("按规则跳过") });
-                return;
-            }
-            var item = preview.Items.Single() with { Id = queued.Item.Id };
-            var replacement = new List<QueueEntry> { new(item, QueueStatus.Pending) };
-            if (item.Source.Kind == EntryKind.Directory)
-            {
-                var observed = await session.ListAsync(item.RemotePath, token);
-                var names = new HashSet<string>(StringComparer.OrdinalIgnoreCase);
-                foreach (var child in observed)
-                {
-                    var normalized = SafeRelativePath.Normalize(child.Name, false);
-                    if (normalized != child.Name || normalized.Contains('/') || normalized.Contains('\\') || !names.Add(normalized))
-                        throw new IOException("Directory contains unsafe or colliding names.");
-                    replacement.Add(DownloadSelection(batch.Endpoint, item.RelativePath + "/" + normalized, child));
-                }
-            }
-            token.ThrowIfCancellationRequested();
-            await _journal.ExpandAsync(batch.Id, queued.Item.Id, replacement);
-            foreach (var expanded in replacement) selected.Add(expanded.Item.Id);
-        }
-        catch (OperationCanceledException) { throw; }
-        catch (Exception error)
-        {
-            await _journal.UpdateAsync(batch.Id, queued.Item.Id,
-                entry => entry with { Status = QueueStatus.NeedsAttention, Detail = UiLanguage.Text("无法读取，请检查权限或路径") + " (" + error.GetType().Name + ")" });
-            Log(UiLanguage.Text("无法读取，请检查权限或路径") + " · " + queued.Item.RelativePath);
-        }
-        finally { RefreshQueue(); }
-    }
-
     private static QueueEntry DownloadSelection(SiteProfile endpoint, string path, RemoteEntry? observation = null)
-    {
-        string normalized = SafeRelativePath.Normalize(path, false);
-        var item = new TransferItem(Guid.NewGuid(), TransferDirection.Download, normalized,
-                endpoint.LocalDirectory, endpoint.RemoteDirectory,
-                Path.GetFullPath(Path.Combine(endpoint.LocalDirectory,
-                    normalized.Replace('/', Path.DirectorySeparatorChar))),
-                endpoint.RemoteDirectory.TrimEnd('/') + "/" + normalized,
-                observation is { Kind: RemoteEntryKind.File }
-                    ? new EntryMetadata(EntryKind.File, observation.Size) with { TimestampReliable = true }
-                    : new EntryMetadata(EntryKind.Directory) with { TimestampReliable = true },
-                TargetObservation.Unknown,
-                ConflictDecision.PlanningRequired()) { NeedsPlanning = true };
-        item.Ascii = observation is { Kind: RemoteEntryKind.File } && endpoint.Protocol != RemoteProtocol.Sftp &&
-            AsciiTransfer.IsText(endpoint.FileMode, normalized);
-        return new QueueEntry(item, QueueStatus.Pending, Detail: UiLanguage.Text("等待下载"));
-    }
+        => QueueJournal.DownloadSelection(endpoint, path, observation);
 
     private void InitializeFileDragDrop()
     {

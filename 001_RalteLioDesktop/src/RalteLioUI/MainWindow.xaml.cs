@@ -210,11 +210,11 @@ public partial class MainWindow
 		dialog.ShowDialog();
 	}
 
-	private static string TaskProgressLabel(TransferDirection? direction, TransferPhase? phase) =>
+	private static string TaskProgressLabel(TransferDirection? direction, TransferPhase? phase = null) =>
 		UiLanguage.Text(phase == TransferPhase.Completed ? "完成" : direction == TransferDirection.Upload ? "正在上传"
 			: direction == TransferDirection.Download ? "正在下载" : "正在传输");
 
-	private void BeginFileProgress(TransferItem item, TransferPhase? phase)
+	private void BeginFileProgress(TransferItem item, TransferPhase? phase = null)
 	{
 		UpdateQueueProgressClock();
 		_queueProgress?.BeginItem(item.Id, false);

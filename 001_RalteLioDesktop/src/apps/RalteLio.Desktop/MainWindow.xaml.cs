@@ -95,7 +95,7 @@ public partial class MainWindow
     {
         if (!CanPrioritizeQueue) return;
         var startWhenIdle = _operation is null;
-        var priorityWrite = PrioritizeJournalAsync(ids);
+        var priorityWrite = ContinueQueueItemsAsync(ids);
         _queuePriorityWrite = priorityWrite;
         var active = await priorityWrite;
         if (startWhenIdle && !_closing && _operation is null && active.Count > 0)

@@ -28,40 +28,32 @@ public partial class MainWindow : Window
         await _queueMenuAction;
     }
 
-    private async void OnQueueClearClick(List<Guid> ids, List<Guid> allIds)
+    private async void OnQueueClearClick(HashSet<Guid> ids, HashSet<Guid> allIds)
     {
         if (_closing || _operation != null || ids.Count == 0) return;
         _queueMenuAction = RunOperationAsync("清理队列记录", token => RemoveQueueRecordsAsync(allIds));
         await _queueMenuAction;
     }
 
-    private async Task RemoveQueueRecordsAsync(List<Guid> allIds)
+    private async Task RemoveQueueRecordsAsync(HashSet<Guid> allIds)
     {
         await _journal.RemoveAsync(allIds);
         RefreshQueue();
         Log($"已清理 {allIds.Count} 条队列记录，本地及远端文件未改动。");
     }
 
-    private async void OnQueuePriorityClick(MenuItem priority, IReadOnlyList<Guid> priorityIds)
+    private async void OnQueuePriorityClick(MenuItem priority, IReadOnlySet<Guid> priorityIds)
     {
         if (!priority.IsEnabled || !CanPrioritizeQueue) return;
         _queueMenuAction = _queuePriorityWrite = PrioritizeQueueAsync(priorityIds);
         await _queueMenuAction;
     }
 
-    private async void OnQueueRestoreClick(MenuItem restore, IReadOnlyList<(QueueBatch Batch, QueueEntry Entry)> selected)
+    private async Task RestoreBackupAsync(QueueBatch batch, QueueEntry entry, CancellationToken token)
     {
-        if (!restore.IsEnabled || _operation != null || _closing) return;
-        var (batch, entry) = selected[0];
         string path = entry.Item.Direction == TransferDirection.Upload ? entry.Item.RemotePath : entry.Item.LocalPath;
         bool? confirmed = new RecoveryConfirmDialog(batch.Endpoint.Host, path) { Owner = this, Icon = Icon }.ShowDialog();
         if (confirmed != true) return;
-        _queueMenuAction = RunOperationAsync("恢复原文件", token => RestoreOriginalAsync(batch, entry, token));
-        await _queueMenuAction;
-    }
-
-    private async Task RestoreOriginalAsync(QueueBatch batch, QueueEntry entry, CancellationToken token)
-    {
         string? password = await PasswordForAsync(batch.Endpoint, token);
         if (password == null) return;
 
