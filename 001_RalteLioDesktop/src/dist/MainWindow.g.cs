@@ -463,7 +463,7 @@ public partial class MainWindow
         LocalPathBox.Text = resolved;
         RememberPath(_localHistory, resolved, StringComparer.OrdinalIgnoreCase);
         LocalFiles.ItemsSource = entries;
-        await SyncLocalTreeAsync(resolved, token);
+        await RevealLocalPathAsync(resolved, token);
         UpdateFileSummary(LocalFiles);
         Log($"已读取本地目录：{resolved}（{entries.Length} 个项目）。");
     }

@@ -33,32 +33,32 @@ public partial class MainWindow : Window
         try
         {
             UiLanguage.Language = "zh-CN"; UiLanguage.Apply(this);
-            SelectTransferTab(QueueTab);
-            check(VisibleQueueIds().SetEquals([pending.Item.Id, canceled.Item.Id]), "desktop-tabs-queue-excludes-finished-and-failed");
+            ShowBottomTab(QueueTab);
+            check(QueueRowIds().SetEquals([pending.Item.Id, canceled.Item.Id]), "desktop-tabs-queue-excludes-finished-and-failed");
             await capture("transfer-tabs-queue.png");
-            SelectTransferTab(CompletedTab);
-            check(VisibleQueueIds().Contains(skipped.Item.Id) && QueueRows.Items.Cast<QueueRow>().All(row => QueueById(row.ItemId).Status is QueueStatus.Skipped or QueueStatus.Completed), "desktop-tabs-completed-includes-skips-only");
+            ShowBottomTab(CompletedTab);
+            check(QueueRowIds().Contains(skipped.Item.Id) && QueueRows.Items.Cast<QueueRow>().All(row => FindQueueEntry(row.ItemId).Status is QueueStatus.Skipped or QueueStatus.Completed), "desktop-tabs-completed-includes-skips-only");
             await capture("transfer-tabs-completed.png");
-            SelectTransferTab(FailedTab);
-            check(VisibleQueueIds().SetEquals([retry.Item.Id, invalid.Id]), "desktop-tabs-failed-separates-review-from-stopped");
-            SelectQueue(invalid.Id); PopulateQueueMenu();
+            ShowBottomTab(FailedTab);
+            check(QueueRowIds().SetEquals([retry.Item.Id, invalid.Id]), "desktop-tabs-failed-separates-review-from-stopped");
+            SelectQueueItem(invalid.Id); PopulateQueueMenu();
             check(!QueueRows.ContextMenu.Items.OfType<MenuItem>().Any(menu => menu.Tag as string is "retry" or "resume"), "desktop-tabs-published-failure-never-blind-retries");
-            SelectQueue(retry.Item.Id);
-            SelectTransferTab(CompletedTab); SelectTransferTab(FailedTab);
+            SelectQueueItem(retry.Item.Id);
+            ShowBottomTab(CompletedTab); ShowBottomTab(FailedTab);
             check((QueueRows.SelectedItem as QueueRow)?.ItemId == retry.Item.Id, "desktop-tabs-selection-survives-switch");
             await RetryFromMenuAsync();
-            check(QueueById(retry.Item.Id).Status is QueueStatus.NeedsAttention && QueueById(pending.Item.Id).Status == QueueStatus.Pending, "desktop-tabs-retry-failure-stops-with-other-work-untouched");
-            SelectTransferTab(FailedTab); SelectQueue(retry.Item.Id); PopulateQueueMenu(); await capture("transfer-tabs-failed.png");
+            check(FindQueueEntry(retry.Item.Id).Status is QueueStatus.NeedsAttention && FindQueueEntry(pending.Item.Id).Status == QueueStatus.Pending, "desktop-tabs-retry-failure-stops-with-other-work-untouched");
+            ShowBottomTab(FailedTab); SelectQueueItem(retry.Item.Id); PopulateQueueMenu(); await capture("transfer-tabs-failed.png");
             var upload = Path.Combine(testDirectory, "tabs-source.txt"); await File.WriteAllTextAsync(upload, "transfer history content 日本語");
             await _remote.UploadAsync(upload, retry.Item.RemotePath, TransferWriteMode.Create);
             await RetryFromMenuAsync();
-            check(QueueById(retry.Item.Id).Status == QueueStatus.Completed && await File.ReadAllTextAsync(retry.Item.LocalPath) == await File.ReadAllTextAsync(upload), "desktop-tabs-retry-downloads-real-content");
-            check(QueueById(pending.Item.Id).Status == QueueStatus.Pending && QueueById(canceled.Item.Id).Status == QueueStatus.Canceled, "desktop-tabs-retry-does-not-start-unselected-tasks");
+            check(FindQueueEntry(retry.Item.Id).Status == QueueStatus.Completed && await File.ReadAllTextAsync(retry.Item.LocalPath) == await File.ReadAllTextAsync(upload), "desktop-tabs-retry-downloads-real-content");
+            check(FindQueueEntry(pending.Item.Id).Status == QueueStatus.Pending && FindQueueEntry(canceled.Item.Id).Status == QueueStatus.Canceled, "desktop-tabs-retry-does-not-start-unselected-tasks");
             await _journal.InitializeAsync();
-            SelectTransferTab(FailedTab);
-            check(!VisibleQueueIds().Contains(retry.Item.Id) && VisibleQueueIds().Contains(invalid.Id), "desktop-tabs-success-leaves-failure-list-after-reload");
-            SelectTransferTab(CompletedTab);
-            check(VisibleQueueIds().Contains(retry.Item.Id), "desktop-tabs-retried-success-retained-after-reload");
+            ShowBottomTab(FailedTab);
+            check(!QueueRowIds().Contains(retry.Item.Id) && QueueRowIds().Contains(invalid.Id), "desktop-tabs-success-leaves-failure-list-after-reload");
+            ShowBottomTab(CompletedTab);
+            check(QueueRowIds().Contains(retry.Item.Id), "desktop-tabs-retried-success-retained-after-reload");
             foreach (var language2 in new[] { "zh-CN", "en-US", "ja-JP" })
             {
                 UiLanguage.Language = language2; UiLanguage.Apply(this); RefreshQueue();
@@ -66,17 +66,17 @@ public partial class MainWindow : Window
                 await capture("transfer-tabs-" + language2 + ".png");
             }
             UiLanguage.Language = "zh-CN"; UiLanguage.Apply(this);
-            SelectTransferTab(CompletedTab); SelectQueue(retry.Item.Id); PopulateQueueMenu();
+            ShowBottomTab(CompletedTab); SelectQueueItem(retry.Item.Id); PopulateQueueMenu();
             QueueRows.ContextMenu.Items.OfType<MenuItem>().Single(menu => (string?)menu.Tag == "clear-all").RaiseEvent(new RoutedEventArgs(MenuItem.ClickEvent));
             await _queueMenuAction;
-            check(QueueRows.Items.Count == 0 && QueueById(pending.Item.Id).Status == QueueStatus.Pending && QueueById(invalid.Id).Checkpoint == unsafeEntry.Checkpoint, "desktop-tabs-clear-completed-preserves-pending-and-recovery");
+            check(QueueRows.Items.Count == 0 && FindQueueEntry(pending.Item.Id).Status == QueueStatus.Pending && FindQueueEntry(invalid.Id).Checkpoint == unsafeEntry.Checkpoint, "desktop-tabs-clear-completed-preserves-pending-and-recovery");
             check(File.Exists(retry.Item.LocalPath) && await _remote.StatAsync(retry.Item.RemotePath) is not null, "desktop-tabs-clear-history-preserves-real-files");
-            SelectTransferTab(QueueTab);
+            ShowBottomTab(QueueTab);
             using (BeginTransferControl())
             {
                 BeginFileProgress(invalid, TransferPhase.Staged);
                 TransferProgressBar.Value = 42;
-                SelectTransferTab(CompletedTab);
+                ShowBottomTab(CompletedTab);
                 check(TransferProgressBar.Value == 42, "desktop-tabs-empty-history-does-not-reset-active-progress");
             }
             SplitLogMenu.IsChecked = false;SplitLogClick(this, new RoutedEventArgs());await RunOperationAsync("测试错误页签", _ => throw new IOException("Synthetic UI routing failure"));
@@ -85,7 +85,7 @@ public partial class MainWindow : Window
         finally
         {
             await _journal.RemoveAsync(batch.Entries.Select(entry => entry.Item.Id).ToHashSet());
-            UiLanguage.Language = language; UiLanguage.Apply(this); SelectTransferTab(QueueTab);
+            UiLanguage.Language = language; UiLanguage.Apply(this); ShowBottomTab(QueueTab);
         }
 
         async Task RetryFromMenuAsync()
@@ -145,31 +145,6 @@ public partial class MainWindow : Window
             }
         }
     }
-
-    private async Task SyncLocalTreeAsync(string path, CancellationToken token)
-    {
-        var normalized = System.IO.Path.TrimEndingDirectorySeparator(System.IO.Path.GetFullPath(path));
-        var node = LocalDirectoryTree.Items.Cast<LocalTreeNode>().FirstOrDefault(root =>
-            string.Equals(System.IO.Path.TrimEndingDirectorySeparator(root.DirectoryPath), normalized, StringComparison.OrdinalIgnoreCase) ||
-            IsWithin(normalized, root.DirectoryPath));
-        if (node is null) return;
-        while (!string.Equals(System.IO.Path.TrimEndingDirectorySeparator(node.DirectoryPath), normalized, StringComparison.OrdinalIgnoreCase))
-        {
-            await LoadTreeChildrenAsync(node, token);
-            var child = node.Items.OfType<LocalTreeNode>().FirstOrDefault(candidate =>
-                string.Equals(System.IO.Path.TrimEndingDirectorySeparator(candidate.DirectoryPath), normalized, StringComparison.OrdinalIgnoreCase) ||
-                IsWithin(normalized, candidate.DirectoryPath));
-            if (child is null) break;
-            node.IsExpanded = true; node = child;
-        }
-        _syncingTree = true;
-        try { node.IsSelected = true; node.BringIntoView(); }
-        finally { _syncingTree = false; }
-    }
-
-    private static bool IsWithin(string path, string root) =>
-        string.Equals(System.IO.Path.TrimEndingDirectorySeparator(path), System.IO.Path.TrimEndingDirectorySeparator(root), StringComparison.OrdinalIgnoreCase) ||
-        path.StartsWith(System.IO.Path.TrimEndingDirectorySeparator(root) + System.IO.Path.DirectorySeparatorChar, StringComparison.OrdinalIgnoreCase);
 
     private async void LocalTreeSelectionChanged(object sender, RoutedPropertyChangedEventArgs<object> e)
     {
