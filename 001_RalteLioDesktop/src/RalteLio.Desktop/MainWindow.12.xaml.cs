@@ -63,6 +63,7 @@ public partial class MainWindow
                 FileMode = FileTransferMode.Binary,
             };
             var policy = TransferPolicySnapshot.Create(direction, new TransferPolicyLayer { Conflict = ConflictPolicy.Overwrite });
+            Task<QueueBatch> job(string[] names) => BuildQueueBatchAsync(direction, endpoint, sources, policy, remote, names);
             var first = await job(new[] { "a-active.bin", "b-normal.txt" });
             var second = await job(new[] { "folder", "e-unselected.txt" });
             await _journal.AddAsync(first);
@@ -88,7 +89,7 @@ public partial class MainWindow
                 check(!transfer.IsCompleted && _transferControl != null, "priority-real-stream-started-" + direction);
                 PauseQueueButton.RaiseEvent(new RoutedEventArgs(ButtonBase.ClickEvent));
                 await Task.Delay(100);
-                SelectQueueItems(chosenIds);
+                SelectQueueRows(chosenIds);
                 QueueRows.Items.SortDescriptions.Add(new SortDescription(nameof(QueueRow.Path), ListSortDirection.Descending));
                 PopulateQueueMenu();
                 var priority = QueueRows.ContextMenu.Items.OfType<MenuItem>().Single(menu => menu.Tag is "prioritize");
@@ -123,7 +124,7 @@ public partial class MainWindow
                     }
                     check((await File.ReadAllBytesAsync(output)).SequenceEqual(contents[relative]), "priority-real-content-" + direction + "-" + relative);
                 }
-                SelectQueueItems(new HashSet<Guid> { unselectedId });
+                SelectQueueRows(new HashSet<Guid> { unselectedId });
                 PopulateQueueMenu();
                 QueueRows.ContextMenu.Items.OfType<MenuItem>().Single(menu => menu.Tag is "prioritize").RaiseEvent(new RoutedEventArgs(MenuItem.ClickEvent));
                 await _queueMenuAction!;

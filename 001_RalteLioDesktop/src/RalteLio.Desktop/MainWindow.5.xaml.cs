@@ -21,7 +21,51 @@ namespace RalteLio.Desktop;
 
 public partial class MainWindow : Window
 {
-    private async Task VerifySiteManagerSmokeAsync()
+    /// <summary>Site manager fixture: opens the manager beside the live loopback connection, runs the smoke checks and restores the saved sites.</summary>
+    private async Task VerifySiteManagerAsync(string output, Action<bool, string> check, Func<string, Task> capture)
+    {
+        if (_remote is null || _activeSite?.Host != "127.0.0.1") throw new InvalidOperationException("Site manager fixture requires loopback.");
+        AppSettings settings = _settings;
+        int initialCount = settings.Sites.Count;
+        IRemoteFileSystem? remoteBefore = _remote;
+        SiteProfile endpointBefore = _activeSite;
+        Exception? failure = null;
+        SiteManagerWindow manager = new(this) { Owner = this };
+        IEnumerable<DependencyObject> Descendants(DependencyObject root) => EnumerateDescendants(root);
+        T Child<T>(string name) where T : FrameworkElement => Descendants(manager).OfType<T>().Single(element => element.Name == name);
+        void Check(bool passed, string name) => check(passed, name);
+        void Shot(string name) => SaveWindowScreenshot(manager, output, name);
+        Task Button(string name) => ClickSiteManagerButtonAsync(Descendants, manager, name);
+        Task IdleAsync() => WaitForSiteManagerIdleAsync(manager);
+        async Task RunPrompt(string answer, Action action)
+        {
+            var answered = AnswerAsync();
+            action();
+            await answered;
+            await IdleAsync();
+            async Task AnswerAsync()
+            {
+                await WaitUntilAsync(() => manager.OwnedWindows.OfType<Window>().Any(prompt => prompt.IsLoaded), "site-manager-prompt");
+                Walk(manager.OwnedWindows.OfType<Window>().Single()).OfType<Button>().Single(choice => (string)choice.Content == UiLanguage.Text(answer))
+                    .RaiseEvent(new RoutedEventArgs(ButtonBase.ClickEvent));
+            }
+        }
+        try
+        {
+            manager.Show();
+            await VerifySiteManagerSmokeAsync();
+        }
+        finally
+        {
+            if (manager.IsVisible) manager.ForceCloseForTest();
+            foreach (var added in _settings.Sites.Where(site => settings.Sites.All(saved => saved.Id != site.Id)).ToArray())
+                await _vault.DeleteAsync(added.Id);
+            await SaveSettingsAsync(settings);
+            RefreshSites(settings.LastSiteId);
+        }
+        if (failure is not null) System.Runtime.ExceptionServices.ExceptionDispatchInfo.Capture(failure).Throw();
+
+    async Task VerifySiteManagerSmokeAsync()
     {
         try
         {
@@ -202,5 +246,6 @@ public partial class MainWindow : Window
                 !manager.IsVisible, "manager-connect-returns-one-saved-request");
         }
         catch (Exception exception) { failure = exception; manager.ForceCloseForTest(); }
+    }
     }
 }

@@ -50,37 +50,37 @@ public partial class MainWindow : Window
         {
             UiLanguage.Language = "zh-CN";
             UiLanguage.Apply(this);
-            SelectQueueTab(QueueTab);
-            check(HashBatchIds().SetEquals(batchA.Entries.Take(2).Select(entry => entry.Item.Id)), "queue-site-initial-view-is-current-site");
-            SelectQueueTab(FailedTab);
+            ShowBottomTab(QueueTab);
+            check(QueueRowIds().SetEquals(batchA.Entries.Take(2).Select(entry => entry.Item.Id)), "queue-site-initial-view-is-current-site");
+            ShowBottomTab(FailedTab);
             QueueRows.SelectedIndex = 0; QueueDetailsExpander.IsExpanded = true;
             await ConnectProfileAsync(siteB, password, CancellationToken.None);
-            check(HashBatchIds().SetEquals(new QueueEntry[] { batchB.Entries[4] }.Select(entry => entry.Item.Id)) && QueueRows.SelectedItems.Count == 0 &&
+            check(QueueRowIds().SetEquals(new QueueEntry[] { batchB.Entries[4] }.Select(entry => entry.Item.Id)) && QueueRows.SelectedItems.Count == 0 &&
                 !QueueDetails.Text.Contains("leave-A", StringComparison.Ordinal), "queue-site-connect-refreshes-view-and-selection");
             foreach (var tab in new[] { (QueueTab, new[] { 0, 1 }), (CompletedTab, new[] { 2, 3 }), (FailedTab, new[] { 4 }) })
-            { SelectQueueTab(tab.Item1); check(HashBatchIds().SetEquals(tab.Item2.Select(index => batchB.Entries[index].Item.Id)), "queue-site-filters-" + tab.Item1.Name); }
-            SelectQueueTab(QueueTab);
+            { ShowBottomTab(tab.Item1); check(QueueRowIds().SetEquals(tab.Item2.Select(index => batchB.Entries[index].Item.Id)), "queue-site-filters-" + tab.Item1.Name); }
+            ShowBottomTab(QueueTab);
             check(QueueSummary.Text == "执行中 0 · 等待 1 · 已停止 1", "queue-site-summary-counts-visible-work-only");
             RefreshSites(site.Id);
-            check(HashBatchIds().SetEquals(batchB.Entries.Take(2).Select(entry => entry.Item.Id)), "queue-site-selecting-profile-does-not-switch-connected-view");
+            check(QueueRowIds().SetEquals(batchB.Entries.Take(2).Select(entry => entry.Item.Id)), "queue-site-selecting-profile-does-not-switch-connected-view");
             var original = _remote;
             try { await ConnectProfileAsync(siteC, string.Empty, CancellationToken.None); } catch (MissingConnectionPasswordException) { }
-            check(ReferenceEquals(original, _remote) && _activeSite == siteB && HashBatchIds().SetEquals(batchB.Entries.Take(2).Select(entry => entry.Item.Id)), "queue-site-failed-connection-keeps-old-view");
+            check(ReferenceEquals(original, _remote) && _activeSite == siteB && QueueRowIds().SetEquals(batchB.Entries.Take(2).Select(entry => entry.Item.Id)), "queue-site-failed-connection-keeps-old-view");
             await ConnectProfileAsync(siteC, password, CancellationToken.None);
-            SelectQueueTab(QueueTab);
+            ShowBottomTab(QueueTab);
             PopulateQueueMenu();
             check(QueueRows.Items.Count == 0 && QueueSummary.Text == "队列为空" && !StartQueueButton.IsEnabled &&
                 !((MenuItem)((ContextMenu)QueueRows.ContextMenu).Items.OfType<MenuItem>().Single(item => (string)item.Header == "开始传输")).IsEnabled, "queue-site-empty-site-cannot-start-hidden-work");
             foreach (TabItem tab in new[] { CompletedTab, FailedTab })
             {
-                SelectQueueTab(tab); check(QueueRows.Items.Count == 0, "queue-site-empty-" + tab.Name);
+                ShowBottomTab(tab); check(QueueRows.Items.Count == 0, "queue-site-empty-" + tab.Name);
             }
-            SelectQueueTab(QueueTab);
+            ShowBottomTab(QueueTab);
             DisconnectClick(this, new RoutedEventArgs()); Task completed = _operationCompleted.Task; await completed;
             RefreshQueue(); check(_activeSite is null && QueueRows.Items.Count == 0 && !StartQueueButton.IsEnabled,
                 "queue-site-disconnect-keeps-last-scope");
             await ConnectProfileAsync(siteB, password, CancellationToken.None);
-            SelectQueueTab(QueueTab);
+            ShowBottomTab(QueueTab);
             PopulateQueueMenu();
             QueueRows.ContextMenu.Items.OfType<MenuItem>().Single(item => (string)item.Header == "开始传输").RaiseEvent(new RoutedEventArgs(MenuItem.ClickEvent));
             await _queueMenuAction!;
@@ -90,14 +90,14 @@ public partial class MainWindow : Window
                 JsonSerializer.Serialize(_journal.Document.Batches.Single(batch => batch.Id == batchC.Id)) == batchCText &&
                 !File.Exists(Path.Combine(scratch, "leave-A-waiting.txt")), "queue-site-start-leaves-other-sites-and-accounts-untouched");
 
-            SelectQueueTab(CompletedTab);
+            ShowBottomTab(CompletedTab);
             PopulateQueueMenu();
             QueueRows.ContextMenu.Items.OfType<MenuItem>().Single(item => (string)item.Tag == "clear-all").RaiseEvent(new RoutedEventArgs(MenuItem.ClickEvent));
             await _queueMenuAction!;
             check(QueueRows.Items.Count == 0 && JsonSerializer.Serialize(_journal.Document.Batches.Single(batch => batch.Id == batchA.Id)) == batchAText &&
                 JsonSerializer.Serialize(_journal.Document.Batches.Single(batch => batch.Id == batchC.Id)) == batchCText, "queue-site-clear-completed-preserves-hidden-history");
 
-            SelectQueueTab(FailedTab);
+            ShowBottomTab(FailedTab);
             QueueRows.SelectedIndex = 0; PopulateQueueMenu();
             QueueRows.ContextMenu.Items.OfType<MenuItem>().Single(item => (string)item.Tag == "clear-selected").RaiseEvent(new RoutedEventArgs(MenuItem.ClickEvent));
             await _queueMenuAction!;
@@ -105,17 +105,17 @@ public partial class MainWindow : Window
 
             await _journal.InitializeAsync();
             await ConnectProfileAsync(siteA with { Name = "Renamed site A" }, password, CancellationToken.None);
-            SelectQueueTab(QueueTab);
-            check(HashBatchIds().SetEquals(batchA.Entries.Take(2).Select(entry => entry.Item.Id)), "queue-site-reconnect-restores-original-queue-after-reload-and-rename");
-            SelectQueueTab(CompletedTab);
-            check(HashBatchIds().SetEquals(batchA.Entries.Skip(2).Take(2).Select(entry => entry.Item.Id)), "queue-site-reconnect-restores-original-history");
+            ShowBottomTab(QueueTab);
+            check(QueueRowIds().SetEquals(batchA.Entries.Take(2).Select(entry => entry.Item.Id)), "queue-site-reconnect-restores-original-queue-after-reload-and-rename");
+            ShowBottomTab(CompletedTab);
+            check(QueueRowIds().SetEquals(batchA.Entries.Skip(2).Take(2).Select(entry => entry.Item.Id)), "queue-site-reconnect-restores-original-history");
         }
         catch (Exception caught) { cleanupFailure = caught; }
         await _journal.RemoveAsync(_journal.Document.Batches.Where(batch => batchIds.Contains(batch.Id)).SelectMany(batch => batch.Entries).Select(entry => entry.Item.Id).ToHashSet());
         _settings = settings; RefreshSites(settings.LastSiteId);
         await ConnectProfileAsync(site, password, CancellationToken.None);
         _passwords.Remove(EndpointIdentity(siteB)); _passwords.Remove(EndpointIdentity(siteC));
-        UiLanguage.Language = language; UiLanguage.Apply(this); SelectQueueTab(QueueTab);
+        UiLanguage.Language = language; UiLanguage.Apply(this); ShowBottomTab(QueueTab);
         if (cleanupFailure is not null) ExceptionDispatchInfo.Capture(cleanupFailure).Throw();
     }
 }

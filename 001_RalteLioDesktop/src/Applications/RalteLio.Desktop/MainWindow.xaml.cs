@@ -78,7 +78,7 @@ public partial class MainWindow : Window
             PauseQueueButton.RaiseEvent(new RoutedEventArgs(Button.ClickEvent));
             await Task.Delay(150);
             TransferControl? pausedControl = _transferControl;
-            TransferCheckpoint pausedCheckpoint = qn(activeItem.Item.Id).Checkpoint;
+            TransferCheckpoint pausedCheckpoint = FindQueueEntry(activeItem.Item.Id).Checkpoint;
             long? pausedBytes = pausedControl?.Progress?.BytesProcessed;
             var selectedIds = entries.Select(entry => entry.Item.Id).ToHashSet();
             QueueRows.UnselectAll();
@@ -98,8 +98,8 @@ public partial class MainWindow : Window
             await _queueMenuAction;
             check(ReferenceEquals(pausedControl, _transferControl) && pausedControl?.IsPaused == true
                 && pausedControl.Progress?.BytesProcessed == pausedBytes
-                && qn(activeItem.Item.Id).Checkpoint == pausedCheckpoint
-                && qn(activeItem.Item.Id).Status == QueueStatus.Running,
+                && FindQueueEntry(activeItem.Item.Id).Checkpoint == pausedCheckpoint
+                && FindQueueEntry(activeItem.Item.Id).Status == QueueStatus.Running,
                 "continue-keeps-current-stream-checkpoint-and-pause-state");
             QueueDocument savedBeforeResume = await _store.LoadAsync<QueueDocument>("queue");
             QueueBatch actualStoppedBatch = savedBeforeResume.Batches.Single(batch => batch.Id == stoppedBatch.Id);
@@ -114,9 +114,9 @@ public partial class MainWindow : Window
             _rateLimit = 0; _transferControl!.BytesPerSecond = 0;
             PauseQueueButton.RaiseEvent(new RoutedEventArgs(Button.ClickEvent));
             await queueTask.WaitAsync(TimeSpan.FromSeconds(45));
-            check(entries.All(entry => qn(entry.Item.Id).Status == QueueStatus.Completed) && qn(activeItem.Item.Id).Status == QueueStatus.Completed,
+            check(entries.All(entry => FindQueueEntry(entry.Item.Id).Status == QueueStatus.Completed) && FindQueueEntry(activeItem.Item.Id).Status == QueueStatus.Completed,
                 "continue-stopped-directory-prestream-and-partial-all-complete");
-            check(qn(unselected.Item.Id).Status == QueueStatus.Canceled, "continue-does-not-start-unselected-stopped-task");
+            check(FindQueueEntry(unselected.Item.Id).Status == QueueStatus.Canceled, "continue-does-not-start-unselected-stopped-task");
             foreach (var (name, bytes) in contents)
             {
                 byte[] actual = await File.ReadAllBytesAsync(Path.Combine(download, name));

@@ -136,6 +136,11 @@ public partial class MainWindow
         ]);
         await _journal.AddAsync(batch); await _journal.AddAsync(hidden);
         var hiddenSnapshot = System.Text.Json.JsonSerializer.Serialize(hidden);
+        void Key()
+        {
+            QueueRows.Focus();
+            QueueRows.RaiseEvent(new KeyEventArgs(Keyboard.PrimaryDevice, PresentationSource.FromVisual(QueueRows)!, Environment.TickCount, System.Windows.Input.Key.Delete) { RoutedEvent = Keyboard.PreviewKeyDownEvent });
+        }
         try
         {
             UiLanguage.Language = "zh-CN"; UiLanguage.Apply(this);
@@ -164,8 +169,8 @@ public partial class MainWindow
             ((MenuItem)RemoteFiles.ContextMenu!.Items.OfType<MenuItem>().Single(item => (string?)item.Tag == "parent")).RaiseEvent(new RoutedEventArgs(MenuItem.ClickEvent));
             await _fileMenuAction!;
             check(_remotePath == root, "parent-remote-context-menu-one-click");
-            Tab(QueueTab); QueueRows.UnselectAll(); PopulateQueueMenu();
-            check(!Menu("clear-selected").IsEnabled && Menu("clear-all").IsEnabled && (string?)Menu("clear-selected").Header == "删除" && Menu("clear-selected").InputGestureText == "Del", "queue-delete-short-labels-and-empty-selection");
+            ShowBottomTab(QueueTab); QueueRows.UnselectAll(); PopulateQueueMenu();
+            check(!QueueMenuItem("clear-selected").IsEnabled && QueueMenuItem("clear-all").IsEnabled && (string?)QueueMenuItem("clear-selected").Header == "删除" && QueueMenuItem("clear-selected").InputGestureText == "Del", "queue-delete-short-labels-and-empty-selection");
             Key();
             await _queueMenuAction!;
             check(_journal.Document.Batches.Single(value => value.Id == batch.Id).Entries.Count == 5, "queue-delete-key-without-selection-does-nothing");
@@ -176,40 +181,40 @@ public partial class MainWindow
             var retainedCount = _journal.Document.Batches.SelectMany(value => value.Entries).Count();
             var active = RunOperationAsync("测试队列操作保护", token => Task.Delay(Timeout.Infinite, token));
             PopulateQueueMenu();
-            check(!Menu("clear-selected").IsEnabled && !Menu("clear-all").IsEnabled, "queue-delete-disabled-during-active-operation");
-            Menu("clear-all").RaiseEvent(new RoutedEventArgs(MenuItem.ClickEvent));
+            check(!QueueMenuItem("clear-selected").IsEnabled && !QueueMenuItem("clear-all").IsEnabled, "queue-delete-disabled-during-active-operation");
+            QueueMenuItem("clear-all").RaiseEvent(new RoutedEventArgs(MenuItem.ClickEvent));
             check(_journal.Document.Batches.SelectMany(value => value.Entries).Count() == retainedCount, "queue-delete-disabled-action-cannot-mutate-running-work");
             _operation!.Cancel(); await active;
-            Tab(QueueTab); QueueRows.UnselectAll(); PopulateQueueMenu();
-            Menu("clear-all").RaiseEvent(new RoutedEventArgs(MenuItem.ClickEvent));
+            ShowBottomTab(QueueTab); QueueRows.UnselectAll(); PopulateQueueMenu();
+            QueueMenuItem("clear-all").RaiseEvent(new RoutedEventArgs(MenuItem.ClickEvent));
             await _queueMenuAction!;
             check(QueueRows.Items.Count == 0 && _journal.Document.Batches.Single(value => value.Id == batch.Id).Entries.Count == 2, "queue-delete-all-queue-preserves-completed-and-failed-tabs");
             foreach (var language2 in new[] { "zh-CN", "en-US", "ja-JP" })
             {
-                UiLanguage.Language = language2; UiLanguage.Apply(this); Tab(CompletedTab); PopulateQueueMenu();
-                check((string?)Menu("clear-selected").Header == UiLanguage.Text("删除") && (string?)Menu("clear-all").Header == UiLanguage.Text("全部删除"), "queue-delete-labels-language-" + language2);
+                UiLanguage.Language = language2; UiLanguage.Apply(this); ShowBottomTab(CompletedTab); PopulateQueueMenu();
+                check((string?)QueueMenuItem("clear-selected").Header == UiLanguage.Text("删除") && (string?)QueueMenuItem("clear-all").Header == UiLanguage.Text("全部删除"), "queue-delete-labels-language-" + language2);
             }
             UiLanguage.Language = "zh-CN"; UiLanguage.Apply(this);
             foreach (var tab in new[] { CompletedTab, FailedTab })
             {
-                Tab(tab); PopulateQueueMenu();
-                Menu("select-all").RaiseEvent(new RoutedEventArgs(MenuItem.ClickEvent));
+                ShowBottomTab(tab); PopulateQueueMenu();
+                QueueMenuItem("select-all").RaiseEvent(new RoutedEventArgs(MenuItem.ClickEvent));
                 check(QueueRows.SelectedItems.Count == QueueRows.Items.Count, "queue-delete-select-all-" + tab.Name);
-                Menu("clear-all").RaiseEvent(new RoutedEventArgs(MenuItem.ClickEvent));
+                QueueMenuItem("clear-all").RaiseEvent(new RoutedEventArgs(MenuItem.ClickEvent));
                 await _queueMenuAction!; check(QueueRows.Items.Count == 0, "queue-delete-all-" + tab.Name);
             }
             await _journal.InitializeAsync(); RefreshQueue();
             check(!_journal.Document.Batches.Any(value => value.Id == batch.Id) && System.Text.Json.JsonSerializer.Serialize(_journal.Document.Batches.Single(value => value.Id == hidden.Id)) == hiddenSnapshot, "queue-delete-persists-and-preserves-other-site-snapshot");
             check(await File.ReadAllTextAsync(contentPath) == "Queue deletion preserves file contents 日本語" && (await _remote.StatAsync(root + "/keep.txt", CancellationToken.None))?.Size == new FileInfo(contentPath).Length, "queue-delete-preserves-local-and-remote-files");
-            Tab(QueueTab); PopulateQueueMenu();
-            check(!Menu("clear-all").IsEnabled && !Menu("clear-selected").IsEnabled, "queue-delete-empty-tab-disables-both-actions");
+            ShowBottomTab(QueueTab); PopulateQueueMenu();
+            check(!QueueMenuItem("clear-all").IsEnabled && !QueueMenuItem("clear-selected").IsEnabled, "queue-delete-empty-tab-disables-both-actions");
         }
         finally
         {
             if (_operation != null) { _operation.Cancel(); await _operationCompleted.Task; }
             await _journal.RemoveAsync(_journal.Document.Batches.Where(value => value.Id == batch.Id || value.Id == hidden.Id).SelectMany(value => value.Entries).Select(entry => entry.Item.Id).ToHashSet());
             UiLanguage.Language = language; UiLanguage.Apply(this);
-            await LoadLocalAsync(originalLocal, CancellationToken.None); await LoadRemoteAsync(originalRemote, CancellationToken.None); Tab(QueueTab);
+            await LoadLocalAsync(originalLocal, CancellationToken.None); await LoadRemoteAsync(originalRemote, CancellationToken.None); ShowBottomTab(QueueTab);
         }
     }
 
