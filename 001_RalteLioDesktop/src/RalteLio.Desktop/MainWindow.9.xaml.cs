@@ -64,7 +64,7 @@ public partial class MainWindow
                     Port = root.GetProperty(protocol == RemoteProtocol.Ftp ? "ftpPort" : protocol == RemoteProtocol.Sftp ? "sftpPort" : "ftpsExplicitPort").GetInt32(),
                     UserName = root.GetProperty("username").GetString()!,
                     LocalDirectory = local, RemoteDirectory = remote,
-                    ExpectedTlsCertificateSha256 = protocol == RemoteProtocol.Ftps ? root.GetProperty("ftpsCertificateSha256").GetString() : null,
+                    ExpectedTlsCertificateSha256 = protocol == RemoteProtocol.FtpsExplicit ? root.GetProperty("ftpsCertificateSha256").GetString() : null,
                     ExpectedSshHostKeySha256 = protocol == RemoteProtocol.Sftp ? root.GetProperty("sftpHostKeySha256").GetString() : null,
                 };
                 await SaveSettingsAsync(new AppSettings { Sites = [profile], LastSiteId = profile.Id });
@@ -78,9 +78,9 @@ public partial class MainWindow
                     var plan = new UploadPlanner(null).Build([new(source, "", null)], policy, true);
                     var preview = await new TransferPlanner().PreviewUploadAsync(upload, plan, remote);
                     var item = preview.Items.Single();
-                    var batch = new QueueBatch(Guid.NewGuid(), DateTimeOffset.UtcNow, profile, PolicyNames.ToLayer(policy), [new(item, QueueStatus.Pending, null, null, null, 0)]);
+                    var batch = new QueueBatch(Guid.NewGuid(), DateTimeOffset.UtcNow, profile, PolicyNames.ToLayer(policy), [new(item, QueueStatus.Running, null, null, null, 0)]);
                     await _journal.AddAsync(batch);
-                    await new TransferExecutor().ExecuteAsync(upload, item, policy, null, checkpoint => { if (checkpoint.Phase == TransferPhase.PublishIntent) throw new TransferCheckpointException(checkpoint); return Task.CompletedTask; });
+                    await new TransferExecutor().ExecuteAsync(upload, item, policy, null, async checkpoint => { await _journal.UpdateAsync(batch.Id, item.Id, entry => entry with { Checkpoint = checkpoint }); if (checkpoint.Phase == TransferPhase.PublishIntent) throw new TransferCheckpointException(checkpoint); });
                     throw new IOException("Expected checkpoint exit.");
                 }
             }

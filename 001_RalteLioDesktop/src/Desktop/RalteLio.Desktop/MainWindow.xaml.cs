@@ -40,9 +40,9 @@ public partial class MainWindow : Window
         var policy = PolicyNames.ToLayer(TransferPolicySnapshot.Create(TransferDirection.Download, new() { Conflict = ConflictPolicy.Overwrite }, default, default));
         var batches = new[]
         {
-            new QueueBatch(Guid.NewGuid(), DateTimeOffset.UtcNow, endpoint, policy, [.. DownloadSelection(endpoint, "active.bin")]),
-            new QueueBatch(Guid.NewGuid(), DateTimeOffset.UtcNow, endpoint, policy, [.. DownloadSelection(endpoint, "next.bin")]),
-            new QueueBatch(Guid.NewGuid(), DateTimeOffset.UtcNow, alias, policy, [.. DownloadSelection(alias, "deleted-site.bin")])
+            new QueueBatch(Guid.NewGuid(), DateTimeOffset.UtcNow, endpoint, policy, [DownloadSelection(endpoint, "active.bin")]),
+            new QueueBatch(Guid.NewGuid(), DateTimeOffset.UtcNow, endpoint, policy, [DownloadSelection(endpoint, "next.bin")]),
+            new QueueBatch(Guid.NewGuid(), DateTimeOffset.UtcNow, alias, policy, [DownloadSelection(alias, "deleted-site.bin")])
         };
         var entryIds = batches.SelectMany(batch => batch.Entries).Select(entry => entry.Item.Id).ToHashSet();
         createdIds.Add(alias.Id);
@@ -61,7 +61,7 @@ public partial class MainWindow : Window
             var expectedPolicies = _journal.Document.Batches.Where(batch => entryIds.Contains(batch.Entries[0].Item.Id))
                 .ToDictionary(batch => batch.Id, batch => JsonSerializer.Serialize(new { batch.Endpoint, batch.Policy }));
             _rateLimit = 64L * 1024;
-            run = RunQueueAsync(queueIds: entryIds);
+            run = RunQueueAsync(onlyItemIds: entryIds);
             await WaitUntilAsync(() => _transferControl?.Progress.BytesProcessed > 0, "stream-start");
             check(!run.IsCompleted && ManageSitesButton.IsEnabled && ManageSitesMenu.IsEnabled && EditSiteMenu.IsEnabled && !ConnectButton.IsEnabled, "site-transfer-manager-entry-points-enabled-connection-stays-disabled");
             var control = _transferControl;
@@ -93,7 +93,7 @@ public partial class MainWindow : Window
         await run;
         await _journal.RemoveAsync(entryIds);
         foreach (var id in createdIds) await _vault.DeleteAsync(id);
-        foreach (var key in _passwords.Keys.Where(key => ReferenceEquals(key.Browser, browser)).ToArray()) _passwords.Remove(key);
+        foreach (var key in _passwords.Keys.Where(key => key.Id == endpoint.Id || createdIds.Contains(key.Id)).ToArray()) _passwords.Remove(key);
         if (activePassword is null) await _vault.DeleteAsync(activeSite.Id); else await _vault.SetAsync(activeSite.Id, activePassword);
         CachePassword(activeSite, password);
         await SaveSettingsAsync(settings); _activeSite = activeSite; browser.SetFileTransferMode(activeSite.FileMode);
