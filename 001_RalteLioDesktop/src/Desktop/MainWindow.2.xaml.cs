@@ -49,6 +49,7 @@ public partial class MainWindow : Window
         if (_preview is null || _previewSite is null || _previewPolicy is null) return;
         if (!_preview.CanQueue) { Log("预览存在错误，无法加入队列。"); return; }
         if (_preview.Items.Count == 0) { Log("没有需要执行的项目。"); return; }
+        var directionScope = _previewPolicy.Direction;
         try
         {
             var enqueued = await RunOperationAsync(UiLanguage.Text("加入队列"), async token =>
@@ -57,6 +58,9 @@ public partial class MainWindow : Window
                 return batch is not null;
             });
             if (!enqueued) return;
+            if (directionScope == RalteLio.Core.TransferDirection.Upload) _batchUpload = null;
+            else _batchDownload = null;
+            RefreshRules();
             Log("预览已加入持久队列；可关闭窗口后在队列页恢复。");
             if (startImmediately && !_closing) await RunQueueAsync();
         }

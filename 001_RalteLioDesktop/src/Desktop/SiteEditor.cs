@@ -598,7 +598,7 @@ internal sealed class SiteEditor
             _portEdited = _port.Text != defaultPort;
             _pin.Text = (profile?.Protocol == RemoteProtocol.Sftp ? profile.ExpectedSshHostKeySha256 : profile?.ExpectedTlsCertificateSha256) ?? "";
             _fileMode.SelectedIndex = (int)(profile?.FileMode ?? FileTransferMode.Binary);
-            _ftpMode.SelectedIndex = (int)(profile?.FtpMode ?? FtpConnectionMode.Passive);
+            _ftpMode.SelectedIndex = (int)(profile?.FtpMode ?? default);
             _local.Text = string.IsNullOrEmpty(profile?.LocalDirectory) ? currentLocalPath : profile.LocalDirectory;
             _remote.Text = profile?.RemoteDirectory ?? "";
             _password.Password = password ?? "";

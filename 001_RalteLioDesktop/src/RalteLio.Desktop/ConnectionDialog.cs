@@ -21,8 +21,6 @@ internal sealed class ConnectionDialog : Window
         Height = 680;
         MinWidth = 480;
         MinHeight = 520;
-        WindowStartupLocation = WindowStartupLocation.CenterOwner;
-        ShowInTaskbar = false;
         var panel = DialogUi.Panel(this);
         _editor.Load(saved, savedPassword, localDirectory, new(null, null));
         if (saveOnly) _editor.ForceSaveSite();
@@ -45,7 +43,7 @@ internal sealed class ConnectionDialog : Window
             }
             finally { confirm.IsEnabled = true; }
         };
-        Loaded += (_, _) => { UiLanguage.Apply(this); _editor.FocusPrimary(); };
+        Loaded += (_, _) => _editor.FocusPrimary();
         Closed += (_, _) => _editor.ClearSecrets();
     }
 
