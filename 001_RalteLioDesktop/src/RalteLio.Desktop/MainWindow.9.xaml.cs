@@ -73,7 +73,7 @@ public partial class MainWindow
                 {
                     await upload.ConnectAsync();
                     await upload.CreateDirectoryAsync(remote);
-                    await upload.UploadAsync(replace, remote + "/" + name, TransferWriteMode.Restart);
+                    await upload.UploadAsync(replace, remote + "/" + name, TransferWriteMode.Overwrite);
                     var policy = TransferPolicySnapshot.Create(TransferDirection.Upload, new() { Conflict = ConflictPolicy.Overwrite }, null, null);
                     var plan = new UploadPlanner(null).Build([new(source, "", null)], policy, true);
                     var preview = await new TransferPlanner().PreviewUploadAsync(upload, plan, remote);
@@ -104,7 +104,7 @@ public partial class MainWindow
             Check(restarted.Checkpoint!.Phase == TransferPhase.RollbackIntent && restarted.Status == QueueStatus.NeedsAttention, "confirmed-recovery-journal-persisted");
             Check(RemoteFiles.Items.Cast<FileRow>().Any(row => row.Name == Path.GetFileName(saved.Item.RemotePath)), "restored-directory-refreshed");
             var localRecovered = Path.Combine(directory, "readback.txt");
-            await _remote.DownloadAsync(saved.Item.RemotePath, localRecovered, TransferWriteMode.Restart);
+            await _remote.DownloadAsync(saved.Item.RemotePath, localRecovered, TransferWriteMode.Overwrite);
             var restoredHash = SHA256.HashData(await File.ReadAllBytesAsync(localRecovered));
             var originalHash = SHA256.HashData(await File.ReadAllBytesAsync(Path.Combine(directory, "original.txt")));
             Check(restoredHash.SequenceEqual(originalHash), "restored-sha256-matches-original");

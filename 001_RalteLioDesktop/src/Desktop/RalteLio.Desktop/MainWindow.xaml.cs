@@ -31,11 +31,11 @@ public partial class MainWindow : Window
         await browser.CreateDirectoryAsync(remoteParent);
         var content = RandomNumberGenerator.GetBytes(1024 * 1024);
         await File.WriteAllBytesAsync(sourcePath, content);
-        await browser.UploadAsync(sourcePath, remoteParent + "/active.bin", TransferWriteMode.Push);
+        await browser.UploadAsync(sourcePath, remoteParent + "/active.bin", TransferWriteMode.Overwrite);
         await File.WriteAllBytesAsync(sourcePath, content[..8192]);
-        await browser.UploadAsync(sourcePath, remoteParent + "/next.bin", TransferWriteMode.Push);
-        await browser.UploadAsync(sourcePath, remoteParent + "/deleted-site.bin", TransferWriteMode.Push);
-        var endpoint = activeSite with { Name = "下载中编辑站点", LocalDirectory = downloadDirectory, RemoteDirectory = remoteParent, FileMode = FileTransferMode.Automatic };
+        await browser.UploadAsync(sourcePath, remoteParent + "/next.bin", TransferWriteMode.Overwrite);
+        await browser.UploadAsync(sourcePath, remoteParent + "/deleted-site.bin", TransferWriteMode.Overwrite);
+        var endpoint = activeSite with { Name = "下载中编辑站点", LocalDirectory = downloadDirectory, RemoteDirectory = remoteParent, FileMode = FileTransferMode.Auto };
         var alias = endpoint with { Id = Guid.NewGuid(), Name = "后续批次站点" };
         var policy = PolicyNames.ToLayer(TransferPolicySnapshot.Create(TransferDirection.Download, new() { Conflict = ConflictPolicy.Overwrite }, default, default));
         var batches = new[]

@@ -21,7 +21,7 @@ public partial class MainWindow : Window
         var language = UiLanguage.Language;
         var downloadDirectory = Path.Combine(testDirectory, "history-download");
         Directory.CreateDirectory(downloadDirectory);
-        var local = _activeSite with { LocalDirectory = downloadDirectory, RemoteDirectory = _remotePath, FileMode = FileTransferMode.Manual };
+        var local = _activeSite with { LocalDirectory = downloadDirectory, RemoteDirectory = _remotePath, FileMode = FileTransferMode.Binary };
         var retry = DownloadSelection(local, "tabs-retry.txt") with { Status = QueueStatus.NeedsAttention, Detail = "无法读取，请检查权限或路径" };
         var pending = DownloadSelection(local, "leave-waiting.txt");
         var canceled = DownloadSelection(local, "leave-stopped.txt") with { Status = QueueStatus.Canceled };
@@ -50,7 +50,7 @@ public partial class MainWindow : Window
             check(FindQueueEntry(retry.Item.Id).Status is QueueStatus.NeedsAttention && FindQueueEntry(pending.Item.Id).Status == QueueStatus.Pending, "desktop-tabs-retry-failure-stops-with-other-work-untouched");
             ShowBottomTab(FailedTab); SelectQueueItem(retry.Item.Id); PopulateQueueMenu(); await capture("transfer-tabs-failed.png");
             var upload = Path.Combine(testDirectory, "tabs-source.txt"); await File.WriteAllTextAsync(upload, "transfer history content 日本語");
-            await _remote.UploadAsync(upload, retry.Item.RemotePath, TransferWriteMode.Create);
+            await _remote.UploadAsync(upload, retry.Item.RemotePath, TransferWriteMode.CreateNew);
             await RetryFromMenuAsync();
             check(FindQueueEntry(retry.Item.Id).Status == QueueStatus.Completed && await File.ReadAllTextAsync(retry.Item.LocalPath) == await File.ReadAllTextAsync(upload), "desktop-tabs-retry-downloads-real-content");
             check(FindQueueEntry(pending.Item.Id).Status == QueueStatus.Pending && FindQueueEntry(canceled.Item.Id).Status == QueueStatus.Canceled, "desktop-tabs-retry-does-not-start-unselected-tasks");
