@@ -55,7 +55,7 @@ internal sealed partial class FtpRemoteFileSystem : IRemoteFileSystem, IAsyncDis
         {
             FtpConnectionMode.Active => FtpDataConnectionType.AutoActive,
             FtpConnectionMode.ExtendedPassive => FtpDataConnectionType.EPSV,
-            _ => FtpDataConnectionType.EPRT,
+            _ => FtpDataConnectionType.PASV,
         };
         _client.Config.TimeConversion = FtpDate.UTC;
         _client.Config.LogToConsole = false;
@@ -71,6 +71,7 @@ internal sealed partial class FtpRemoteFileSystem : IRemoteFileSystem, IAsyncDis
                 ? args.PolicyErrors == SslPolicyErrors.None
                 : args.Certificate is not null &&
                   IdentityFingerprint.Matches(certificatePin, args.Certificate.GetRawCertData());
+            if (certificatePin is not null && !args.Accept) { Volatile.Write(ref _certificateMismatch, true); }
         };
     }
 
@@ -79,7 +80,14 @@ internal sealed partial class FtpRemoteFileSystem : IRemoteFileSystem, IAsyncDis
         using var operation = await _gate.EnterAsync(cancellationToken).ConfigureAwait(false);
         if (!_client.IsConnected)
         {
-            await _client.Connect(cancellationToken).ConfigureAwait(false);
+            Volatile.Write(ref _certificateMismatch, false);
+            try { await _client.Connect(cancellationToken).ConfigureAwait(false); }
+            catch (AuthenticationException exception)
+                when (Volatile.Read(ref _certificateMismatch) && !cancellationToken.IsCancellationRequested)
+            {
+                throw new ServerIdentityMismatchException(
+                    "The FTPS server certificate does not match the expected SHA-256 fingerprint.", exception);
+            }
             _singleInfoUnsupported = false;
         }
 
@@ -164,7 +172,7 @@ internal sealed partial class FtpRemoteFileSystem : IRemoteFileSystem, IAsyncDis
         {
             TransferWriteMode.CreateNew => FtpRemoteExists.Skip,
             TransferWriteMode.Overwrite => FtpRemoteExists.Overwrite,
-            TransferWriteMode.Resume => FtpRemoteExists.AddToEnd,
+            TransferWriteMode.Resume => FtpRemoteExists.Resume,
             _ => throw new ArgumentOutOfRangeException(nameof(mode)),
         };
         _client.Config.UploadDataType = ascii ? FtpDataType.ASCII : FtpDataType.Binary;
@@ -204,7 +212,7 @@ internal sealed partial class FtpRemoteFileSystem : IRemoteFileSystem, IAsyncDis
             await using var input = TransferGuards.OpenLocalRead(scratch);
             await using var output = TransferGuards.OpenLocalWrite(
                 localPath, TransferWriteMode.CreateNew, null);
-            await AsciiTransfer.NormalizeAsync(input, output, upload: true, ct).ConfigureAwait(false);
+            await AsciiTransfer.NormalizeAsync(input, output, upload: false, ct).ConfigureAwait(false);
         }
         finally { File.Delete(scratch); }
     }
@@ -377,9 +385,9 @@ internal sealed partial class FtpRemoteFileSystem : IRemoteFileSystem, IAsyncDis
 
     private async Task<RemoteEntry?> StatCoreAsync(string remotePath, CancellationToken cancellationToken)
     {
-        if (!_singleInfoUnsupported && _client.HasFeature(FtpCapability.MLSD))
+        if (!_singleInfoUnsupported && _client.HasFeature(FtpCapability.MLST))
         {
-            var direct = await _client.GetObjectInfo(remotePath, cancellationToken: cancellationToken)
+            var direct = await _client.GetObjectInfo(remotePath, token: cancellationToken)
                 .ConfigureAwait(false);
             if (direct is not null)
             {

@@ -219,6 +219,31 @@ internal sealed class SftpRemoteFileSystem : IRemoteFileSystem, IAsyncDisposable
         await _client.DeleteDirectoryAsync(remotePath, cancellationToken).ConfigureAwait(false);
     }
 
+    /// <summary>SFTP has no text mode: files always move unchanged, so every mode is accepted and none converts.</summary>
+    public void SetFileTransferMode(FileTransferMode mode)
+    {
+        if (!Enum.IsDefined(mode)) { throw new ArgumentOutOfRangeException(nameof(mode)); }
+    }
+
+    public bool UseAscii(string path) => false;
+
+    public Task UploadAsciiAsync(string localPath, string remotePath, CancellationToken ct = default) =>
+        UploadAsync(localPath, remotePath, TransferWriteMode.CreateNew, ct);
+
+    public Task DownloadAsciiAsync(string remotePath, string localPath, CancellationToken ct = default) =>
+        DownloadAsync(remotePath, localPath, TransferWriteMode.CreateNew, ct);
+
+    /// <summary>SFTP has no standard hash command; null means the server cannot tell.</summary>
+    public async Task<string?> GetSha256Async(string remotePath, CancellationToken cancellationToken = default)
+    {
+        using var operation = await _gate.EnterAsync(cancellationToken).ConfigureAwait(false);
+        EnsureConnected();
+        RemotePath.Validate(remotePath);
+        return null;
+    }
+
+    public ValueTask DisposeAsync() => _gate.DisposeAsync(() => _client.Dispose());
+
     private void EnsureConnected()
     {
         if (!_client.IsConnected)
