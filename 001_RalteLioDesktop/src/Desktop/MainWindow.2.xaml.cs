@@ -239,7 +239,7 @@ public partial class MainWindow : Window
 
     static string ProtocolLabel(RemoteProtocol protocol) => protocol switch
     {
-        RemoteProtocol.Ftps => "FTPS（显式）",
+        RemoteProtocol.FtpsExplicit => "FTPS（显式）",
         RemoteProtocol.FtpsImplicit => "FTPS（隐式）",
         RemoteProtocol.Sftp => "SFTP",
         _ => "FTP"

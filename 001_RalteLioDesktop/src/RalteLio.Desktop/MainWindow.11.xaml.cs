@@ -42,7 +42,7 @@ public partial class MainWindow
         {
             var local = Path.Combine(sources, Path.GetFileName(relative));
             await File.WriteAllBytesAsync(local, value);
-            await _remote.UploadAsync(local, remote + "/" + relative);
+            await _remote.UploadAsync(local, remote + "/" + relative, TransferWriteMode.Overwrite);
         }
 
         var site = _activeSite with

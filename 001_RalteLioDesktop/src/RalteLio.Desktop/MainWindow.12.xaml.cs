@@ -51,7 +51,7 @@ public partial class MainWindow
                 await _remote.CreateDirectoryAsync(remote + "/folder");
                 foreach (var path in contents.Keys)
                 {
-                    await _remote.UploadAsync(Path.Combine(sources, path), remote + "/" + path);
+                    await _remote.UploadAsync(Path.Combine(sources, path), remote + "/" + path, TransferWriteMode.Overwrite);
                 }
             }
 
@@ -120,7 +120,7 @@ public partial class MainWindow
                     var output = direction == TransferDirection.Upload ? Path.Combine(root, relative.Replace('/', '-')) : Path.Combine(root, relative);
                     if (direction == TransferDirection.Upload)
                     {
-                        await _remote.DownloadAsync(remote + "/" + relative, output);
+                        await _remote.DownloadAsync(remote + "/" + relative, output, TransferWriteMode.Overwrite);
                     }
                     check((await File.ReadAllBytesAsync(output)).SequenceEqual(contents[relative]), "priority-real-content-" + direction + "-" + relative);
                 }
