@@ -156,11 +156,11 @@ public partial class MainWindow
         }
     }
 
-    /// <summary>Runs <paramref name="arrange"/> (a fixture hook) and opens the site manager through the edit-site menu.</summary>
+    /// <summary>Runs <paramref name="arrange"/> (a fixture hook) and then opens and cancels the site manager from the menu.</summary>
     Task OpenAndCancelSiteManagerAsync(Action arrange, Func<SiteProfile, bool> expectSelected, string check)
     {
         arrange();
-        return OpenAndCancelSiteManagerAsync(EditSiteMenu, expectSelected, check);
+        return OpenAndCancelSiteManagerAsync(ManageSitesMenu, expectSelected, check);
     }
 
     /// <summary>Runs the queue's restore command for the selected entry and confirms or cancels its confirmation dialog.</summary>
