@@ -243,7 +243,7 @@ public partial class MainWindow
 	{
 		var total = progress is null ? _progressExpectedBytes : progress.Length;
 		var position = progress?.Position ?? 0L;
-		var completed = progress is not null && total is { } size && size >= 0 && position >= size;
+		var completed = progress is not null && total is { } length && length >= 0 && position >= length;
 		double percent = total is > 0 ? Math.Clamp(100.0 * position / total.Value, 0, 100) : completed ? 100 : 0;
 		TransferProgressBar.IsIndeterminate = false;
 		TransferProgressBar.Visibility = total is null ? Visibility.Collapsed : Visibility.Visible;
