@@ -563,7 +563,7 @@ public partial class MainWindow
             RefreshRules();
             RemoteFiles.ItemsSource = null;
             RemoteEmpty.Visibility = Visibility.Visible;
-            ConnectionLabel.Text = "未连接";
+            ShowConnectionState("未连接", UiLanguage.Text("选择站点后点击“连接”，或新建连接。"), Brushes.SlateGray);
             RemoteSummary.Text = "未连接；已入队任务保留原站点信息";
             Log("服务器已断开。");
         });
