@@ -30,7 +30,7 @@ internal static class ResumeVerification
             if (item.Direction == TransferDirection.Download)
             {
                 scratch = TransferSafety.NewVerificationPath();
-                await remote.DownloadAsync(item.RemotePath, scratch, TransferWriteMode.Create, token)
+                await remote.DownloadAsync(item.RemotePath, scratch, TransferWriteMode.CreateNew, token)
                            .ConfigureAwait(false);
                 prefix = scratch;
             }

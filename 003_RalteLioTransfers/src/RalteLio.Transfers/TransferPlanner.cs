@@ -17,7 +17,10 @@ public async Task<TransferPreview> PreviewDownloadAsync(IRemoteFileSystem remote
     var remotePath=TransferSafety.RemoteJoin(remoteRoot,relative);
     await TransferSafety.CheckRemoteChainAsync(remote,remotePath,false,false,ct).ConfigureAwait(false);
     var remoteMetadata=await TransferSafety.RemoteMetadataAsync(remote,remotePath,ct).ConfigureAwait(false);
-    if(remoteMetadata is null)return;
+    if(remoteMetadata is null)throw new IOException("Remote entry disappeared or its name is not supported.");
+    if(!seen.Add(relative))throw new IOException("Case-insensitive target collision.");
+    var isDirectory=remoteMetadata.Kind==EntryKind.Directory;
+    if(matcher.Match(relative,relative.Split('/')[^1],isDirectory) is {} rule){notices.Add(new(relative,"excluded-by-rule",isDirectory?"Excluded; directory contents were not scanned.":"Excluded by download rules.",false,rule.Rule.Pattern,isDirectory));return;}
     var segments=relative.Split('/');var current=localRoot;foreach(var segment in segments)current=Path.Combine(current,segment);
     var localEntry=Path.GetFullPath(current);TransferSafety.RequireLocalWithin(localRoot,localEntry);
     EntryMetadata? local=null;
@@ -38,11 +41,11 @@ public async Task<TransferPreview> PreviewDownloadAsync(IRemoteFileSystem remote
     if(remoteMetadata.Kind==EntryKind.Directory&&recursive)
     {
         scanProgress?.Invoke(items.Count,relative);
-        var entries=await remote.ListDirectoryAsync(remotePath,ct).ConfigureAwait(false);
+        var entries=await remote.ListAsync(remotePath,ct).ConfigureAwait(false);
         foreach(var entry in entries.OrderBy(entry=>entry.Name,StringComparer.Ordinal))
         {
             ct.ThrowIfCancellationRequested();
-            var childRelative=string.Equals(entry.Warning,"unsupported path name",StringComparison.Ordinal)? relative+"/.garmelor-unsupported-"+TransferSafety.Hex(entry.Name): relative+"/"+entry.Name;
+            var childRelative=string.Equals(entry.Warning,"unsupported path name",StringComparison.Ordinal)? relative+"/.raltelio-unsupported-"+TransferSafety.Hex(entry.Name): relative+"/"+entry.Name;
             try
             {
                 await PreviewAsync(childRelative).ConfigureAwait(false);

@@ -99,14 +99,16 @@ internal static class TransferSafety
         if (!Enum.IsDefined(item.Source.Kind) || item.Target.Presence == TargetPresence.Unknown) throw new IOException("Unknown source or target cannot be queued.");
         if (item.Target.Presence == TargetPresence.Present && item.Target.Metadata?.Kind != item.Source.Kind) throw new IOException("File and directory conflicts require a new preview.");
     }
-    public static async Task<EntryMetadata?> LocalMetadataAsync(string path, CancellationToken ct, bool hashContent = true)
+    public static async Task<EntryMetadata?> LocalMetadataAsync(string path, CancellationToken ct, bool computeHash = false, bool requireCaseExact = false)
     {
         CheckLocalChain(path);
         FileAttributes attributes;
         try { attributes = File.GetAttributes(path); } catch (FileNotFoundException) { return null; } catch (DirectoryNotFoundException) { return null; }
+        if (requireCaseExact && !Directory.EnumerateFileSystemEntries(Path.GetDirectoryName(Path.GetFullPath(path))!, Path.GetFileName(path)).Any(entry => Path.GetFileName(entry) == Path.GetFileName(path)))
+            throw new IOException("The local name differs from the requested name only by letter case.");
         if ((attributes & FileAttributes.Directory) != 0) return new EntryMetadata(EntryKind.Directory, null, new DateTimeOffset(Directory.GetLastWriteTimeUtc(path)));
         var info = new FileInfo(path); var beforeLength = info.Length; var beforeTime = info.LastWriteTimeUtc;
-        if (!hashContent) return new EntryMetadata(EntryKind.File, beforeLength, new DateTimeOffset(beforeTime), TimeSpan.FromTicks(1));
+        if (!computeHash) return new EntryMetadata(EntryKind.File, beforeLength, new DateTimeOffset(beforeTime), TimeSpan.FromTicks(1));
         await using var stream = new FileStream(path, FileMode.Open, FileAccess.Read, FileShare.Read, 128 * 1024, FileOptions.SequentialScan | FileOptions.Asynchronous);
         var hash = Convert.ToHexString(await SHA256.HashDataAsync(stream, ct).ConfigureAwait(false));
         var after = new FileInfo(path);
@@ -115,6 +117,29 @@ internal static class TransferSafety
         return new EntryMetadata(EntryKind.File, beforeLength, new DateTimeOffset(beforeTime),
             TimeSpan.FromTicks(1), true, new ContentFingerprint("SHA256", hash, true));
     }
+
+    public static async Task<EntryMetadata?> RemoteMetadataAsync(IRemoteFileSystem remote, string path, CancellationToken ct, bool computeHash = false, bool requireCaseExact = false)
+    {
+        var entry = await remote.StatAsync(path, ct).ConfigureAwait(false);
+        if (entry is null) return null;
+        if (requireCaseExact && entry.Name != path[(path.LastIndexOf('/') + 1)..]) throw new IOException("The remote name differs from the requested name only by letter case.");
+        var kind = entry.Kind switch { RemoteEntryKind.File => EntryKind.File, RemoteEntryKind.Directory => EntryKind.Directory, _ => throw new IOException("Remote links and special files are not supported.") };
+        var metadata = new EntryMetadata(kind, entry.Size, entry.Modified, entry.Modified is null ? null : TimeSpan.FromSeconds(1), entry.Modified is not null);
+        if (!computeHash || kind != EntryKind.File) return metadata;
+        var hash = await remote.GetSha256Async(path, ct).ConfigureAwait(false);
+        if (hash is null)
+        {
+            var scratch = NewVerificationPath();
+            try
+            {
+                await remote.DownloadAsync(path, scratch, TransferWriteMode.CreateNew, ct).ConfigureAwait(false);
+                hash = (await LocalMetadataAsync(scratch, ct, true).ConfigureAwait(false))!.Hash!.Value;
+            }
+            finally { TryDeleteVerification(scratch); }
+        }
+        return metadata with { Hash = new ContentFingerprint("SHA256", hash.ToUpperInvariant(), true) };
+    }
+    public static string Hex(string value) => Convert.ToHexString(System.Text.Encoding.UTF8.GetBytes(value));
 
     public static bool Same(EntryMetadata? before, EntryMetadata? after)
     {
