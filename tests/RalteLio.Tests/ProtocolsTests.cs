@@ -178,6 +178,10 @@ public sealed class ProtocolsTests : IDisposable
             control.Resume();
             await download;
             Assert.Equal(content, File.ReadAllBytes(Local("copy")));
+            control.Pause();   // a paused transfer can still be cancelled
+            using var cancel = new CancellationTokenSource(500);
+            await Assert.ThrowsAnyAsync<OperationCanceledException>(() => remote.DownloadAsync(folder + "/f", Local("again"), TransferWriteMode.CreateNew, cancel.Token));
+            control.Resume();
         }
         await control.WaitAsync(CancellationToken.None);
     }
