@@ -47,6 +47,7 @@ public partial class MainWindow
             case QueueRunStage.Checkpoint:
                 _queueCheckpointCount++;
                 BeginFileProgress(queued.Item, queued.Checkpoint?.Phase);
+                if (queued.Checkpoint is { } checkpoint) _queueProgress?.ObservePhase(checkpoint.Phase);
                 break;
             case QueueRunStage.Finished when step.Result is { } result:
                 await _journal.UpdateAsync(batch.Id, queued.Item.Id, entry => entry with
