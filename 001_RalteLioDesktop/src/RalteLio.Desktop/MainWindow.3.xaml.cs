@@ -39,7 +39,7 @@ public partial class MainWindow : Window
             rate.Items.Add(choice);
         }
         if (_transferList == TransferList.Queue) QueueRows.ContextMenu.Items.Add(rate);
-        var selected = _journal.Document.Batches.SelectMany(batch => batch.Entries).Where(entry => priorityIds.Contains(entry.Item.Id)).ToArray();
+        var selected = _journal.Document.Batches.SelectMany(batch => batch.Entries).Where(entry => priorityIds.Contains(entry.Item.Id) && QueueJournal.CanContinue(entry)).ToArray();
         if (selected.Length > 0)
         {
             var resume = new MenuItem
