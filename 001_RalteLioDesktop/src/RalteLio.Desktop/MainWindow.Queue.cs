@@ -58,7 +58,8 @@ public partial class MainWindow
                 _queueProgress?.FinishItem(queued.Item,
                     result.Outcome is TransferOutcome.Completed ? QueueStatus.Completed : QueueStatus.Failed,
                     step.Resumed);
-                Log($"{(queued.Item.Direction == TransferDirection.Upload ? UiLanguage.Text("上传") : UiLanguage.Text("下载"))} · {queued.Item.RelativePath} · {TransferDetailLabel(result)}");
+                var fileDone = result.Outcome == TransferOutcome.Completed && queued.Item.Source.Kind == EntryKind.File;
+                Log($"{UiLanguage.Text(queued.Item.Direction == TransferDirection.Upload ? fileDone ? "上传已完成" : "上传" : fileDone ? "下载已完成" : "下载")} · {queued.Item.RelativePath} · {TransferDetailLabel(result)}");
                 RefreshQueue();
                 if (result.Outcome is TransferOutcome.Failed or TransferOutcome.NeedsAttention or TransferOutcome.Canceled)
                 { Log("队列已停止，请查看任务详情；未执行的任务保持等待。"); }
