@@ -92,7 +92,9 @@ public partial class MainWindow : Window
     {
         var runSelection = (
             resumeItemId: resumeItemId, onlyBatchId: onlyBatchId, retryItemId: retryItemId,
-            onlyItemIds: onlyItemIds);
+            // Without an explicit selection a run takes only the waiting work of the site in view.
+            onlyItemIds: onlyItemIds ?? ((resumeItemId ?? onlyBatchId ?? retryItemId) is null
+                ? ScopedQueueBatches().SelectMany(batch => batch.Entries).Where(QueueJournal.IsWaiting).Select(entry => entry.Item.Id).ToHashSet() : null));
         string? summary = null;
         await RunOperationAsync("执行队列", async token =>
         {
