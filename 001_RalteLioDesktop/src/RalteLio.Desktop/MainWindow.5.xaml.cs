@@ -22,7 +22,7 @@ namespace RalteLio.Desktop;
 public partial class MainWindow : Window
 {
     /// <summary>Site manager fixture: opens the manager beside the live loopback connection, runs the smoke checks and restores the saved sites.</summary>
-    private async Task VerifySiteManagerAsync(string output, Action<bool, string> check, Func<string, Task> capture)
+    private async Task VerifySiteManagerAsync(string output, Action<bool, string> check)
     {
         if (_remote is null || _activeSite?.Host != "127.0.0.1") throw new InvalidOperationException("Site manager fixture requires loopback.");
         AppSettings settings = _settings;

@@ -90,7 +90,7 @@ public partial class MainWindow
                 ("priority-transfer", () => RunPriorityTransferFixtureAsync(directory, check, capture)),
                 ("continue-transfer", () => RunContinueTransferFixtureAsync(directory, check, capture)),
                 ("site-transfer", () => RunDisposableSiteManagerCrossSurfaceFixtureAsync(directory, check)),
-                ("site-manager", () => VerifySiteManagerAsync(directory, check, capture)),
+                ("site-manager", () => VerifySiteManagerAsync(directory, check)),
             };
             foreach (var (name, run) in fixtures)
             {
