@@ -46,8 +46,9 @@ public partial class MainWindow : Window
             async Task AnswerAsync()
             {
                 await WaitUntilAsync(() => manager.OwnedWindows.OfType<Window>().Any(prompt => prompt.IsLoaded), "site-manager-prompt");
-                Walk(manager.OwnedWindows.OfType<Window>().Single()).OfType<Button>().Single(choice => (string)choice.Content == UiLanguage.Text(answer))
-                    .RaiseEvent(new RoutedEventArgs(ButtonBase.ClickEvent));
+                var prompt = manager.OwnedWindows.OfType<Window>().Single();
+                try { Walk(prompt).OfType<Button>().Single(choice => (string)choice.Content == UiLanguage.Text(answer)).RaiseEvent(new RoutedEventArgs(ButtonBase.ClickEvent)); }
+                finally { if (prompt.IsVisible) prompt.Close(); }
             }
         }
         try

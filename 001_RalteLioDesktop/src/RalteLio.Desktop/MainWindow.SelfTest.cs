@@ -178,8 +178,11 @@ public partial class MainWindow
         {
             await WaitUntilAsync(() => Application.Current.Windows.OfType<RecoveryConfirmDialog>().Any(dialog => dialog.IsLoaded), "recovery-confirmation");
             var dialog = Application.Current.Windows.OfType<RecoveryConfirmDialog>().Single();
-            if (confirm) Walk(dialog).OfType<Button>().Single(button => button.Name == "ConfirmRecovery").RaiseEvent(new RoutedEventArgs(ButtonBase.ClickEvent));
-            else dialog.Close();
+            try
+            {
+                if (confirm) Walk(dialog).OfType<Button>().Single(button => button.Name == "ConfirmRecovery").RaiseEvent(new RoutedEventArgs(ButtonBase.ClickEvent));
+            }
+            finally { if (dialog.IsVisible) dialog.Close(); }
         }
     }
 
