@@ -46,8 +46,8 @@ public partial class MainWindow
         return message;
     }
 
-    /// <summary>A transfer speed limit set for diagnostics: such runs skip the sleep lease.</summary>
-    private bool IsDiagnosticSpeedModeEnabled() => _rateLimit > 0;
+    /// <summary>A self-test run that throttles its transfers to watch them: such runs skip the sleep lease, planning hashes and the stop at the first failure.</summary>
+    private bool IsDiagnosticSpeedModeEnabled() => _selfTestRunning && _rateLimit > 0;
 
     private static string Safe(Exception error) => error.GetType().Name;
 }

@@ -16,6 +16,7 @@ public partial class MainWindow
     // Fixture hooks, set by a fixture's arrange step and consumed when the site manager it opens is checked.
     string? _suppliedFailureForTest;
     Guid? _siteManagerSelectedIdForTest;
+    bool _selfTestRunning;
 
     /// <summary>One stage of the recovery acceptance run as a process exit code: stage 1 passes when it stops at the commit checkpoint.</summary>
     internal async Task<int> RunRecoveryAcceptanceStageAsync(string directory, string statePath, string protocolName, bool stage)
@@ -35,6 +36,7 @@ public partial class MainWindow
     /// </summary>
     internal async Task<int> RunSelfTestAsync(string directory, string statePath, string protocolName)
     {
+        _selfTestRunning = true;
         var checks = new List<object>();
         var failures = new List<string>();
         void check(bool passed, string name)
@@ -60,13 +62,14 @@ public partial class MainWindow
                 Name = "Self-test", Protocol = protocol, Host = "127.0.0.1",
                 Port = root.GetProperty(protocol switch { RemoteProtocol.Ftp => "ftpPort", RemoteProtocol.Sftp => "sftpPort", RemoteProtocol.FtpsImplicit => "ftpsImplicitPort", _ => "ftpsExplicitPort" }).GetInt32(),
                 UserName = root.GetProperty("username").GetString()!,
-                LocalDirectory = local, RemoteDirectory = "/desktop-self-test-" + Guid.NewGuid().ToString("N"),
+                LocalDirectory = local,
                 ExpectedTlsCertificateSha256 = protocol is RemoteProtocol.FtpsExplicit or RemoteProtocol.FtpsImplicit ? root.GetProperty("ftpsCertificateSha256").GetString() : null,
                 ExpectedSshHostKeySha256 = protocol == RemoteProtocol.Sftp ? root.GetProperty("sftpHostKeySha256").GetString() : null,
             };
             await using (var setup = RemoteFileSystemFactory.Create(site.ToConnectionOptions(password)))
             {
                 await setup.ConnectAsync();
+                site = site with { RemoteDirectory = (await setup.GetWorkingDirectoryAsync()).TrimEnd('/') + "/desktop-self-test-" + Guid.NewGuid().ToString("N") };
                 await setup.CreateDirectoryAsync(site.RemoteDirectory);
             }
             await SaveSettingsAsync(_settings with { Sites = [site], LastSiteId = site.Id });
