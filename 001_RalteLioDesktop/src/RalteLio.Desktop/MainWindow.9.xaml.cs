@@ -101,7 +101,7 @@ public partial class MainWindow
                 _journal.Document.Batches.Single().Entries.Single().Checkpoint!.Phase == TransferPhase.PublishIntent, "cancel-confirmation-no-mutation");
             await RestartQueueRecoveryAsync(true);
             var restarted = _journal.Document.Batches.Single().Entries.Single();
-            Check(restarted.Checkpoint!.Phase == TransferPhase.RollbackIntent && restarted.Status == QueueStatus.NeedsAttention, "confirmed-recovery-journal-persisted");
+            Check(restarted.Checkpoint!.Phase == TransferPhase.RolledBack && restarted.Status == QueueStatus.NeedsAttention, "confirmed-recovery-journal-persisted");
             Check(RemoteFiles.Items.Cast<FileRow>().Any(row => row.Name == Path.GetFileName(saved.Item.RemotePath)), "restored-directory-refreshed");
             var localRecovered = Path.Combine(directory, "readback.txt");
             await _remote.DownloadAsync(saved.Item.RemotePath, localRecovered, TransferWriteMode.Overwrite);
