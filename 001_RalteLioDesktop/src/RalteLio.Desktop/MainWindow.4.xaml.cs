@@ -239,6 +239,7 @@ public partial class MainWindow
                     : ex is ServerIdentityMismatchException
                         ? "服务器指纹不匹配，连接已拒绝。"
                         : $"连接失败（{ex.GetType().Name}）。请检查服务器地址、端口及连接设置。");
+            reason = UiLanguage.Text(reason);
             ShowConnectionState("连接失败", reason, Brushes.Firebrick);
             ConnectionLogButton.Visibility = Visibility.Visible;
             throw;

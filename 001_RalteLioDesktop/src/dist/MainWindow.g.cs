@@ -269,6 +269,10 @@ public partial class MainWindow
     {
         for (Exception? current = error; current is not null; current = current.InnerException)
         {
+            if (current is ServerIdentityMismatchException)
+            {
+                return null;
+            }
             if (current is FluentFTP.Exceptions.FtpCommandException { CompletionCode: "421" })
             {
                 return "服务器关闭了连接（421），可重新连接";
@@ -424,6 +428,7 @@ public partial class MainWindow
         finally
         {
             _operation = null;
+            StatusLabel.Text = UiLanguage.Text(StatusLabel.Text);
             SetBusy(false);
             SetStopLabel("执行队列");
             _operationCompleted.TrySetResult();
@@ -564,7 +569,7 @@ public partial class MainWindow
             RemoteFiles.ItemsSource = null;
             RemoteEmpty.Visibility = Visibility.Visible;
             ShowConnectionState("未连接", UiLanguage.Text("选择站点后点击“连接”，或新建连接。"), Brushes.SlateGray);
-            RemoteSummary.Text = "未连接；已入队任务保留原站点信息";
+            RemoteSummary.Text = UiLanguage.Text("未连接；已入队任务保留原站点信息");
             Log("服务器已断开。");
         });
     }

@@ -63,6 +63,7 @@ public partial class MainWindow
     {
         public ImageSource FileIcon => (ImageSource)Application.Current.FindResource("Bi-" + FileIconName(Name, IsDirectory));
         public long? Bytes { get; init; }
+        public string KindText => UiLanguage.Text(Kind);
     }
 
     private sealed record PreviewRow(string Status, string Path, string Size, string Reason);
