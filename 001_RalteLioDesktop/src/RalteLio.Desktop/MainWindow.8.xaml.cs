@@ -126,6 +126,7 @@ public partial class MainWindow : Window
         UiLanguage.Language = _settings.Language;
         UiLanguage.Apply(this);
         RefreshQueue();
+        UpdateFileSummary(LocalFiles); if (_remote is not null) UpdateFileSummary(RemoteFiles);
     }
 
     private async Task<IReadOnlySet<Guid>> ContinueQueueItemsAsync(IReadOnlySet<Guid> ids)

@@ -578,7 +578,7 @@ public partial class MainWindow
     {
         var dialog = new Microsoft.Win32.OpenFolderDialog
         {
-            Title = "选择本地文件夹",
+            Title = UiLanguage.Text("选择本地文件夹"),
             InitialDirectory = _localPath,
             Multiselect = false,
         };

@@ -55,7 +55,7 @@ public partial class MainWindow
             content.Children.Add(new TextBlock { Text = label });
 
             Header = content;
-            Items.Add(new TreeViewItem { Header = "展开以读取…", IsEnabled = false });
+            Items.Add(new TreeViewItem { Header = UiLanguage.Text("展开以读取…"), IsEnabled = false });
         }
     }
     private sealed record LogLine(string Text, Brush Color, string Kind);
