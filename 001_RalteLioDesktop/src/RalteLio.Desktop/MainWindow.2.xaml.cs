@@ -183,7 +183,7 @@ public partial class MainWindow : Window
         menu.Items.Add(new Separator());
         foreach (var bookmarkPath in paths)
         {
-            var bookmark = _bookmarks.Items.First(item => item.Path == bookmarkPath);
+            var bookmark = _bookmarks.Items.First(item => item.Path == bookmarkPath && item.Endpoint == (local ? (EndpointKey?)null : EndpointIdentity(_activeSite!)));
             var item = new MenuItem { Header = bookmark.DisplayName, ToolTip = bookmarkPath, Icon = ActionIcon("open") };
             item.Click += async (_, _) => await OpenPathAsync(bookmarkPath, session, local);
             menu.Items.Add(item);

@@ -42,7 +42,8 @@ public partial class MainWindow
 
     /// <summary>Saves a site from the connection dialog or the site manager. A changed endpoint gets a new Id (the old
     /// entry and its password go); "remember password" writes or clears the vault. On a failed write the old
-    /// settings and secret are restored and null is returned. The live connection keeps its own profile.</summary>
+    /// settings and secret are restored and null is returned. The live connection keeps its endpoint and takes the saved
+    /// name, file mode and rules once no operation runs (ApplySavedSiteToCurrentConnection).</summary>
     internal async Task<SiteProfile?> TrySaveSiteAsync(SiteProfile? previous, SiteProfile edited, bool rememberPassword, string password)
     {
         var profile = SiteIdentity.PrepareForSave(previous, edited);
@@ -76,6 +77,8 @@ public partial class MainWindow
         var kept = password.Length > 0 ? password : rememberPassword ? secretBefore : null;
         if (kept is not null) CachePassword(profile, kept);
         RefreshSites(profile.Id);
+        _applySiteAfterTransfer = true;
+        if (_operation is null) ApplySavedSiteToCurrentConnection();
         return profile;
     }
 

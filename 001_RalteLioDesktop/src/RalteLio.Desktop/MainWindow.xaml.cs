@@ -190,6 +190,7 @@ public partial class MainWindow
             async token => batch = await _journal.SaveAsync(endpoint, names.Select(name => DownloadSelection(
                 endpoint, name,
                 _remoteListing?.FirstOrDefault(row => row.Name == name))).ToArray(), token));
+        if (batch is not null) { _batchDownload = null; RefreshRules(); }
         if (batch is not null && !_closing && startImmediately) await RunQueueAsync(null, batch.Id);
     }
 
