@@ -35,7 +35,7 @@ public partial class MainWindow
         {
             try { await _vault.DeleteAsync(site.Id); } catch (Exception ex) when (ex is IOException or UnauthorizedAccessException) { Log("站点已删除，旧凭据清理未完成。"); }
         }
-        foreach (var endpoint in _passwords.Keys.Where(endpoint => !_settings.Sites.Any(site => EndpointIdentity(site) == endpoint)).ToArray()) _passwords.Remove(endpoint);
+        foreach (var endpoint in _passwords.Keys.Where(endpoint => !migratedPasswords.ContainsKey(endpoint) && !_settings.Sites.Any(site => EndpointIdentity(site) == endpoint)).ToArray()) _passwords.Remove(endpoint);
         RefreshSites(_settings.LastSiteId);
         RefreshRules();
     }
