@@ -61,6 +61,7 @@ public partial class MainWindow : Window
             if (directionScope == RalteLio.Core.TransferDirection.Upload) _batchUpload = null;
             else _batchDownload = null;
             RefreshRules();
+            ClearPreview(); RefreshQueue();
             Log("预览已加入持久队列；可关闭窗口后在队列页恢复。");
             if (startImmediately && !_closing) await RunQueueAsync();
         }
@@ -370,7 +371,7 @@ public partial class MainWindow : Window
                 : string.Format(
                     UiLanguage.Text("执行中 {0} · 等待 {1} · 已停止 {2}"),
                     status(QueueStatus.Running),
-                    status(QueueStatus.Pending),
+                    status(QueueStatus.Pending) + status(QueueStatus.ResumePending),
                     status(QueueStatus.Canceled))
         };
     }

@@ -109,7 +109,7 @@ public partial class MainWindow
                 PauseQueueButton.RaiseEvent(new RoutedEventArgs(ButtonBase.ClickEvent));
                 await transfer.WaitAsync(TimeSpan.FromSeconds(45));
                 var entryOrder = _logEntries.Skip(logStart).Select(line => line.Text.Split(" · "))
-                        .Where(parts => parts.Length > 1 && new[] { "上传已完成", "下载已完成" }.Contains(parts[0]))
+                        .Where(parts => parts.Length > 1 && new[] { "上传已完成", "下载已完成" }.Any(parts[0].EndsWith))
                         .Select(parts => parts[1]).ToArray();
                 check(entryOrder.SequenceEqual(new[] { "a-active.bin", "folder/c-first.txt", "folder/d-second.txt", "b-normal.txt" }),
                     "priority-real-transfer-order-across-batches-" + direction);

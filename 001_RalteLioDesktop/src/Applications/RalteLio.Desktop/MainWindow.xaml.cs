@@ -53,7 +53,7 @@ public partial class MainWindow : Window
         {
             string sidecar = Path.Combine(Path.GetDirectoryName(item.LocalPath)!, ".raltelio-" + item.Id.ToString("N"));
             bool folder = item.Source.Kind == EntryKind.Directory;
-            return new QueueEntry(item, QueueStatus.Running, null, new(item.Id, item.RelativePath == "partial.jpg" ? TransferPhase.StageIntent : TransferPhase.Staged, folder ? null : sidecar + ".partial", folder ? null : sidecar + ".backup", "Stopped"));
+            return new QueueEntry(item, QueueStatus.Canceled, null, new(item.Id, item.RelativePath == "partial.jpg" ? TransferPhase.StageIntent : TransferPhase.Staged, folder ? null : sidecar + ".partial", folder ? null : sidecar + ".backup", "Stopped"));
         }).ToArray();
         Directory.CreateDirectory(Path.Combine(download, "folder"));
         var partialEntry = entries.Single(entry => entry.Item.RelativePath == "partial.jpg");
