@@ -28,7 +28,7 @@ public partial class MainWindow
             {
                 BeginFileProgress(item, TransferPhase.Prepared);
                 var planningStarted = _progressStarted;
-                BeginFileProgress(item, TransferPhase.Prepared);
+                BeginFileProgress(item, TransferPhase.StageIntent);
                 check(_progressStarted == planningStarted, "desktop-progress-elapsed-includes-planning");
                 await _remote.DownloadAsync(item.RemotePath, Path.Combine(testDirectory, "status-first.txt"), TransferWriteMode.CreateNew, CancellationToken.None);
                 var first = ObserveFileProgress(_transferControl.Progress);
@@ -37,7 +37,7 @@ public partial class MainWindow
                 {
                     _progressPhase = phase;
                     RenderTransferProgress(ObserveFileProgress(null), 0, TimeSpan.Zero, false);
-                    check(TransferProgressLabel.Text.EndsWith("正在下载") && TransferProgressBar.Value == 100 && !TransferProgressBar.IsIndeterminate && TransferStatsLabel.Text.Contains("100%") && !TransferStatsLabel.Text.Contains("剩余"), $"desktop-progress-stable-through-{phase}");
+                    check(TransferProgressLabel.Text.EndsWith(phase == TransferPhase.Completed ? "完成" : "正在下载") && TransferProgressBar.Value == 100 && !TransferProgressBar.IsIndeterminate && TransferStatsLabel.Text.Contains("100%") && !TransferStatsLabel.Text.Contains("剩余"), $"desktop-progress-stable-through-{phase}");
                 }
                 await capture("status-finish-stable.png");
                 RenderTransferProgress(first, 2048, TimeSpan.Zero, false);
@@ -46,7 +46,7 @@ public partial class MainWindow
                 check(TransferProgressLabel.Text.Contains("已等待 20 秒"), "desktop-progress-long-wait-remains-visible");
                 RenderTransferProgress(first, 0, TimeSpan.FromSeconds(20), true);
                 check(TransferProgressLabel.Text.Contains("暂停") && !TransferProgressLabel.Text.Contains("已等待"), "desktop-progress-paused-is-not-stalled");
-                BeginFileProgress(item with { Id = Guid.NewGuid(), RelativePath = "next-file.txt" }, TransferPhase.Prepared);
+                BeginFileProgress(item with { Id = Guid.NewGuid(), RelativePath = "next-file.txt" }, TransferPhase.StageIntent);
                 RenderTransferProgress(ObserveFileProgress(_transferControl.Progress), 0, TimeSpan.Zero, false);
                 check(TransferProgressBar.Value == 0 && !TransferStatsLabel.Text.Contains("100%"), "desktop-progress-next-file-does-not-inherit-last-stream");
                 await _remote.DownloadAsync(item.RemotePath, Path.Combine(testDirectory, "status-second.txt"), TransferWriteMode.CreateNew, CancellationToken.None);
