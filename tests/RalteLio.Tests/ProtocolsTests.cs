@@ -22,7 +22,7 @@ public sealed class ProtocolsTests : IDisposable
     }
 
     [Theory, MemberData(nameof(Protocols))]
-    public async Task Connects_lists_and_stats_and_a_wrong_password_is_refused(RemoteProtocol protocol)
+    public async Task ConnectsListsAndStatsAndAWrongPasswordIsRefused(RemoteProtocol protocol)
     {
         var (remote, folder) = await Servers.ConnectAsync(protocol);
         await using (remote)
@@ -47,7 +47,7 @@ public sealed class ProtocolsTests : IDisposable
     [InlineData(RemoteProtocol.FtpsExplicit)]
     [InlineData(RemoteProtocol.FtpsImplicit)]
     [InlineData(RemoteProtocol.Sftp)]
-    public async Task A_wrong_identity_pin_is_refused(RemoteProtocol protocol)
+    public async Task AWrongIdentityPinIsRefused(RemoteProtocol protocol)
     {
         var options = Servers.Options(protocol);
         await using var wrong = RemoteFileSystemFactory.Create(options with
@@ -64,7 +64,7 @@ public sealed class ProtocolsTests : IDisposable
     }
 
     [Fact]
-    public async Task The_factory_checks_the_options_without_connecting()
+    public async Task TheFactoryChecksTheOptionsWithoutConnecting()
     {
         var sftp = Servers.Options(RemoteProtocol.Sftp) with { Port = 1 };
         await RemoteFileSystemFactory.Create(sftp).DisposeAsync();
@@ -77,7 +77,7 @@ public sealed class ProtocolsTests : IDisposable
     }
 
     [Theory, MemberData(nameof(Protocols))]
-    public async Task Uploads_and_downloads_in_each_write_mode(RemoteProtocol protocol)
+    public async Task UploadsAndDownloadsInEachWriteMode(RemoteProtocol protocol)
     {
         var (remote, folder) = await Servers.ConnectAsync(protocol);
         await using var _ = remote;
@@ -109,7 +109,7 @@ public sealed class ProtocolsTests : IDisposable
     [Theory]
     [InlineData(RemoteProtocol.Ftp)]
     [InlineData(RemoteProtocol.FtpsImplicit)]
-    public async Task Ascii_transfers_convert_line_endings_by_direction(RemoteProtocol protocol)
+    public async Task AsciiTransfersConvertLineEndingsByDirection(RemoteProtocol protocol)
     {
         var (remote, folder) = await Servers.ConnectAsync(protocol);
         await using var _ = remote;
@@ -123,7 +123,7 @@ public sealed class ProtocolsTests : IDisposable
     }
 
     [Theory, MemberData(nameof(Protocols))]
-    public async Task Creates_renames_and_deletes_files_and_folders(RemoteProtocol protocol)
+    public async Task CreatesRenamesAndDeletesFilesAndFolders(RemoteProtocol protocol)
     {
         var (remote, folder) = await Servers.ConnectAsync(protocol);
         await using var _ = remote;
@@ -152,7 +152,7 @@ public sealed class ProtocolsTests : IDisposable
     [Theory]
     [InlineData(RemoteProtocol.Ftp)]
     [InlineData(RemoteProtocol.Sftp)]
-    public async Task TransferControl_pauses_and_limits_the_rate_of_a_running_transfer(RemoteProtocol protocol)
+    public async Task TransferControlPausesAndLimitsTheRateOfARunningTransfer(RemoteProtocol protocol)
     {
         var (remote, folder) = await Servers.ConnectAsync(protocol);
         await using var _ = remote;
