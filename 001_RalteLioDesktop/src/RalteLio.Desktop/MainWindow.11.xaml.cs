@@ -128,7 +128,7 @@ public partial class MainWindow
                 "overview-real-run-with-small-files-before-large-file");
             var plannedEntry = _journal.Document.Batches
                 .Single(value => value.Id == batch.Id).Entries
-                .Single(value => value.Item.Id == entries[0].Item.Id);
+                .Single(value => value.Item.Id == entries[1].Item.Id);
             check(!plannedEntry.Item.NeedsPlanning &&
                 plannedEntry.Item.Source.Size == content["large.bin"].Length,
                 "overview-listing-hints-are-rechecked-before-execution");

@@ -72,6 +72,7 @@ public partial class MainWindow
                 await using (var upload = RemoteFileSystemFactory.Create(profile.ToConnectionOptions(password)))
                 {
                     await upload.ConnectAsync();
+                    remote = (await upload.GetWorkingDirectoryAsync()).TrimEnd('/') + remote; profile = profile with { RemoteDirectory = remote }; await SaveSettingsAsync(new AppSettings { Sites = [profile], LastSiteId = profile.Id });
                     await upload.CreateDirectoryAsync(remote);
                     await upload.UploadAsync(replace, remote + "/" + name, TransferWriteMode.Overwrite);
                     var policy = TransferPolicySnapshot.Create(TransferDirection.Upload, new() { Conflict = ConflictPolicy.Overwrite }, null, null);

@@ -77,6 +77,7 @@ public partial class MainWindow : Window
             }
             UiLanguage.Language = "zh-CN";
             await OpenAndCancelSiteManagerAsync(() => _siteManagerSelectedIdForTest = alias.Id, site => SameSiteKey(site, alias), "site-transfer-secondary-edit-and-cancel");
+            await DeleteSitesAsync([endpoint]); await run;
             check(_journal.Document.Batches.Where(batch => entryIds.Contains(batch.Entries[0].Item.Id)).SelectMany(batch => batch.Entries).All(entry => entry.Status == QueueStatus.Completed), "site-transfer-three-batches-complete-after-edits-and-deletion");
             check(
                 (await File.ReadAllBytesAsync(Path.Combine(downloadDirectory, "active.bin"))).AsSpan().SequenceEqual(content)
