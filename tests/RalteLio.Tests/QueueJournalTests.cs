@@ -60,7 +60,7 @@ public sealed class QueueJournalTests : IAsyncLifetime
 
     private Task<QueueRunResult> Run(Func<QueueRunStep, ConflictAction?>? step = null, CancellationToken token = default, Guid? batchId = null, Guid? retryId = null) =>
         _journal.RunAsync(_ => Task.FromResult<string?>(_password), value => { _steps.Add(value); return Task.FromResult(step?.Invoke(value)); },
-            token, null, batchId, retryId);
+            (session, _, _, connectToken) => session.ConnectAsync(connectToken), token, null, batchId, retryId);
 
     private QueueEntry Entry(string relative) => _journal.Document.Batches.SelectMany(batch => batch.Entries).Single(entry => entry.Item.RelativePath == relative);
 
@@ -79,6 +79,18 @@ public sealed class QueueJournalTests : IAsyncLifetime
         var reloaded = new QueueJournal(_store);
         await reloaded.InitializeAsync();
         Assert.All(reloaded.Document.Batches.Single().Entries, entry => Assert.Equal((QueueStatus.Completed, TransferPhase.Completed), (entry.Status, entry.Checkpoint!.Phase)));
+    }
+
+    [Fact]
+    public async Task QueueLogsInThroughTheHandedInConnectSoARejectedPasswordIsSeen()
+    {
+        Local("a.txt", "alpha");
+        await Enqueue(ConflictPolicy.Overwrite, "a.txt");
+        var rejected = new List<string>();
+        await Assert.ThrowsAsync<Renci.SshNet.Common.SshAuthenticationException>(() => _journal.RunAsync(_ => Task.FromResult<string?>("wrong"), _ => Task.FromResult<ConflictAction?>(null),
+            async (session, _, password, token) => { try { await session.ConnectAsync(token); } catch { rejected.Add(password); throw; } }, default));
+        Assert.Equal(["wrong"], rejected);
+        Assert.Equal([QueueStatus.Completed], (await Run()).Statuses);
     }
 
     [Fact]

@@ -109,9 +109,9 @@ public partial class MainWindow : Window
                 {
                     using var transferControl = BeginTransferControl();
                     BottomTabs.SelectedIndex = 1;
-                    var result = await _journal.RunAsync(endpoint => QueuePasswordForAsync(endpoint, token), Progress, token,
+                    var result = await _journal.RunAsync(endpoint => QueuePasswordForAsync(endpoint, token), Progress, ConnectWithCredentialsAsync, token,
                         runSelection.resumeItemId, runSelection.onlyBatchId, runSelection.retryItemId,
-                        runSelection.onlyItemIds, !diagnosticSpeed, !diagnosticSpeed);
+                        runSelection.onlyItemIds, _settings.VerifyContent && !diagnosticSpeed, !diagnosticSpeed);
                     summary = QueueRunSummary(result.Statuses, result.Elapsed);
                     var statuses = result.Statuses;
                     if (statuses.Count > 0)
