@@ -222,7 +222,8 @@ public partial class MainWindow
             ConnectionLabel.Foreground = Brushes.ForestGreen;
             ConnectionLabel.ToolTip = ConnectionLabel.Text;
             SetRemoteRows(initialDirectory, rows);
-            await LoadLocalAsync(profile.LocalDirectory, token);
+            if (Directory.Exists(profile.LocalDirectory))
+                await LoadLocalAsync(profile.LocalDirectory, token);
             UpdateConnectionCommands();
             Log("已连接，可上传或下载。");
         }
