@@ -108,12 +108,12 @@ public partial class MainWindow
             while (!string.Equals(Path.TrimEndingDirectorySeparator(node.DirectoryPath), target, StringComparison.OrdinalIgnoreCase))
             {
                 await LoadTreeChildrenAsync(node, token);
-                var next = node.Items.OfType<LocalTreeNode>().FirstOrDefault(child => IsOnPath(child));
+                var next = node.Items.OfType<LocalTreeNode>().FirstOrDefault(child => child.DirectoryPath != node.DirectoryPath && IsOnPath(child));
                 if (next is null)
                 {
                     node.ChildrenLoaded = false;
                     await LoadTreeChildrenAsync(node, token);
-                    next = node.Items.OfType<LocalTreeNode>().FirstOrDefault(child => IsOnPath(child));
+                    next = node.Items.OfType<LocalTreeNode>().FirstOrDefault(child => child.DirectoryPath != node.DirectoryPath && IsOnPath(child));
                 }
                 if (next is null)
                 {

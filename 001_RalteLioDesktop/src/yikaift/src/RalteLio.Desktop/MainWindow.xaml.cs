@@ -138,7 +138,7 @@ public partial class MainWindow : Window
                     node.Items.Add(NewLocalNode(entry.Name, entry.FullPath));
                 node.ChildrenLoaded = true;
             }
-            catch (Exception exception)
+            catch (Exception exception) when (exception is not OperationCanceledException)
             {
                 node.Items.Clear();
                 node.Items.Add(NewLocalNode("无法读取此目录：" + Safe(exception), node.DirectoryPath));
