@@ -246,7 +246,7 @@ public partial class MainWindow
 		var completed = progress is not null && total is { } length && length >= 0 && position >= length;
 		double percent = total is > 0 ? Math.Clamp(100.0 * position / total.Value, 0, 100) : completed ? 100 : 0;
 		TransferProgressBar.IsIndeterminate = false;
-		TransferProgressBar.Visibility = total is null ? Visibility.Collapsed : Visibility.Visible;
+		TransferProgressBar.Visibility = total is null ? Visibility.Hidden : Visibility.Visible;
 		TransferProgressBar.Value = percent;
 		AutomationProperties.SetName(TransferProgressBar, UiLanguage.Text("当前文件进度"));
 		var state = paused ? UiLanguage.Text("暂停请求中 / 已暂停") : TaskProgressLabel(_progressDirection, _progressPhase);
