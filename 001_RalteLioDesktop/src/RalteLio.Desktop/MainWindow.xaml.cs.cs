@@ -101,7 +101,7 @@ public partial class MainWindow : Window
             QueueRows.SelectedIndex = 0; PopulateQueueMenu();
             QueueRows.ContextMenu.Items.OfType<MenuItem>().Single(item => (string)item.Tag == "clear-selected").RaiseEvent(new RoutedEventArgs(MenuItem.ClickEvent));
             await _queueMenuAction!;
-            check(QueueRows.Items.Count == 0 && _journal.Document.Batches.Single(batch => batch.Id == batchB.Id).Entries[4].Status == QueueStatus.Failed, "queue-site-clear-failed-preserves-hidden-failures");
+            check(QueueRows.Items.Count == 0 && _journal.Document.Batches.Single(batch => batch.Id == batchA.Id).Entries[4].Status == QueueStatus.Failed, "queue-site-clear-failed-preserves-hidden-failures");
 
             await _journal.InitializeAsync();
             await ConnectProfileAsync(siteA with { Name = "Renamed site A" }, password, CancellationToken.None);
