@@ -171,6 +171,17 @@ public sealed class TransfersTests : IAsyncLifetime
     }
 
     [Fact]
+    public async Task AFolderWhoseTargetFolderNowExistsCompletesAlsoWhenResumed()
+    {
+        await _remote.CreateDirectoryAsync(_root + "/folder");
+        var policy = Policy(TransferDirection.Download);
+        var folder = (await new TransferPlanner().PreviewDownloadAsync(_remote, _root, Local("down/"), ["folder"], policy)).Items.Single();
+        Directory.CreateDirectory(folder.LocalPath);
+        Assert.Equal(TransferOutcome.Completed, (await Execute(folder, policy)).Outcome);
+        Assert.Equal(TransferOutcome.Completed, (await Execute(folder, policy, checkpoint: new(folder.Id, TransferPhase.Staged, null, null, "stopped"))).Outcome);
+    }
+
+    [Fact]
     public async Task StopAtPublishThroughTheJournalThenRestoreTheBackup()
     {
         await PutRemote("same.txt", "remote original");

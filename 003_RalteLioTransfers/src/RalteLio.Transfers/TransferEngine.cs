@@ -65,7 +65,8 @@ public sealed class TransferExecutor
                 ? await TransferSafety.LocalMetadataAsync(item.LocalPath, token, file && !item.Ascii).ConfigureAwait(false)
                 : await TransferSafety.RemoteMetadataAsync(remote, item.RemotePath, token, file && !item.Ascii).ConfigureAwait(false);
             if (Changed(item.Source, source)) return new(TransferOutcome.Failed, "The source changed after preview; create a new preview.");
-            if (Changed(item.Target.Metadata, await Observe(target, false, token).ConfigureAwait(false)))
+            // A folder whose target is now an existing folder only needs the folder to be there.
+            if (await Observe(target, false, token).ConfigureAwait(false) is var now && Changed(item.Target.Metadata, now) && (file || now?.Kind != EntryKind.Directory))
                 return new(TransferOutcome.Failed, "The destination changed after preview; create a new preview.");
             if (!file)
             {

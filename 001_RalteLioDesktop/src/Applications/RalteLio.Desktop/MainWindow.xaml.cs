@@ -47,7 +47,7 @@ public partial class MainWindow : Window
         }
         var site = _activeSite! with { Name = "继续传输测试", LocalDirectory = download, RemoteDirectory = remote, FileMode = FileTransferMode.Binary };
         var policy = TransferPolicySnapshot.Create(TransferDirection.Download, new() { Conflict = ConflictPolicy.Overwrite });
-        var preview = await new TransferPlanner().PreviewDownloadAsync(_remote, remote, download, ["folder", "folder/Filesystem.php", "partial.jpg"], policy, default);
+        var preview = await new TransferPlanner().PreviewDownloadAsync(_remote, remote, download, ["folder", "partial.jpg"], policy, default);
         check(preview.CanQueue && preview.Items.Count == 3 && preview.Items.All(item => item.Source.Hash is null), "continue-three-real-stopped-shapes-without-hashes");
         var entries = preview.Items.Select(item =>
         {
