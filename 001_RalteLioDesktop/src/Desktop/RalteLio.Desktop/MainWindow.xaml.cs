@@ -62,7 +62,7 @@ public partial class MainWindow : Window
                 .ToDictionary(batch => batch.Id, batch => JsonSerializer.Serialize(new { batch.Endpoint, batch.Policy }));
             _rateLimit = 64L * 1024;
             run = RunQueueAsync(onlyItemIds: entryIds);
-            await WaitUntilAsync(() => _transferControl?.Progress.BytesProcessed > 0, "stream-start");
+            await WaitUntilAsync(() => _transferControl?.Progress?.BytesProcessed > 0, "stream-start");
             check(!run.IsCompleted && ManageSitesButton.IsEnabled && ManageSitesMenu.IsEnabled && EditSiteMenu.IsEnabled && !ConnectButton.IsEnabled, "site-transfer-manager-entry-points-enabled-connection-stays-disabled");
             var control = _transferControl;
             var before = control.Progress.BytesProcessed;
