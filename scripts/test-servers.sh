@@ -66,6 +66,7 @@ local_enable=YES
 write_enable=YES
 local_umask=022
 force_dot_files=YES
+utf8_filesystem=YES
 ascii_upload_enable=YES
 ascii_download_enable=YES
 pam_service_name=vsftpd

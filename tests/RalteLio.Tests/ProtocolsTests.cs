@@ -135,12 +135,12 @@ public sealed class ProtocolsTests : IDisposable
         await remote.UploadAsync(file, folder + "/f", TransferWriteMode.CreateNew);
         await Assert.ThrowsAsync<IOException>(() => remote.CreateDirectoryAsync(folder + "/f"));
         await Assert.ThrowsAsync<IOException>(() => remote.RenameAsync(folder + "/f", folder + "/d"));
-        await remote.RenameAsync(folder + "/f", folder + "/g");
+        await remote.RenameAsync(folder + "/f", folder + "/中文_日本語.txt");
         await remote.RenameAsync(folder + "/d", folder + "/d2");
-        Assert.Equal(["d2", "g"], (await remote.ListAsync(folder)).Select(entry => entry.Name).Order());
+        Assert.Equal(["d2", "中文_日本語.txt"], (await remote.ListAsync(folder)).Select(entry => entry.Name).Order());
         await Assert.ThrowsAsync<IOException>(() => remote.DeleteFileAsync(folder + "/d2"));
-        await Assert.ThrowsAsync<IOException>(() => remote.DeleteEmptyDirectoryAsync(folder + "/g"));
-        await remote.DeleteFileAsync(folder + "/g");
+        await Assert.ThrowsAsync<IOException>(() => remote.DeleteEmptyDirectoryAsync(folder + "/中文_日本語.txt"));
+        await remote.DeleteFileAsync(folder + "/中文_日本語.txt");
         await remote.CreateDirectoryAsync(folder + "/empty");
         await remote.DeleteEmptyDirectoryAsync(folder + "/empty");
         await remote.DeleteAsync(folder + "/d2");
