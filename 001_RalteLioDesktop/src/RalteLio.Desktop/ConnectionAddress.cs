@@ -31,7 +31,7 @@ internal sealed record ConnectionAddress(string Host, RemoteProtocol? Protocol, 
             };
             if (protocol is null) return null;
             text = text[(scheme + 3)..];
-            var at = text.LastIndexOf('@');
+            var at = text.Split('/')[0].LastIndexOf('@');
             if (at >= 0)
             {
                 var credentials = text[..at];

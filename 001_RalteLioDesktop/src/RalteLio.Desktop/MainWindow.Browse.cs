@@ -32,7 +32,7 @@ public partial class MainWindow
     private async Task<T?> RunOperationAsync<T>(string description, Func<CancellationToken, Task<T>> work)
     {
         T? result = default;
-        await RunOperationAsync(description, async token => result = await work(token));
+        await RunOperationAsync(description, async token => { result = await work(token); });
         return result;
     }
 

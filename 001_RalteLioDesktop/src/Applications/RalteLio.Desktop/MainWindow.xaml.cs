@@ -27,7 +27,7 @@ public partial class MainWindow : Window
     private async Task RunContinueTransferFixtureAsync(string directory, Action<bool, string> check, Func<string, Task> capture)
     {
         if (_remote is null || _activeSite?.Host != "127.0.0.1") throw new InvalidOperationException("Continue fixture requires loopback.");
-        string savedLanguage = UiLanguage.Language; UiLanguage.Language = "zh-CN"; UiLanguage.Apply(this);
+        string savedLanguage = UiLanguage.Language;
         string download = Path.Combine(directory, "continue-download"), sources = Path.Combine(directory, "continue-sources"); Directory.CreateDirectory(download); Directory.CreateDirectory(sources);
         // Upload the fixture through the connected loopback client. This keeps the UI on a real
         // active session instead of changing SiteProfile, credentials, protocol, or TLS settings.
@@ -68,6 +68,7 @@ public partial class MainWindow : Window
         Task queueTask = RunQueueAsync(null, activeBatch.Id);
         try
         {
+            UiLanguage.Language = "zh-CN"; UiLanguage.Apply(this);
             var started = DateTime.UtcNow.AddSeconds(20);
             while (!queueTask.IsCompleted && _transferControl?.Progress?.BytesProcessed is not > 0)
             {

@@ -245,7 +245,7 @@ public partial class MainWindow : Window
             var parent = System.IO.Path.GetFullPath(_localPath);
             var destination = System.IO.Path.Combine(parent, name);
             if (row?.FullPath == destination) return;
-            if (File.Exists(destination) || Directory.Exists(destination)) throw new IOException("Destination already exists.");
+            if (!string.Equals(row?.FullPath, destination, StringComparison.OrdinalIgnoreCase) && (File.Exists(destination) || Directory.Exists(destination))) throw new IOException("Destination already exists.");
             if (row is null) Directory.CreateDirectory(destination);
             else
             {
