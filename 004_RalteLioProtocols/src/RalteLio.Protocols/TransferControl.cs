@@ -121,7 +121,7 @@ public sealed class TransferControl
         {
             if (_control.IsPaused) { await _control.WaitAsync(cancellationToken).ConfigureAwait(false); _window.Reset(); }
             var rate = _control.BytesPerSecond;
-            return rate > 0 && count > 0 ? (int)Math.Clamp(rate / 10, 1, Math.Max(count, 1)) : count;
+            return rate > 0 && count > 0 ? (int)Math.Clamp(rate / 10, 1, count) : count;
         }
 
         private async Task ThrottleAsync(int count, CancellationToken cancellationToken)
