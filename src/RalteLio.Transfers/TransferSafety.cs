@@ -36,7 +36,7 @@ internal static class TransferSafety
     {
         root = LocalRoot(root);
         relative = Relative(relative);
-        foreach (var part in relative.Split('/')) WindowsName(part);
+        foreach (var part in relative.Split('/')) RequireWindowsName(part);
         var absolute = Path.GetFullPath(Path.Combine(root, relative.Replace('/', Path.DirectorySeparatorChar)));
         RequireLocalWithin(root, absolute);
         CheckLocalChain(absolute);
@@ -48,7 +48,7 @@ internal static class TransferSafety
         if (Path.IsPathFullyQualified(r) || r == ".." || r.StartsWith(".." + Path.DirectorySeparatorChar, StringComparison.Ordinal))
             throw new IOException("Local path escapes the selected root.");
     }
-    public static void WindowsName(string name)
+    public static void RequireWindowsName(string name)
     {
         if (name.Length == 0 || name is "." or ".." || name.Any(ch => ch < 32 || "<>:\"/\\|?*".Contains(ch)) || name.EndsWith('.') || name.EndsWith(' '))
             throw new IOException("A remote name cannot be represented safely on Windows.");
