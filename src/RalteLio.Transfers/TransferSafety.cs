@@ -20,8 +20,7 @@ internal static class TransferSafety
     public static string Relative(string relative)
     {
         if (relative.Contains('\\') || relative.Any(char.IsControl)) throw new IOException("Ambiguous remote file name or path separators.");
-        var normalized = SafeRelativePath.Normalize(relative, false);
-        return normalized;
+        return SafeRelativePath.Normalize(relative, false);
     }
     public static string RemoteJoin(string root, string relative) => (RemoteRoot(root) == "/" ? "" : RemoteRoot(root)) + "/" + Relative(relative);
 
