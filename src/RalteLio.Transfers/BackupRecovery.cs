@@ -32,7 +32,7 @@ public static class BackupRecovery {
             token.ThrowIfCancellationRequested();
             EntryMetadata? retainedBackup;
             if (item.Direction == TransferDirection.Upload) {
-                await TransferSafety.CheckRemoteChainAsync(remote, item.RemoteRoot!, true, false, token);
+                await TransferSafety.CheckRemoteChainAsync(remote, item.RemoteRoot, true, false, token);
                 if (await TransferSafety.RemoteMetadataAsync(remote, target, token) is not null)
                     throw new IOException("Destination exists; recovery will not overwrite it.");
                 retainedBackup = await TransferSafety.RemoteMetadataAsync(remote, backup, token, true, false);

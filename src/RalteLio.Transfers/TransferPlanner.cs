@@ -24,8 +24,8 @@ public async Task<TransferPreview> PreviewDownloadAsync(IRemoteFileSystem remote
     var segments=relative.Split('/');var current=localRoot;foreach(var segment in segments)current=Path.Combine(current,segment);
     var localEntry=Path.GetFullPath(current);TransferSafety.RequireLocalWithin(localRoot,localEntry);
     EntryMetadata? local=null;
-    if(Directory.Exists(localEntry))local=(await TransferSafety.LocalMetadataAsync(localEntry,ct,requireCaseExact:true).ConfigureAwait(false))!;
-    else if(File.Exists(localEntry))local=(await TransferSafety.LocalMetadataAsync(localEntry,ct,requireCaseExact:true).ConfigureAwait(false))!;
+    if(Directory.Exists(localEntry))local=await TransferSafety.LocalMetadataAsync(localEntry,ct,requireCaseExact:true).ConfigureAwait(false);
+    else if(File.Exists(localEntry))local=await TransferSafety.LocalMetadataAsync(localEntry,ct,requireCaseExact:true).ConfigureAwait(false);
     var target=TransferSafety.Observe(local);
     var decision=ConflictResolver.Decide(remoteMetadata,target,policy);
     if(target.Metadata is not null&&target.Metadata.Kind!=remoteMetadata.Kind)notices.Add(new(relative,"type-conflict","A file and directory conflict cannot be resolved automatically.",true));
