@@ -391,13 +391,11 @@ internal sealed partial class FtpRemoteFileSystem : IRemoteFileSystem, IAsyncDis
                 .ConfigureAwait(false);
             if (direct is not null)
             {
-                var reply = _client.LastReply;
-                if (reply.InfoMessages?.Contains("type=", StringComparison.OrdinalIgnoreCase) == true &&
+                if (_client.LastReply.InfoMessages?.Contains("type=", StringComparison.OrdinalIgnoreCase) == true &&
                     string.Equals(direct.FullName?.TrimEnd('/'), remotePath.TrimEnd('/'), StringComparison.Ordinal))
                 { return Map(direct) with { FullPath = remotePath }; }
             }
-            var reply2 = _client.LastReply;
-            if (reply2.Code is "500" or "502" or "504") { _singleInfoUnsupported = true; }
+            if (_client.LastReply.Code is "500" or "502" or "504") { _singleInfoUnsupported = true; }
         }
         if (remotePath is "/" or "." or "..")
         {
