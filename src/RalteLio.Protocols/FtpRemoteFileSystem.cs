@@ -2,7 +2,6 @@ using System.Net.Security;
 using System.Security.Authentication;
 using FluentFTP;
 using FluentFTP.Exceptions;
-using FluentFTP.Client.BaseClient;
 
 namespace RalteLio.Protocols;
 
