@@ -4,7 +4,7 @@ namespace RalteLio.Protocols;
 
 /// <summary>
 /// Strict, explicit-only helpers. TLS pins are certificate SHA-256.
-/// SSH pins are OpenSSH's SHA256-base64 host-key fingerprint; they are not HMAC "knownhosts".
+/// SSH pins are OpenSSH's SHA256-base64 host-key fingerprint; they are not HMAC-hashed known_hosts entries.
 /// </summary>
 internal static class IdentityFingerprint
 {
