@@ -4,8 +4,8 @@ using Renci.SshNet.Common;
 namespace RalteLio.Protocols;
 
 /// <summary>
-/// SFTP inherits SSH's unified host identified by host and port. Only SHA-256 host keys are
-/// admitted; when a pin exists the negotiated server key is verified before authentication.
+/// SFTP over SSH, whose server is known by host and port. A SHA-256 host-key pin is required, and
+/// the negotiated server key is verified against it before authentication.
 /// </summary>
 internal sealed class SftpRemoteFileSystem : IRemoteFileSystem, IAsyncDisposable
 {
