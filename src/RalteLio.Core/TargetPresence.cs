@@ -1,3 +1,2 @@
-using System.Security.Cryptography;
 namespace RalteLio.Core;
 public enum TargetPresence { Missing, Present, Unknown }
