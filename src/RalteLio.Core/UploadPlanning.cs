@@ -19,7 +19,7 @@ public sealed class UploadPlanner
  {
    if(policy.Direction!=TransferDirection.Upload) throw new ArgumentException("Upload planning requires an upload policy.",nameof(policy));
    var matcher=new ExclusionMatcher(policy);var entries=new List<UploadPlanEntry>();var skips=new List<UploadSkip>();var errors=new List<UploadScanError>();
-   var visited=new HashSet<(string localPath,string targetPrefix)>();
+   var visited=new HashSet<(string localPath,string target)>();
    void scan(string localPath,string relative,string targetPrefix,bool omitRootDirectory)
    {
      cancellationToken.ThrowIfCancellationRequested();
