@@ -152,7 +152,7 @@ internal sealed class SiteManagerWindow : Window
         DecorateButton(_deleteButton, "delete", "删除");
         DecorateButton(moreButton, "more", "更多");
         left.Children.Add(actionsGrid);
-        InitializeOrdering(left);
+        InitializeStarFilter(left);
         DockPanel.SetDock(_listSummary, Dock.Bottom);
         left.Children.Add(_listSummary);
 
@@ -358,7 +358,7 @@ internal sealed class SiteManagerWindow : Window
         }
         Add("新建", NewEntryAsync);
         Add("删除", DeleteEntryAsync, _current is not null);
-        AddOrderMenu(menu);
+        AddStarMenu(menu);
         menu.Items.Add(new Separator());
         Add("导入…", ImportAsync);
         Add("导出所选…", () => ExportAsync(false), _list.SelectedItems.Cast<SiteManagerEntry>().Any(entry => entry.Saved is not null));
@@ -407,7 +407,7 @@ internal sealed class SiteManagerWindow : Window
             : SystemColors.GrayTextBrush;
         _connectButton.ToolTip = _owner.CanConnectSavedSite ? null : UiLanguage.Text("当前操作结束后可连接站点。");
         _deleteButton.IsEnabled = !_busy && _list.SelectedItems.Count > 0;
-        UpdateOrderButtons();
+        UpdateStarFilterState();
         _emptyHint.Text = multi
             ? string.Format(UiLanguage.Text("已选 {0} 个站点，可删除或导出。"), _list.SelectedItems.Count)
             : UiLanguage.Text("选择或新建站点后在此编辑。");
@@ -798,7 +798,7 @@ internal sealed class SiteManagerWindow : Window
         _status.Text = $"{UiLanguage.Text("已导出")} {sites.Length}";
     }
 
-    private void InitializeOrdering(DockPanel left)
+    private void InitializeStarFilter(DockPanel left)
     {
         DockPanel.SetDock(_starredOnly, Dock.Top);
         left.Children.Add(_starredOnly);
@@ -806,12 +806,12 @@ internal sealed class SiteManagerWindow : Window
         _starredOnly.Unchecked += (_, _) => RefreshList();
     }
 
-    private void UpdateOrderButtons()
+    private void UpdateStarFilterState()
     {
         _starredOnly.IsEnabled = !_busy;
     }
 
-    private void AddOrderMenu(ContextMenu menu)
+    private void AddStarMenu(ContextMenu menu)
     {
         var entries = _list.SelectedItems.Cast<SiteManagerEntry>().Where(entry => entry.Saved is not null).ToArray();
         var starred = entries.Length > 0 && entries.All(entry => _owner.Settings.StarredSiteIds.Contains(entry.Saved!.Id));
