@@ -141,10 +141,10 @@ internal sealed class SiteEditor
 
     private Border BuildImportSection()
     {
-        var importIntegrated = new Button { Content = "粘贴并识别", Margin = new Thickness(8, 2, 0, 4), VerticalAlignment = VerticalAlignment.Top };
-        var recognizeIntegrated = new Button { Content = "识别", Name = "RecognizeImport", HorizontalAlignment = HorizontalAlignment.Right, Margin = new Thickness(0, 6, 0, 0) };
+        var pasteButton = new Button { Content = "粘贴并识别", Margin = new Thickness(8, 2, 0, 4), VerticalAlignment = VerticalAlignment.Top };
+        var recognizeButton = new Button { Content = "识别", Name = "RecognizeImport", HorizontalAlignment = HorizontalAlignment.Right, Margin = new Thickness(0, 6, 0, 0) };
 
-        importIntegrated.Click += (_, _) =>
+        pasteButton.Click += (_, _) =>
         {
             try
             {
@@ -161,19 +161,19 @@ internal sealed class SiteEditor
             }
         };
 
-        recognizeIntegrated.Click += (_, _) =>
+        recognizeButton.Click += (_, _) =>
         {
             if (RecognizeAddress(_import.Text)) _import.Clear();
         };
 
         var importContent = new StackPanel { Margin = new Thickness(0, 6, 0, 0) };
         importContent.Children.Add(_import);
-        importContent.Children.Add(recognizeIntegrated);
+        importContent.Children.Add(recognizeButton);
         _importExpander.Content = importContent;
 
         var header = new DockPanel { Margin = new Thickness(0, 0, 0, 6) };
-        DockPanel.SetDock(importIntegrated, Dock.Right);
-        header.Children.Add(importIntegrated);
+        DockPanel.SetDock(pasteButton, Dock.Right);
+        header.Children.Add(pasteButton);
         header.Children.Add(_importExpander);
 
         var inner = new StackPanel();
