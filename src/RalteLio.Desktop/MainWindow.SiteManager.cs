@@ -15,12 +15,7 @@ using System.Collections.Generic;
 using RalteLio.Persistence;
 using RalteLio.Protocols;
 using RalteLio.Transfers;
-using WpfMenuItem=System.Windows.Controls.MenuItem;
 using System.Linq;
-using WPanel=System.Windows.Controls.Panel;
-using WImage=System.Windows.Controls.Image;
-using DrawingColor = System.Drawing.Color;
-using DrawingSizeF = System.Drawing.SizeF;
 using System.Text.Json;
 
 namespace RalteLio.Desktop;
@@ -51,7 +46,7 @@ public partial class MainWindow : System.Windows.Window
         void RefreshFileModeMenu()
         {
             var site=_activeSite??SiteSelector.SelectedItem as SiteProfile;
-            foreach(var item in FileModeMenu.Items.OfType<WpfMenuItem>())
+            foreach(var item in FileModeMenu.Items.OfType<MenuItem>())
             {
                 var mode=Enum.Parse<FileTransferMode>((string)item.Tag);
                 item.IsChecked=site is not null&&mode==(site.Protocol==RemoteProtocol.Sftp?FileTransferMode.Binary:site.FileMode);
@@ -64,7 +59,7 @@ public partial class MainWindow : System.Windows.Window
             if(_operation is not null||_closing)return;
             var site=_activeSite??SiteSelector.SelectedItem as SiteProfile;
             if(site is null||site.Protocol==RemoteProtocol.Sftp){RefreshFileModeMenu();return;}
-            var mode=Enum.Parse<FileTransferMode>((string)((WpfMenuItem)sender).Tag);
+            var mode=Enum.Parse<FileTransferMode>((string)((MenuItem)sender).Tag);
             if(site.FileMode==mode){RefreshFileModeMenu();return;}
             await RunOperationAsync("保存传输模式",_=>SaveSiteFileModeAsync(site,mode));
             RefreshFileModeMenu();
@@ -120,7 +115,7 @@ public partial class MainWindow : System.Windows.Window
                 await Settle();
                 check(SiteList().Items.Cast<SiteManagerEntry>().Select(entry=>entry.Display).SequenceEqual(["Alpha","Beta","Zulu"]),"site-stars-default-alphabetical");
                 check(!descendants(manager).OfType<Button>().Any(button=>button.Name is "MoveSiteUp" or "MoveSiteDown" or "SortSites"),"site-stars-removes-manual-order-row");
-                check(Named<Button>("NewSite").Content is StackPanel content&&content.Children.OfType<WImage>().Any(),"site-stars-action-button-has-icon");
+                check(Named<Button>("NewSite").Content is StackPanel content&&content.Children.OfType<Image>().Any(),"site-stars-action-button-has-icon");
                 Named<TextBox>("SiteName").Text="Unsaved name";
                 descendants(SiteList()).OfType<Button>().Single(button=>button.DataContext is SiteManagerEntry entry&&entry.Display==zulu.Name).RaiseEvent(new RoutedEventArgs(System.Windows.Controls.Primitives.ButtonBase.ClickEvent));
                 await Settle();
@@ -141,7 +136,7 @@ public partial class MainWindow : System.Windows.Window
                 await Settle();
                 check(SiteList().Items.Cast<SiteManagerEntry>().Single(entry=>entry.Display==zulu.Name).IsStarred,"site-stars-reopen-retains-star");
                 SiteList().ContextMenu=manager.CreateListMenu();
-                SiteList().ContextMenu.Items.OfType<WpfMenuItem>().Single(item=>(string)item.Tag=="star-site").RaiseEvent(new RoutedEventArgs(WpfMenuItem.ClickEvent));
+                SiteList().ContextMenu.Items.OfType<MenuItem>().Single(item=>(string)item.Tag=="star-site").RaiseEvent(new RoutedEventArgs(MenuItem.ClickEvent));
                 await Settle();
                 check(!_settings.StarredSiteIds.Contains(zulu.Id),"site-stars-remove-star");
                 check(_activeSite==active&&_remote==remote&&JsonSerializer.Serialize(_journal.Document)==queue,"site-stars-preserve-connection-and-queue");
@@ -211,9 +206,9 @@ public partial class MainWindow : System.Windows.Window
         {
             UpdateConnectionCommands();
             var menu=new ContextMenu{PlacementTarget=ConnectionOptionsButton,Placement=System.Windows.Controls.Primitives.PlacementMode.Bottom};
-            var reconnect=new WpfMenuItem{Header=UiLanguage.Text("重新连接"),Icon=ActionIcon("refresh"),IsEnabled=ReconnectButton.IsEnabled};
+            var reconnect=new MenuItem{Header=UiLanguage.Text("重新连接"),Icon=ActionIcon("refresh"),IsEnabled=ReconnectButton.IsEnabled};
             reconnect.Click+=ReconnectClick;
-            var disconnect=new WpfMenuItem{Header=UiLanguage.Text("断开当前连接"),Icon=ActionIcon("x-circle"),IsEnabled=DisconnectMenu.IsEnabled};
+            var disconnect=new MenuItem{Header=UiLanguage.Text("断开当前连接"),Icon=ActionIcon("x-circle"),IsEnabled=DisconnectMenu.IsEnabled};
             disconnect.Click+=DisconnectClick;
             menu.Items.Add(reconnect);
             menu.Items.Add(disconnect);
