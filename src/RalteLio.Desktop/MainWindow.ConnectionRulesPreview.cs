@@ -115,7 +115,7 @@ public partial class MainWindow
             check(roundTrip == content && _journal.Document.Batches.Last().Entries.All(entry =>
                 entry.Item.Direction == TransferDirection.Download), "desktop-menu-download-roundtrip-content");
 
-            ((MenuItem)CreateConnectionMenu().Items.OfType<MenuItem>().Last())
+            CreateConnectionMenu().Items.OfType<MenuItem>().Last()
                 .RaiseEvent(new RoutedEventArgs(MenuItem.ClickEvent));
             await _operationCompleted!.Task;
             check(_remote is null && ConnectButton.IsEnabled && !DisconnectMenu.IsEnabled &&
