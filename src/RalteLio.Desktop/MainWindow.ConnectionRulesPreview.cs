@@ -174,13 +174,13 @@ public partial class MainWindow
             var profile = dialog.Profile;
             if (dialog.SaveSite)
             {
-                var id = await TrySaveSiteAsync(saved, profile, dialog.RememberPassword, dialog.Options.Password);
-                if (id is null)
+                var savedProfile = await TrySaveSiteAsync(saved, profile, dialog.RememberPassword, dialog.Options.Password);
+                if (savedProfile is null)
                 {
                     Log("站点保存失败（文件写入异常），本次连接已取消；请检查用户目录权限。");
                     return;
                 }
-                profile = id;
+                profile = savedProfile;
             }
             else if (saved is not null)
                 profile = profile with { Id = Guid.NewGuid() };
