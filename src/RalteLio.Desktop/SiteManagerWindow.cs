@@ -574,7 +574,6 @@ internal sealed class SiteManagerWindow : Window
             };
             actions.Children.Add(button);
         }
-        decision = UnsavedDecision.Cancel;
         Add("取消", UnsavedDecision.Cancel, true);
         Add("不保存", UnsavedDecision.Discard, false);
         Add("保存", UnsavedDecision.Save, false);
