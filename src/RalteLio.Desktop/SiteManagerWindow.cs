@@ -747,8 +747,7 @@ internal sealed class SiteManagerWindow : Window
         if (dialog.ShowDialog(this) != true)
             return;
 
-        var info = new FileInfo(dialog.FileName);
-        if (info.Length > 8 * 1024 * 1024)
+        if (new FileInfo(dialog.FileName).Length > 8 * 1024 * 1024)
             throw new InvalidDataException();
         var raw = await File.ReadAllTextAsync(dialog.FileName);
         var archive = SiteArchive.Parse(raw);
