@@ -184,7 +184,7 @@ public partial class MainWindow : Window
         var selected = QueueRows.SelectedItems.Cast<QueueRow>().Select(row => row.ItemId).ToHashSet();
         var rows = _transferList == TransferList.Queue
             ? _journal.OrderedEntries(entry => QueueJournal.ListFor(entry.Status) == _transferList)
-                .OrderBy(row => row.Item2.Status == QueueStatus.Running ? 0 : 1)
+                .OrderBy(row => row.Entry.Status == QueueStatus.Running ? 0 : 1)
             : _journal.Document.Batches.SelectMany(batch => batch.Entries
                 .Where(entry => QueueJournal.ListFor(entry.Status) == _transferList)
                 .Select(entry => (batch, entry)));
