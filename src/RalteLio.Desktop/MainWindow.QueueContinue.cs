@@ -53,9 +53,9 @@ public partial class MainWindow
         var timer = new System.Windows.Threading.DispatcherTimer { Interval = TimeSpan.FromMilliseconds(250) };
         timer.Tick += (_, _) =>
         {
-            var e = control.Progress;
+            var progress = control.Progress;
             var now = clock.Elapsed;
-            long processed = e?.BytesProcessed ?? 0;
+            long processed = progress?.BytesProcessed ?? 0;
             if (processed != previousBytes || lastFile != _progressFile || lastPhase != _progressPhase || control.IsPaused)
                 lastChange = now;
             lastFile = _progressFile;
@@ -63,7 +63,7 @@ public partial class MainWindow
             var bytesPerSecond = rateMeter.Sample(now, processed);
             previousBytes = processed;
             UpdateQueueProgressClock();
-            RenderTransferProgress(ObserveFileProgress(e), bytesPerSecond, now - lastChange, control.IsPaused);
+            RenderTransferProgress(ObserveFileProgress(progress), bytesPerSecond, now - lastChange, control.IsPaused);
         };
         timer.Start();
         return new ProgressScope(() =>
