@@ -136,7 +136,7 @@ public partial class MainWindow
         ]);
         await _journal.AddAsync(batch); await _journal.AddAsync(hidden);
         var hiddenSnapshot = System.Text.Json.JsonSerializer.Serialize(hidden);
-        void Key()
+        void PressDelete()
         {
             QueueRows.Focus();
             QueueRows.RaiseEvent(new KeyEventArgs(Keyboard.PrimaryDevice, PresentationSource.FromVisual(QueueRows)!, Environment.TickCount, System.Windows.Input.Key.Delete) { RoutedEvent = Keyboard.PreviewKeyDownEvent });
@@ -171,11 +171,11 @@ public partial class MainWindow
             check(_remotePath == root, "parent-remote-context-menu-one-click");
             ShowBottomTab(QueueTab); QueueRows.UnselectAll(); PopulateQueueMenu();
             check(!QueueMenuItem("clear-selected").IsEnabled && QueueMenuItem("clear-all").IsEnabled && (string?)QueueMenuItem("clear-selected").Header == "删除" && QueueMenuItem("clear-selected").InputGestureText == "Del", "queue-delete-short-labels-and-empty-selection");
-            Key();
+            PressDelete();
             await _queueMenuAction!;
             check(_journal.Document.Batches.Single(value => value.Id == batch.Id).Entries.Count == 5, "queue-delete-key-without-selection-does-nothing");
             foreach (var row in QueueRows.Items.Cast<QueueRow>().Where(row => entries.Take(2).Any(entry => entry.Item.Id == row.ItemId))) QueueRows.SelectedItems.Add(row);
-            Key();
+            PressDelete();
             await _queueMenuAction!;
             check(_journal.Document.Batches.Single(value => value.Id == batch.Id).Entries.Select(entry => entry.Item.Id).SequenceEqual(entries.Skip(2).Select(entry => entry.Item.Id)), "queue-delete-del-removes-selected-records-only");
             var retainedCount = _journal.Document.Batches.SelectMany(value => value.Entries).Count();
