@@ -189,10 +189,10 @@ public partial class MainWindow
             QueueMenuItem("clear-all").RaiseEvent(new RoutedEventArgs(MenuItem.ClickEvent));
             await _queueMenuAction!;
             check(QueueRows.Items.Count == 0 && _journal.Document.Batches.Single(value => value.Id == batch.Id).Entries.Count == 2, "queue-delete-all-queue-preserves-completed-and-failed-tabs");
-            foreach (var language2 in new[] { "zh-CN", "en-US", "ja-JP" })
+            foreach (var shownLanguage in new[] { "zh-CN", "en-US", "ja-JP" })
             {
-                UiLanguage.Language = language2; UiLanguage.Apply(this); ShowBottomTab(CompletedTab); PopulateQueueMenu();
-                check((string?)QueueMenuItem("clear-selected").Header == UiLanguage.Text("删除") && (string?)QueueMenuItem("clear-all").Header == UiLanguage.Text("全部删除"), "queue-delete-labels-language-" + language2);
+                UiLanguage.Language = shownLanguage; UiLanguage.Apply(this); ShowBottomTab(CompletedTab); PopulateQueueMenu();
+                check((string?)QueueMenuItem("clear-selected").Header == UiLanguage.Text("删除") && (string?)QueueMenuItem("clear-all").Header == UiLanguage.Text("全部删除"), "queue-delete-labels-language-" + shownLanguage);
             }
             UiLanguage.Language = "zh-CN"; UiLanguage.Apply(this);
             foreach (var tab in new[] { CompletedTab, FailedTab })
