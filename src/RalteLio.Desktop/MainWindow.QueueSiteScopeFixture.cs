@@ -18,7 +18,7 @@ namespace RalteLio.Desktop;
 
 public partial class MainWindow : Window
 {
-    private async Task SourceQueueSiteScopeFixtureAsync(string directory, Action<bool, string> check)
+    private async Task RunQueueSiteScopeFixtureAsync(string directory, Action<bool, string> check)
     {
         if (_remote is null || _activeSite?.Host != "127.0.0.1") throw new InvalidOperationException("Loopback required.");
         var site = _activeSite;

@@ -87,7 +87,7 @@ public partial class MainWindow
                 ("toolbar", () => VerifyToolbarAsync(directory, check, capture)),
                 ("file-progress", () => RunFileProgressSelfTestAsync(check, directory, capture)),
                 ("transfer-tabs", () => VerifyTransferTabsAsync(directory, check, capture)),
-                ("queue-site-scope", () => SourceQueueSiteScopeFixtureAsync(directory, check)),
+                ("queue-site-scope", () => RunQueueSiteScopeFixtureAsync(directory, check)),
                 ("queue-deletion", () => VerifyQueueDeletionAndParentNavigationAsync(directory, check)),
                 ("queue-overview", () => OverviewFixtureAsync(directory, check, capture)),
                 ("priority-transfer", () => RunPriorityTransferFixtureAsync(directory, check, capture)),
