@@ -85,11 +85,11 @@ public partial class MainWindow
                     throw new IOException("Expected checkpoint exit.");
                 }
             }
-            var batch1 = _journal.Document.Batches.Single();
-            var saved = batch1.Entries.Single();
+            var interruptedBatch = _journal.Document.Batches.Single();
+            var saved = interruptedBatch.Entries.Single();
             Check(saved.Status == QueueStatus.NeedsAttention && saved.Checkpoint?.Phase == TransferPhase.PublishIntent, "startup-converts-interrupted-running");
-            var secret = await _vault.GetAsync(batch1.Endpoint.Id);
-            await ConnectProfileAsync(batch1.Endpoint, secret!, CancellationToken.None);
+            var secret = await _vault.GetAsync(interruptedBatch.Endpoint.Id);
+            await ConnectProfileAsync(interruptedBatch.Endpoint, secret!, CancellationToken.None);
             Check(await _remote.StatAsync(saved.Item.RemotePath) is null, "final-missing-before-recovery");
             BottomTabs.SelectedItem = FailedTab;
             RefreshQueue();
