@@ -45,7 +45,7 @@ public partial class MainWindow : Window
         var batchIds = new HashSet<Guid> { batchA.Id, batchB.Id, batchC.Id };
         foreach (var batch in new[] { batchA, batchB, batchC }) await _journal.AddAsync(batch);
         string batchAText = JsonSerializer.Serialize(batchA), batchCText = JsonSerializer.Serialize(batchC);
-        Exception? cleanupFailure = null;
+        Exception? failure = null;
         try
         {
             UiLanguage.Language = "zh-CN";
@@ -110,12 +110,12 @@ public partial class MainWindow : Window
             ShowBottomTab(CompletedTab);
             check(QueueRowIds().SetEquals(batchA.Entries.Skip(2).Take(2).Select(entry => entry.Item.Id)), "queue-site-reconnect-restores-original-history");
         }
-        catch (Exception caught) { cleanupFailure = caught; }
+        catch (Exception caught) { failure = caught; }
         await _journal.RemoveAsync(_journal.Document.Batches.Where(batch => batchIds.Contains(batch.Id)).SelectMany(batch => batch.Entries).Select(entry => entry.Item.Id).ToHashSet());
         _settings = settings; RefreshSites(settings.LastSiteId);
         await ConnectProfileAsync(site, password, CancellationToken.None);
         _passwords.Remove(EndpointIdentity(siteB)); _passwords.Remove(EndpointIdentity(siteC));
         UiLanguage.Language = language; UiLanguage.Apply(this); ShowBottomTab(QueueTab);
-        if (cleanupFailure is not null) ExceptionDispatchInfo.Capture(cleanupFailure).Throw();
+        if (failure is not null) ExceptionDispatchInfo.Capture(failure).Throw();
     }
 }
