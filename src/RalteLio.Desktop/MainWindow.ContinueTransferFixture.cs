@@ -69,10 +69,10 @@ public partial class MainWindow : Window
         try
         {
             UiLanguage.Language = "zh-CN"; UiLanguage.Apply(this);
-            var started = DateTime.UtcNow.AddSeconds(20);
+            var deadline = DateTime.UtcNow.AddSeconds(20);
             while (!queueTask.IsCompleted && _transferControl?.Progress?.BytesProcessed is not > 0)
             {
-                if (DateTime.UtcNow > started) throw new TimeoutException("Continue fixture stream did not start.");
+                if (DateTime.UtcNow > deadline) throw new TimeoutException("Continue fixture stream did not start.");
                 await Task.Delay(20);
             }
             check(!queueTask.IsCompleted, "continue-real-download-running");
