@@ -69,11 +69,11 @@ public partial class MainWindow : Window
             UiLanguage.Language = "zh-CN";
             UiLanguage.Apply(this);
             await OpenAndCancelSiteManagerAsync(ManageSitesMenu, site => SameSiteKey(site, endpoint), "site-transfer-manager-menu-path");
-            foreach (var tab in new[] { "en-US", "ja-JP" })
+            foreach (var locale in new[] { "en-US", "ja-JP" })
             {
-                UiLanguage.Language = tab;
+                UiLanguage.Language = locale;
                 await SaveSettingsAsync(_settings with { LastSiteId = endpoint.Id });
-                await OpenAndCancelSiteManagerAsync(() => _suppliedFailureForTest = "site-form", site => SameSiteKey(site, endpoint), $"site-transfer-manager-{tab}-failure-and-cancel");
+                await OpenAndCancelSiteManagerAsync(() => _suppliedFailureForTest = "site-form", site => SameSiteKey(site, endpoint), $"site-transfer-manager-{locale}-failure-and-cancel");
             }
             UiLanguage.Language = "zh-CN";
             await OpenAndCancelSiteManagerAsync(() => _siteManagerSelectedIdForTest = alias.Id, site => SameSiteKey(site, alias), "site-transfer-secondary-edit-and-cancel");
