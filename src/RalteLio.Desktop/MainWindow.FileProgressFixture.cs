@@ -52,19 +52,19 @@ public partial class MainWindow
                 await _remote.DownloadAsync(item.RemotePath, Path.Combine(testDirectory, "status-second.txt"), TransferWriteMode.CreateNew, CancellationToken.None);
                 check(ObserveFileProgress(_transferControl.Progress) is { Position: > 0 }, "desktop-progress-next-file-accepts-new-stream");
 
-                var direction = new TransferProgress("Download", 512, 1024, 512, TimeSpan.FromSeconds(1));
+                var sample = new TransferProgress("Download", 512, 1024, 512, TimeSpan.FromSeconds(1));
                 foreach (var language in new[] { "zh-CN", "en-US", "ja-JP" })
                 {
                     UiLanguage.Language = language;
                     foreach (var value in new[] { TransferDirection.Upload, TransferDirection.Download })
                     {
-                        _progressDirection = value; RenderTransferProgress(direction, 512, TimeSpan.Zero, false);
+                        _progressDirection = value; RenderTransferProgress(sample, 512, TimeSpan.Zero, false);
                         var expected = language switch { "en-US" => value == TransferDirection.Upload ? "Uploading" : "Downloading", "ja-JP" => value == TransferDirection.Upload ? "アップロード中" : "ダウンロード中", _ => value == TransferDirection.Upload ? "正在上传" : "正在下载" };
                         check(TransferProgressLabel.Text.EndsWith(expected) && TransferProgressBar.Value == 50 && !TransferProgressBar.IsIndeterminate, $"desktop-progress-direction-{language}-{value}");
                     }
                 }
                 UiLanguage.Language = "zh-CN";
-                RenderTransferProgress(direction with { Length = null }, 512, TimeSpan.Zero, false);
+                RenderTransferProgress(sample with { Length = null }, 512, TimeSpan.Zero, false);
                 check(!TransferProgressBar.IsIndeterminate && TransferProgressBar.Visibility == Visibility.Hidden && !TransferStatsLabel.Text.Contains("50%"), "desktop-progress-unknown-length-hides-bar-without-animation");
                 BeginFileProgress(item with { Id = Guid.NewGuid(), RelativePath = "deep/path/small.txt", Source = new EntryMetadata(EntryKind.File, 42, null, null, true, null) }, TransferPhase.Prepared);
                 RenderTransferProgress(null, 0, TimeSpan.Zero, false);
@@ -76,7 +76,7 @@ public partial class MainWindow
                 meter.Sample(TimeSpan.FromSeconds(3), 1024);
                 check(meter.Sample(TimeSpan.FromSeconds(5), 1024) == 0, "desktop-progress-rate-becomes-zero-when-no-data");
                 check(meter.Sample(TimeSpan.FromSeconds(6), 0) == 0, "desktop-progress-rate-reset-never-negative");
-                RenderTransferProgress(direction with { Position = 0, Length = 0 }, 0, TimeSpan.Zero, false);
+                RenderTransferProgress(sample with { Position = 0, Length = 0 }, 0, TimeSpan.Zero, false);
                 check(!TransferProgressBar.IsIndeterminate && TransferProgressBar.Value == 100, "desktop-progress-zero-byte-file-is-determinate");
             }
             check(TransferStatus.Visibility == Visibility.Collapsed && IdleStatus.Visibility == Visibility.Visible && TransferProgressBar.Value == 0, "desktop-progress-finish-restores-idle");
