@@ -100,9 +100,9 @@ public partial class MainWindow
                 check(live.Batches.Single(batch => batch.Id == first.Id).Entries.Single(entry => entry.Item.Id == activeId).Status == QueueStatus.Running
                     && live.Batches.SelectMany(batch => batch.Entries).Where(entry => chosenIds.Contains(entry.Item.Id)).All(entry => entry.Status == QueueStatus.Pending && entry.Priority > 0)
                     && (_transferControl?.IsPaused ?? false), "priority-keeps-current-stream-and-paused-state-" + direction);
-                check(((MainWindow.QueueRow)QueueRows.Items.Cast<MainWindow.QueueRow>().First()).ItemId == activeId
-                    && QueueRows.SelectedItems.Cast<MainWindow.QueueRow>().Select(row => row.ItemId).ToHashSet().SetEquals(chosenIds)
-                    && QueueRows.Items.Cast<MainWindow.QueueRow>().Skip(1).First().Path == "folder", "priority-visible-order-keeps-parent-first-" + direction);
+                check(QueueRows.Items.Cast<QueueRow>().First().ItemId == activeId
+                    && QueueRows.SelectedItems.Cast<QueueRow>().Select(row => row.ItemId).ToHashSet().SetEquals(chosenIds)
+                    && QueueRows.Items.Cast<QueueRow>().Skip(1).First().Path == "folder", "priority-visible-order-keeps-parent-first-" + direction);
                 await capture("queue-priority-" + direction + ".png");
                 _rateLimit = 0;
                 _transferControl!.BytesPerSecond = 0;

@@ -70,7 +70,7 @@ public partial class MainWindow : Window
             ShowBottomTab(QueueTab);
             PopulateQueueMenu();
             check(QueueRows.Items.Count == 0 && QueueSummary.Text == "队列为空" && !StartQueueButton.IsEnabled &&
-                !((MenuItem)((ContextMenu)QueueRows.ContextMenu).Items.OfType<MenuItem>().Single(item => (string)item.Header == "开始传输")).IsEnabled, "queue-site-empty-site-cannot-start-hidden-work");
+                !QueueRows.ContextMenu.Items.OfType<MenuItem>().Single(item => (string)item.Header == "开始传输").IsEnabled, "queue-site-empty-site-cannot-start-hidden-work");
             foreach (TabItem tab in new[] { CompletedTab, FailedTab })
             {
                 ShowBottomTab(tab); check(QueueRows.Items.Count == 0, "queue-site-empty-" + tab.Name);
