@@ -76,7 +76,7 @@ public partial class MainWindow : Window
                 ShowBottomTab(tab); check(QueueRows.Items.Count == 0, "queue-site-empty-" + tab.Name);
             }
             ShowBottomTab(QueueTab);
-            DisconnectClick(this, new RoutedEventArgs()); Task completed = _operationCompleted.Task; await completed;
+            DisconnectClick(this, new RoutedEventArgs()); await _operationCompleted.Task;
             RefreshQueue(); check(_activeSite is null && QueueRows.Items.Count == 0 && !StartQueueButton.IsEnabled,
                 "queue-site-disconnect-keeps-last-scope");
             await ConnectProfileAsync(siteB, password, CancellationToken.None);

@@ -44,11 +44,9 @@ public partial class MainWindow
 
         try
         {
-            var json = await File.ReadAllTextAsync(statePath);
-            using var state = JsonDocument.Parse(json);
+            using var state = JsonDocument.Parse(await File.ReadAllTextAsync(statePath));
             var root = state.RootElement;
-            var endpoint = root.GetProperty("host").GetString();
-            if (endpoint != "127.0.0.1") throw new IOException("Loopback required.");
+            if (root.GetProperty("host").GetString() != "127.0.0.1") throw new IOException("Loopback required.");
             var protocol = Enum.Parse<RemoteProtocol>(protocolName);
             var password = root.GetProperty("password").GetString()!;
             if (stage)
