@@ -14,9 +14,6 @@ using RalteLio.Core;
 using RalteLio.Persistence;
 using RalteLio.Protocols;
 using RalteLio.Transfers;
-using Drive = System.IO.DriveInfo;
-using DriveType = System.IO.DriveType;
-using WpfClipboard = System.Windows.Clipboard;
 
 namespace RalteLio.Desktop;
 
