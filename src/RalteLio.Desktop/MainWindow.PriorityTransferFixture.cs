@@ -15,7 +15,6 @@ namespace RalteLio.Desktop;
 
 public partial class MainWindow
 {
-    #region priority transfer controls
     private async Task RunPriorityTransferFixtureAsync(string directory, Action<bool, string> check, Func<string, Task> capture)
     {
         if (_remote == null || _activeSite?.Host != "127.0.0.1")
@@ -167,5 +166,4 @@ public partial class MainWindow
             UiLanguage.Apply(this);
         }
     }
-    #endregion
 }
