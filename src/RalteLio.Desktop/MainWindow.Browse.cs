@@ -49,7 +49,7 @@ public partial class MainWindow
     /// <summary>A self-test run that throttles its transfers to watch them: such runs skip the sleep lease, planning hashes and the stop at the first failure.</summary>
     private bool IsDiagnosticSpeedModeEnabled() => _selfTestRunning && _rateLimit > 0;
 
-    private static string Safe(Exception error) => error.GetType().Name;
+    private static string SafeErrorName(Exception error) => error.GetType().Name;
 }
 
 /// <summary>Local folder listings for the directory tree.</summary>

@@ -141,7 +141,7 @@ public partial class MainWindow : Window
             catch (Exception exception) when (exception is not OperationCanceledException)
             {
                 node.Items.Clear();
-                node.Items.Add(NewLocalNode("无法读取此目录：" + Safe(exception), node.DirectoryPath));
+                node.Items.Add(NewLocalNode("无法读取此目录：" + SafeErrorName(exception), node.DirectoryPath));
             }
         }
     }
