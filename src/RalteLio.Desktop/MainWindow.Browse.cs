@@ -53,7 +53,7 @@ public partial class MainWindow
 }
 
 /// <summary>Local folder listings for the directory tree.</summary>
-internal static class LocalTransferService
+internal static class LocalDirectoryListing
 {
     internal sealed record LocalDirectory(string Name, string FullPath);
 

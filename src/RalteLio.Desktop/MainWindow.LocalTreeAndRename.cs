@@ -134,7 +134,7 @@ public partial class MainWindow : Window
             try
             {
                 node.Items.Clear();
-                foreach (var entry in await LocalTransferService.ListSafeDirectoriesAsync(node.DirectoryPath, token))
+                foreach (var entry in await LocalDirectoryListing.ListSafeDirectoriesAsync(node.DirectoryPath, token))
                     node.Items.Add(NewLocalNode(entry.Name, entry.FullPath));
                 node.ChildrenLoaded = true;
             }
