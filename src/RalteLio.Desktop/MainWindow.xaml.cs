@@ -560,7 +560,7 @@ public partial class MainWindow
         {
             if (_remote is not null)
             {
-                await ((IAsyncDisposable)_remote).DisposeAsync();
+                await _remote.DisposeAsync();
             }
             _remote = null;
             _activeSite = null;
@@ -693,7 +693,7 @@ public partial class MainWindow
             }
             if (_remote is not null)
             {
-                await ((IAsyncDisposable)_remote).DisposeAsync();
+                await _remote.DisposeAsync();
             }
         }
         catch (Exception error)
