@@ -7,7 +7,6 @@ using System.Windows.Automation;
 using System.Windows.Controls;
 using System.Windows.Input;
 using System.Windows.Media;
-using Aes = System.Security.Cryptography.Aes;
 using Microsoft.Win32;
 using RalteLio.Core;
 using RalteLio.Persistence;
