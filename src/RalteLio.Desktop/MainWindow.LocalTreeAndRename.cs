@@ -59,11 +59,11 @@ public partial class MainWindow : Window
             check(!QueueRowIds().Contains(retry.Item.Id) && QueueRowIds().Contains(invalid.Id), "desktop-tabs-success-leaves-failure-list-after-reload");
             ShowBottomTab(CompletedTab);
             check(QueueRowIds().Contains(retry.Item.Id), "desktop-tabs-retried-success-retained-after-reload");
-            foreach (var language2 in new[] { "zh-CN", "en-US", "ja-JP" })
+            foreach (var shownLanguage in new[] { "zh-CN", "en-US", "ja-JP" })
             {
-                UiLanguage.Language = language2; UiLanguage.Apply(this); RefreshQueue();
-                check(new TabItem[] { QueueTab, CompletedTab, FailedTab, LogTab }.Select(tab => (string)tab.Header).SequenceEqual(new[] { "队列", "传输完成", "传输失败", "操作日志" }.Select(UiLanguage.Text)), "desktop-tabs-language-" + language2);
-                await capture("transfer-tabs-" + language2 + ".png");
+                UiLanguage.Language = shownLanguage; UiLanguage.Apply(this); RefreshQueue();
+                check(new TabItem[] { QueueTab, CompletedTab, FailedTab, LogTab }.Select(tab => (string)tab.Header).SequenceEqual(new[] { "队列", "传输完成", "传输失败", "操作日志" }.Select(UiLanguage.Text)), "desktop-tabs-language-" + shownLanguage);
+                await capture("transfer-tabs-" + shownLanguage + ".png");
             }
             UiLanguage.Language = "zh-CN"; UiLanguage.Apply(this);
             ShowBottomTab(CompletedTab); SelectQueueItem(retry.Item.Id); PopulateQueueMenu();
