@@ -252,14 +252,14 @@ public partial class MainWindow
 		var state = paused ? UiLanguage.Text("暂停请求中 / 已暂停") : TaskProgressLabel(_progressDirection, _progressPhase);
 		if (!paused && waiting >= TimeSpan.FromSeconds(15))
 			state += " · " + string.Format(UiLanguage.Text("已等待 {0} 秒，可停止后重试"), (int)waiting.TotalSeconds);
-		var localized = $"{UiLanguage.Text("已用")} {DateTime.UtcNow - _progressStarted:hh\\:mm\\:ss}";
-		TransferStatsLabel.Text = localized;
+		var elapsed = $"{UiLanguage.Text("已用")} {DateTime.UtcNow - _progressStarted:hh\\:mm\\:ss}";
+		TransferStatsLabel.Text = elapsed;
 		if (progress is not null || total is not null)
 		{
 			var speed = paused ? 0 : Math.Max(0, rate);
 			var size = total is { } bytes ? ProgressSize(bytes) : UiLanguage.Text("未知");
 			var percentage = total is not null ? $"{percent:F0}%" : "—";
-			TransferStatsLabel.Text = $"{ProgressSize(position)} / {size} · {ProgressSize((long)speed)}/s · {percentage} · {localized}";
+			TransferStatsLabel.Text = $"{ProgressSize(position)} / {size} · {ProgressSize((long)speed)}/s · {percentage} · {elapsed}";
 			if (!completed && progress is not null && _progressPhase == TransferPhase.StageIntent && speed > 0 && total is { } left && left > position)
 				TransferStatsLabel.Text += " · " + UiLanguage.Text("剩余") + " " +
 					TimeSpan.FromSeconds(Math.Min(TimeSpan.FromDays(99).TotalSeconds, (left - position) / speed)).ToString(@"hh\:mm\:ss");
