@@ -273,12 +273,12 @@ public partial class MainWindow : Window
         var menu = grid.ContextMenu!;
         menu.Items.Clear();
         var active = _operation is null && !_closing && (local || _remote is not null);
-        var one = selected.Length == 1 && selected[0].IsDirectory;
+        var singleFolder = selected.Length == 1 && selected[0].IsDirectory;
         // 本地上传和远端下载都已收进资源表右键菜单；右键仍先选中命中行，再提供本行操作。
         Action<string, string, bool, Func<Task>> action = (title, icon, enabled, command) => AddFileMenuItem(menu, local, title, icon, enabled, command);
         action(local ? "上传" : "下载", "transfer", active && _remote is not null && selected.Length != 0,
             () => TransferContextAsync(local, selected));
-        action("打开文件夹", "open", active && one, () => OpenPathAsync(selected[0].FullPath, _remote, local));
+        action("打开文件夹", "open", active && singleFolder, () => OpenPathAsync(selected[0].FullPath, _remote, local));
         var canRename = active && selected.Length == 1
             && selected[0].Kind is "文件" or "文件夹";
         action("重命名", "rename", canRename, () => EditFileNameAsync(local, selected[0]));
