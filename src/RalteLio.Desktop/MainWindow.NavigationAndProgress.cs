@@ -264,8 +264,7 @@ public partial class MainWindow
 				TransferStatsLabel.Text += " · " + UiLanguage.Text("剩余") + " " +
 					TimeSpan.FromSeconds(Math.Min(TimeSpan.FromDays(99).TotalSeconds, (left - position) / speed)).ToString(@"hh\:mm\:ss");
 		}
-		var fileText = _progressFile.Length > 0 ? $"{_progressFile.Split('/')[^1]} · {state}" : state;
-		TransferProgressLabel.Text = fileText;
+		TransferProgressLabel.Text = _progressFile.Length > 0 ? $"{_progressFile.Split('/')[^1]} · {state}" : state;
 		TransferProgressLabel.ToolTip = _progressFile.Length == 0 ? state : $"{_progressFile} · {state}";
 		TransferStatsLabel.ToolTip = $"{TransferStatsLabel.Text}\n{UiLanguage.Text("速度为最近 3 秒平均值。")}";
 		RenderQueueProgress(progress, rate, paused, waiting >= TimeSpan.FromSeconds(15), TransferStatsLabel.Text);
