@@ -24,7 +24,6 @@ public partial class MainWindow
     private FileRow? _dragRow;
     private Control? _dropHighlight;
     private BookmarkDocument? _bookmarks;
-    private Task? _bookmarkAction;
     private Task? _fileMenuAction;
     private double _savedQueueFraction;
     private bool _layoutWritable;

@@ -310,7 +310,6 @@ public partial class MainWindow
         _rejectedPasswords = new Dictionary<EndpointKey, string>();
         _dragOwner = new object();
         _bookmarks = new BookmarkDocument();
-        _bookmarkAction = Task.CompletedTask;
         _fileMenuAction = Task.CompletedTask;
         _savedQueueFraction = 0.5;
         _layoutWritable = true;
