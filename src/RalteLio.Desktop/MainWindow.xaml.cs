@@ -307,22 +307,15 @@ public partial class MainWindow
 
     public MainWindow(string? stateDirectory = null)
     {
-        _rejectedPasswords = new Dictionary<EndpointKey, string>();
-        _dragOwner = new object();
         _bookmarks = new BookmarkDocument();
         _fileMenuAction = Task.CompletedTask;
         _savedQueueFraction = 0.5;
         _layoutWritable = true;
-        _localHistory = new List<string>();
-        _remoteHistory = new Dictionary<EndpointKey, List<string>>();
         _navigationLocal = true;
         _progressFile = "";
         _queueMenuAction = Task.CompletedTask;
         _queuePriorityWrite = Task.CompletedTask;
         _settings = new AppSettings();
-        _passwords = new Dictionary<EndpointKey, string>();
-        _transferSelections = new Dictionary<TransferList, Guid[]>();
-        _logEntries = new List<LogLine>();
         _localPath = Environment.CurrentDirectory;
         _remotePath = "/";
         _remoteListing = Array.Empty<RemoteEntry>();
