@@ -341,14 +341,13 @@ public partial class MainWindow : Window
             (RemoteUpButton, "arrow-up", "上级"), (ChooseLocalButton, "folder2-open", "选择目录")
         })
         {
-            var accessibleName = text;
             var panel = new StackPanel { Orientation = Orientation.Horizontal };
             var image = ActionIcon(icon);
             image.Margin = new Thickness(0, 0, 5, 0);
             panel.Children.Add(image);
-            panel.Children.Add(new TextBlock { Text = accessibleName, VerticalAlignment = VerticalAlignment.Center });
+            panel.Children.Add(new TextBlock { Text = text, VerticalAlignment = VerticalAlignment.Center });
             button.Content = panel;
-            AutomationProperties.SetName(button, accessibleName);
+            AutomationProperties.SetName(button, text);
         }
         UploadMenu.Icon = ActionIcon("upload"); DownloadMenu.Icon = ActionIcon("download"); RulesMenu.Icon = ActionIcon("gear");
     }
