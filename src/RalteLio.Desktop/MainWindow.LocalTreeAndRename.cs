@@ -106,8 +106,8 @@ public partial class MainWindow : Window
             ("用户目录", Environment.GetFolderPath(Environment.SpecialFolder.UserProfile))
         ];
         roots.AddRange(DriveInfo.GetDrives().Select(drive => (drive.Name, drive.Name)));
-        foreach (var (Label, Path) in roots.Where(root => !string.IsNullOrWhiteSpace(root.Path)))
-            LocalDirectoryTree.Items.Add(NewLocalNode(Label, Path));
+        foreach (var (label, path) in roots.Where(root => !string.IsNullOrWhiteSpace(root.Path)))
+            LocalDirectoryTree.Items.Add(NewLocalNode(label, path));
     }
 
     private LocalTreeNode NewLocalNode(string label, string path)
