@@ -403,21 +403,21 @@ internal sealed class SiteEditor
 
     private void UpdateProtocol()
     {
-        _ftpMode.IsEnabled = _protocol.SelectedIndex != 3;
-        _fileMode.IsEnabled = _protocol.SelectedIndex != 3;
-        if (_protocol.SelectedIndex == 3) _fileMode.SelectedIndex = 0;
+        _ftpMode.IsEnabled = _protocol.SelectedIndex != (int)RemoteProtocol.Sftp;
+        _fileMode.IsEnabled = _protocol.SelectedIndex != (int)RemoteProtocol.Sftp;
+        if (_protocol.SelectedIndex == (int)RemoteProtocol.Sftp) _fileMode.SelectedIndex = (int)FileTransferMode.Binary;
         if (!_portEdited)
         {
             _settingDefaultPort = true;
-            try { _port.Text = _protocol.SelectedIndex == 2 ? "990" : _protocol.SelectedIndex == 3 ? "22" : "21"; }
+            try { _port.Text = _protocol.SelectedIndex == (int)RemoteProtocol.FtpsImplicit ? "990" : _protocol.SelectedIndex == (int)RemoteProtocol.Sftp ? "22" : "21"; }
             finally { _settingDefaultPort = false; }
         }
-        _pin.IsEnabled = _protocol.SelectedIndex != 0;
+        _pin.IsEnabled = _protocol.SelectedIndex != (int)RemoteProtocol.Ftp;
         _pin.Clear();
         _hint.Text = UiLanguage.Text(_protocol.SelectedIndex switch
         {
-            0 => "FTP 以明文传输账号与文件内容。",
-            3 => "SFTP 必填：SHA256: 开头的已知主机密钥指纹。",
+            (int)RemoteProtocol.Ftp => "FTP 以明文传输账号与文件内容。",
+            (int)RemoteProtocol.Sftp => "SFTP 必填：SHA256: 开头的已知主机密钥指纹。",
             _ => "留空按系统证书和主机名验证；填写则精确匹配证书 SHA-256（64 位十六进制）。"
         });
     }
@@ -477,7 +477,7 @@ internal sealed class SiteEditor
         if (_remote.Text.Length > 0 && (!_remote.Text.StartsWith('/') || _remote.Text.Contains('\\') || _remote.Text.Any(char.IsControl) ||
             (normalized.Length > 0 && normalized[1..].Split('/').Any(part => part is "" or "." or ".."))))
             Error(_remote, "请使用以 / 开头的远端目录，例如 /public_html。");
-        if (_protocol.SelectedIndex == 3 && string.IsNullOrWhiteSpace(_pin.Text))
+        if (_protocol.SelectedIndex == (int)RemoteProtocol.Sftp && string.IsNullOrWhiteSpace(_pin.Text))
             Error(_pin, "请输入服务器的 SSH SHA-256 指纹。");
         if (first == null) return true;
         FocusError(first);
@@ -496,11 +496,11 @@ internal sealed class SiteEditor
             Host = _host.Text.Trim(),
             Port = port,
             FtpMode = (FtpConnectionMode)_ftpMode.SelectedIndex,
-            FileMode = _protocol.SelectedIndex == 3 ? FileTransferMode.Binary : (FileTransferMode)_fileMode.SelectedIndex,
+            FileMode = _protocol.SelectedIndex == (int)RemoteProtocol.Sftp ? FileTransferMode.Binary : (FileTransferMode)_fileMode.SelectedIndex,
             UserName = _user.Text.Trim(),
             Password = _password.Password,
-            ExpectedSshHostKeySha256 = _protocol.SelectedIndex == 3 ? _pin.Text.Trim() : null,
-            ExpectedTlsCertificateSha256 = _protocol.SelectedIndex is 1 or 2 && !string.IsNullOrWhiteSpace(_pin.Text) ? _pin.Text.Trim() : null
+            ExpectedSshHostKeySha256 = _protocol.SelectedIndex == (int)RemoteProtocol.Sftp ? _pin.Text.Trim() : null,
+            ExpectedTlsCertificateSha256 = _protocol.SelectedIndex is (int)RemoteProtocol.FtpsExplicit or (int)RemoteProtocol.FtpsImplicit && !string.IsNullOrWhiteSpace(_pin.Text) ? _pin.Text.Trim() : null
         };
         // 创建一次以校验指纹格式，随后立即释放。
         try { await using (RemoteFileSystemFactory.Create(options)) { } }
@@ -540,8 +540,8 @@ internal sealed class SiteEditor
                 Host = _host.Text.Trim(),
                 Port = port,
                 UserName = _user.Text.Trim(),
-                ExpectedSshHostKeySha256 = _protocol.SelectedIndex == 3 ? _pin.Text.Trim() : null,
-                ExpectedTlsCertificateSha256 = _protocol.SelectedIndex is 1 or 2 && !string.IsNullOrWhiteSpace(_pin.Text) ? _pin.Text.Trim() : null
+                ExpectedSshHostKeySha256 = _protocol.SelectedIndex == (int)RemoteProtocol.Sftp ? _pin.Text.Trim() : null,
+                ExpectedTlsCertificateSha256 = _protocol.SelectedIndex is (int)RemoteProtocol.FtpsExplicit or (int)RemoteProtocol.FtpsImplicit && !string.IsNullOrWhiteSpace(_pin.Text) ? _pin.Text.Trim() : null
             });
         if (keepSaved) return true;
         _passwordError.Text = UiLanguage.Text("请输入连接密码。");
