@@ -44,7 +44,7 @@ internal sealed class FavoritesDialog:Window{
 			string value=name.Text;int caret=name.CaretIndex;
 			_items[index]=_items[index] with{Name=string.IsNullOrWhiteSpace(value)?null:value.Trim()};
 			loading=true;list.ItemsSource=null;list.ItemsSource=_items.ToArray();list.SelectedIndex=index;
-			loading=true;name.Text=value;name.CaretIndex=Math.Min(caret,value.Length);loading=false;
+			name.Text=value;name.CaretIndex=Math.Min(caret,value.Length);loading=false;
 		};
 		void Move(int delta){
 			int index=list.SelectedIndex,target=index+delta;
