@@ -64,7 +64,6 @@ public partial class MainWindow : Window
         check(args.Handled, "queue-delete-key-consumed-by-queue-" + QueueRows.SelectedItems.Count.ToString());
     }
     private HashSet<Guid> QueueRowIds()=>QueueRows.Items.Cast<QueueRow>().Select(row=>row.ItemId).ToHashSet();
-    private void ShowQueueTab(TabItem tab){BottomTabs.SelectedItem=tab;RefreshQueue();}
 
     internal static async Task WaitUntilIdle(SiteManagerWindow manager)
     {
@@ -94,7 +93,5 @@ public partial class MainWindow : Window
     }
     private static int CountStatus(QueueStatus status, IEnumerable<QueueStatus> statuses)=>statuses.Count(value=>value==status||status==QueueStatus.Pending&&value==QueueStatus.ResumePending);
     private static int CountEntries(QueueStatus status, IEnumerable<QueueEntry> entries)=>entries.Count(entry=>entry.Status==status||status==QueueStatus.Pending&&entry.Status==QueueStatus.ResumePending);
-    private QueueEntry LookupQueueEntry(Guid id)=>_journal.Document.Batches.SelectMany(batch=>batch.Entries).Single(entry=>entry.Item.Id==id);
-    private HashSet<Guid> ListedQueueIds()=>QueueRows.Items.Cast<QueueRow>().Select(row=>row.ItemId).ToHashSet();
     private void ShowTabAndLayout(TabItem tab){BottomTabs.SelectedItem=tab;RefreshQueue();UpdateLayout();}
 }
